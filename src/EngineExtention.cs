@@ -43,7 +43,7 @@ namespace Engine
         /// <summary>
         /// The light must implement ILightEx; the check is a debug assertion only.
         /// </summary>
-        public static void UploadParameters(ILight light, DeviceManager devMgr)
+        public static void UploadParameters(this ILight light, DeviceManager devMgr)
         {
             ILightEx lightEx = light as ILightEx;
             Debug.Assert(null != lightEx, "Light should be derived from ILightEx");

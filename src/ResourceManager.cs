@@ -5,8 +5,6 @@ using System.IO;
 using System.Xml;
 using Engine.Base;
 using Engine.Device;
-using Engine.Geometry;
-using Engine.Intersection;
 using Engine.Scene;
 using Engine.Animation;
 
@@ -618,7 +616,7 @@ namespace Engine
 				// passing through CheckMatProperty.
 				if (uvAnim != null && Engine.Base.Utility.GetBoolAttribute(uvAnim, "enable", false))
 				{	
-					baseFlag |= Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.UV_ANIMATION];
+					baseFlag |= Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.UVAnimation];
 
 					int animType = Engine.Base.Utility.GetIntAttribute(uvAnim, "anim_type", 0);
 					int playMode = Engine.Base.Utility.GetIntAttribute(uvAnim, "play_mode", 0);
@@ -631,14 +629,14 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("HeightMapScale"); 
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.HEIGHT_MAP_SCALE];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.HeightScale];
                     CheckMatProperty(tmpNode, flag, ref emit, ref baseFlag, ref stdOnlyFlag, ref litOnlyFlag);
                 }
 
                 tmpNode = node.SelectSingleNode("TranslucentConstant"); // transmissive
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.TRANSLUCENT_CONSTANT];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.TranslucentConstant];
 
                     Vector4 value = Engine.Base.Utility.GetVector4Attribute(tmpNode, "value");
                     mat.SetTranslucentConstant(value);
@@ -649,7 +647,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("DiffuseColor");
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.DIFFUSE_CONSTANT];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.DiffuseColor];
 
                     Vector4 value = Engine.Base.Utility.GetVector4Attribute(tmpNode, "value");
                     mat.SetDiffuseColor(value);
@@ -660,7 +658,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("EmitColor");
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.EMIT_CONSTANT];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.EmitColor];
 
                     Vector4 value = Engine.Base.Utility.GetVector4Attribute(tmpNode, "value");
                     mat.SetEmitColor(value);
@@ -670,7 +668,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("SpecularColor");
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.SPEC_CONSTANT];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SpecularColor];
 
                     Vector4 value = Engine.Base.Utility.GetVector4Attribute(tmpNode, "value");
                     mat.SetSpecularColor(value);
@@ -680,7 +678,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("ReflectionColor");
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.REFLECT_CONSTANT];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.ReflectionColor];
 
                     Vector4 value = Engine.Base.Utility.GetVector4Attribute(tmpNode, "value");
                     mat.SetReflectionColor(value);
@@ -690,7 +688,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("BumpConstant"); // 法线贴图的平坦因子
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.BUMP_CONSTANT];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.BumpConstant];
 
                     Vector4 value = Engine.Base.Utility.GetVector4Attribute(tmpNode, "value");
                     mat.SetBumpConstant(value);
@@ -700,7 +698,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("RefractionConstant");
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.REFRACT_CONSTANT];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.RefractionConstant];
 
                     Vector4 value = Engine.Base.Utility.GetVector4Attribute(tmpNode, "value");
                     mat.SetRefractionConstant(value);
@@ -711,7 +709,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("TranslucentMap");
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.TRANSLUCENT_TEXTURE];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.TranslucentMap];
 
                     if (Engine.Base.Utility.GetBoolAttribute(tmpNode, "cubetexture", false))
                     {
@@ -729,7 +727,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("EmitMap");
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.EMIT_TEXTURE];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.EmitMap];
 
                     if (Engine.Base.Utility.GetBoolAttribute(tmpNode, "cubetexture", false))
                     {
@@ -747,7 +745,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("DiffuseMap");
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.DIFFUSE_TEXTURE];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.DiffuseMap];
 
                     if (Engine.Base.Utility.GetBoolAttribute(tmpNode, "cubetexture", false))
                     {
@@ -765,7 +763,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("SpecularMap"); // 高光贴图 r:色彩,g:指数,b:强光,a:金属性
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.SPEC_TEXTURE];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SpecularMap];
 
                     if (Engine.Base.Utility.GetBoolAttribute(tmpNode, "cubetexture", false))
                     {
@@ -782,7 +780,7 @@ namespace Engine
                 }
                 if (specularDiffMapAlpha)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.SPEC_DIFF_MAP_ALPHA];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SpecInDiffMapAlpha];
 
                     // This property lives on the material node itself, so the material's own
                     // std_only, lit_only and emit attributes decide where it goes.
@@ -792,7 +790,7 @@ namespace Engine
 				tmpNode = node.SelectSingleNode("ReflectionMap"); // 环境映射，参见MentalRay
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.REFLECT_TEXTURE];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.ReflectionMap];
 
                     if (Engine.Base.Utility.GetBoolAttribute(tmpNode, "cubetexture", false))
                     {
@@ -813,7 +811,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("NormalMap"); // 法线贴图
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.BUMP_TEXTURE];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.NormalMap];
 
                     if (Engine.Base.Utility.GetBoolAttribute(tmpNode, "cubetexture", false))
                     {
@@ -831,7 +829,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("EnvironmentMap");
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.REFRACT_TEXTURE];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.EnvironmentMap];
 
                     if (Engine.Base.Utility.GetBoolAttribute(tmpNode, "cubetexture", false))
                     {
@@ -849,7 +847,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("CustomMap0");
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.CUSTOM_MAP0];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.CustomMap0];
 
                     if (Engine.Base.Utility.GetBoolAttribute(tmpNode, "cubetexture", false))
                     {
@@ -867,7 +865,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("CustomMap1");
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.CUSTOM_MAP1];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.CustomMap1];
 
                     if (Engine.Base.Utility.GetBoolAttribute(tmpNode, "cubetexture", false))
                     {
@@ -885,7 +883,7 @@ namespace Engine
                 tmpNode = node.SelectSingleNode("CustomMap2");
                 if (tmpNode != null)
                 {
-                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)ShaderFlags.CUSTOM_MAP2];
+                    ulong flag = Engine.Base.EffectCacheManager.Flags[(int)EffectCacheManager.Flag.CustomMap2];
 
                     if (Engine.Base.Utility.GetBoolAttribute(tmpNode, "cubetexture", false))
                     {
@@ -1643,22 +1641,22 @@ namespace Engine
                 if (creator == "StaticMesh" || creator == "SkinMesh")
                 {
                     string play = Engine.Base.Utility.GetStringAttribute(iter, "play_mode");
-					// Mesh play modes run from 0 to 6 (forward is 1). Billboards below use a
-					// separate numbering where backward is 1, so the same text maps to different
-					// codes per creator.
-					sfxApp.playMode = 0;
+					// Mesh play modes are AnimationPlayMode values (none given is SinglePlay).
+					// Billboards below use a separate numbering where backward is 1, so the same
+					// text maps to different codes per creator.
+					sfxApp.playMode = (int)AnimationPlayMode.SinglePlay;
                     if (play == "forward")
-						sfxApp.playMode = 1;
+						sfxApp.playMode = (int)AnimationPlayMode.ForwardClamp;
                     else if (play == "backward")
-						sfxApp.playMode = 2;
+						sfxApp.playMode = (int)AnimationPlayMode.BackwardClamp;
                     else if (play == "forward_loop")
-						sfxApp.playMode = 3;
+						sfxApp.playMode = (int)AnimationPlayMode.ForwardLoop;
                     else if (play == "backward_loop")
-						sfxApp.playMode = 4;
+						sfxApp.playMode = (int)AnimationPlayMode.BackwardLoop;
 					if (play == "section")
-						sfxApp.playMode = 5;
+						sfxApp.playMode = (int)AnimationPlayMode.SectionClamp;
 					if (play == "section_loop")
-						sfxApp.playMode = 6;
+						sfxApp.playMode = (int)AnimationPlayMode.SectionLoop;
                 }
 
 

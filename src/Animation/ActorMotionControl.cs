@@ -30,7 +30,7 @@ namespace Engine.Animation
         /// DeadStop zeroes incoming time in UpdateAnimation, so the pose holds until frames are
         /// stepped by hand.
         /// </summary>
-        private PlayMode _currentplaymode = PlayMode.PlayDeadStop;  
+        private PlayMode _currentplaymode = PlayMode.Pause;  
         /// <summary>
         /// Both loop fields use -1 for "unset"; _loopendframe alone set means stop-at-end, with a
         /// start frame it jumps back there.
@@ -107,7 +107,7 @@ namespace Engine.Animation
         {
             if (_currentplaymode == PlayMode.PlayLoop)
                 return false;
-            else if (_currentplaymode == PlayMode.PlayDeadStop)
+            else if (_currentplaymode == PlayMode.Pause)
                 return true;
 
             //play once
@@ -371,7 +371,7 @@ namespace Engine.Animation
             //frame halt handled
             UpdateHaltAnimation(ref time);
             time *= _speed;
-            if(_currentplaymode == PlayMode.PlayDeadStop)
+            if(_currentplaymode == PlayMode.Pause)
                 time = 0.0f;
             CalcTime(time);
 
@@ -631,7 +631,7 @@ namespace Engine.Animation
             int pre = 1;
             while (true)
             {
-                if (_currentplaymode == PlayMode.PlayOnce  || _currentplaymode == PlayMode.PlayDeadStop)
+                if (_currentplaymode == PlayMode.PlayOnce  || _currentplaymode == PlayMode.Pause)
                 {
                     if (index - pre < 0)
                     {
@@ -662,7 +662,7 @@ namespace Engine.Animation
             int next = 1;
             while (true)
             {
-                if (_currentplaymode == PlayMode.PlayOnce || _currentplaymode == PlayMode.PlayDeadStop)
+                if (_currentplaymode == PlayMode.PlayOnce || _currentplaymode == PlayMode.Pause)
                 {
                     if (index + next >= motionBlendcur.posekeyindex.Length)
                     {
@@ -966,7 +966,7 @@ namespace Engine.Animation
 
         public void NextFrame()
         {
-            if (_currentplaymode == PlayMode.PlayDeadStop)
+            if (_currentplaymode == PlayMode.Pause)
             {
                 int oldindex = GetAnimationFrame();
                 oldindex++;
@@ -978,7 +978,7 @@ namespace Engine.Animation
 
         public void BackFrame()
         {
-            if (_currentplaymode == PlayMode.PlayDeadStop)
+            if (_currentplaymode == PlayMode.Pause)
             {
                 int oldindex = GetAnimationFrame();
                 oldindex--;

@@ -30,6 +30,9 @@ namespace Engine.Animation
         BackwardLoop = 4,
         ForwardClamp = 5,
         BackwardClamp = 6,
+        SectionClamp = 7,
+        SectionLoop = 8,
+        SinglePlay = Static,
     }
 
     /// <summary>

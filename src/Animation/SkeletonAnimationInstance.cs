@@ -396,7 +396,7 @@ namespace Engine.Animation
 					elements[blendElemsCount].groupWeights = track.GroupWeight;
 					elements[blendElemsCount].exactKey = track.ExactKey;
 
-					if (track.GetBlendMode() == SkeletonBlendMode.Override)
+					if (track.GetBlendMode() == SkeletonBlendMode.Mix)
 					{
 						firstLayerUsedWeight += elements[blendElemsCount].weight;
 					}
@@ -723,7 +723,7 @@ namespace Engine.Animation
 					elements[blendElemsCount].groupWeights = track.GroupWeight;
 					elements[blendElemsCount].exactKey = track.ExactKey;
 
-					if (track.GetBlendMode() == SkeletonBlendMode.Override)
+					if (track.GetBlendMode() == SkeletonBlendMode.Mix)
 					{
 						firstLayerUsedWeight += elements[blendElemsCount].weight;
 					}

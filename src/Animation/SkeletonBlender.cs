@@ -203,7 +203,7 @@ namespace Engine.Animation
 								// For a first element in Replace mode, bones whose combined weight
 								// is exactly 0 get identity. All other bones take the clip
 								// rotation unscaled.
-								if(elements[a].mode==SkeletonBlendMode.Replace)
+								if(elements[a].mode==SkeletonBlendMode.Mix)
 								{
 									for(int b=0;b<boneNum;b++)
 									{

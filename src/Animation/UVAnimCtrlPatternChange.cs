@@ -1,5 +1,4 @@
 using System;
-using com.talrerex.HurricaneXOL.Animation;
 using Microsoft.Xna.Framework;
 
 namespace Engine.Animation

@@ -97,6 +97,38 @@ namespace Engine.Base
             return true;
         }
 
+        /// <summary>
+        /// The XNA element format, usage and usage index of this element, e.g. TEXCOORD2 as FLOAT2
+        /// gives Vector2, TextureCoordinate, 2.
+        /// </summary>
+        public void GetFormat(out VertexElementFormat format, out VertexElementUsage usage, out byte usageIndex)
+        {
+            switch (dataType)
+            {
+                case VertexDataType.FLOAT: format = VertexElementFormat.Single; break;
+                case VertexDataType.FLOAT2: format = VertexElementFormat.Vector2; break;
+                case VertexDataType.FLOAT3: format = VertexElementFormat.Vector3; break;
+                case VertexDataType.FLOAT4: format = VertexElementFormat.Vector4; break;
+                default: format = semantic == VertexDataSemantic.BLENDINDICES ? VertexElementFormat.Byte4 : VertexElementFormat.Color; break;
+            }
+            usageIndex = 0;
+            switch (semantic)
+            {
+                case VertexDataSemantic.POSITION: usage = VertexElementUsage.Position; break;
+                case VertexDataSemantic.NORMAL: usage = VertexElementUsage.Normal; break;
+                case VertexDataSemantic.TANGENT: usage = VertexElementUsage.Tangent; break;
+                case VertexDataSemantic.BINORMAL: usage = VertexElementUsage.Binormal; break;
+                case VertexDataSemantic.BLENDWEIGHTS: usage = VertexElementUsage.BlendWeight; break;
+                case VertexDataSemantic.BLENDINDICES: usage = VertexElementUsage.BlendIndices; break;
+                case VertexDataSemantic.COLOR0: usage = VertexElementUsage.Color; break;
+                case VertexDataSemantic.POSITIONT: usage = VertexElementUsage.PositionTransformed; break;
+                default:
+                    usage = VertexElementUsage.TextureCoordinate;
+                    usageIndex = (byte)(semantic - VertexDataSemantic.TEXCOORD0);
+                    break;
+            }
+        }
+
         public void Dump()
         {
             Trace.WriteLine(string.Format("\t\tSEMANTIC: {0} , DataType  {1}", semantic, dataType));

@@ -5,11 +5,9 @@ namespace Engine.Device
 	using Microsoft.Xna.Framework;
 	using Microsoft.Xna.Framework.Graphics;
 	using Microsoft.Xna.Framework.Content;
-	using Engine.FileSystem;
 	using Engine.Scene;
 	using System.Diagnostics;
 	using Engine.Base;
-	using Microsoft.Xna.Framework.Input;
 
 	public class DeviceManager : IDisposable
 	{

@@ -3,7 +3,6 @@ using System.Linq;
 
 using Microsoft.Xna.Framework.Graphics;
 
-using com.talrerex.HurricaneXOL.Utility;
 
 using Engine.Base;
 

@@ -1,7 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using com.talrerex.QuavoMex.Base;
-using com.talrerex.QuavoMex.Engine;
+using com.talrerex.HurricaneXOL.Base;
+using com.talrerex.HurricaneXOL.Engine;
 using Engine.Base;
 using Engine.Device;
 

@@ -29,7 +29,7 @@ namespace Engine.Scene
 
         #region ILightCreator 成员
 
-        public com.talrerex.QuavoMex.Engine.ILight Create(ResourceManager resMgr)
+        public com.talrerex.HurricaneXOL.Engine.ILight Create(ResourceManager resMgr)
         {
             AmbientLight light = new AmbientLight();
             return light;
@@ -39,7 +39,7 @@ namespace Engine.Scene
         /// Reads the transform, then the colour cube, then the far range; this field order must
         /// match the scene data.
         /// </summary>
-        public bool LoadLightData(BinaryReader reader, com.talrerex.QuavoMex.Engine.ILight light, ResourceManager resMgr, float fileVersion)
+        public bool LoadLightData(BinaryReader reader, com.talrerex.HurricaneXOL.Engine.ILight light, ResourceManager resMgr, float fileVersion)
         {
             AmbientLight al = light as AmbientLight;
             Matrix transform;

@@ -239,12 +239,12 @@ namespace Engine.Scene
 
         public Boolean ContainsLitable()
         {
-            return (_mtlFlags & (UInt64)Material2.RStateEnum.RStateEnum_Lit) != 0;
+            return (_mtlFlags & (UInt64)Material2.PropertyFlag.PF_LITABLE) != 0;
         }
 
         public Boolean ContainsScreenRefraction()
         {
-            return (_mtlFlags & (UInt64)Material2.RStateEnum.RStateEnum_ScreenRefraction) != 0;
+            return (_mtlFlags & (UInt64)Material2.PropertyFlag.PF_TRANSLUCENT_REFRACTION) != 0;
         }
 
 

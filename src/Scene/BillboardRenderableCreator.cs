@@ -385,7 +385,7 @@ namespace Engine.Scene
                 //add fog option
                 if(devMgr.EffectManager.Global.fogEnable)
                 {
-                    flags |= EffectCacheManager.Flags[(int)EffectCacheManager.StdFlagsMaskIdx.FM_FOG];
+                    flags |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Fog];
                 }
 
                 switch (contextType)
@@ -406,22 +406,22 @@ namespace Engine.Scene
 
                         if (tlCtx.ambientColors != null && mtl.IsSupportAmbient)
                         {
-                            flags |= EffectCacheManager.Flags[(int)EffectCacheManager.StdFlagsMaskIdx.FM_AMBIENT];
+                            flags |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.AmbientCube];
                         }
 
                         if (tlCtx.stdLightCount > 0 && mtl.IsLitable)
                         {
                             if (tlCtx.receiveShadow && mtl.IsReceiveShadowEnabled)
                             {
-                                flags |= EffectCacheManager.Flags[(int)EffectCacheManager.StdFlagsMaskIdx.FM_RECEIVESHADOW];
+                                flags |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Shadowmap];
                             }
 
-                            flags |= EffectCacheManager.Flags[(int)EffectCacheManager.StdFlagsMaskIdx.FM_LIT];
+                            flags |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SimpleLight];
                         }
 
                         if (hasScreenRefraction)
                         {
-                            flags |= EffectCacheManager.Flags[(int)EffectCacheManager.StdFlagsMaskIdx.FM_REFRACTION];
+                            flags |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.ScreenRefraction];
                         }
 
                         // Takes the material's effect only when some lighting feature is on or the

@@ -3,8 +3,6 @@ using Engine.Device;
 using Engine.Base;
 using System.IO;
 using com.talrerex.HurricaneXOL.Base;
-using FileManager = com.talrerex.HurricaneXOL.Base.FileManager;
-using Engine.Base.Render;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using com.talrerex.HurricaneXOL.Engine;

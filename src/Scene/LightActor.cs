@@ -65,7 +65,7 @@ namespace Engine.Scene
         /// </summary>
         public override bool IsVisible()
         {
-            return _handle != null && _handle.IsVisible((uint)IVisibilitySystem.LayerStyle.LS_Opaque);
+            return _handle != null && _handle.IsVisible(1);
         }
 
         public uint GetLitGroupFlags()

@@ -19,7 +19,7 @@ namespace Engine.Scene
 			// Each call defines a new dynamic assembly, and that assembly stays loaded for the
 			// life of the AppDomain.
 			AssemblyName assemblyName = new AssemblyName("DynamicAssembly");
-			AssemblyBuilder assemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
+			AssemblyBuilder assemblyBuilder = AssemblyBuilder.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
 
 			ModuleBuilder moduleBuilder = assemblyBuilder.DefineDynamicModule("DynamicModule");
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using Engine.Base;
-using com.talrerex.QuavoMex.Engine;
+using com.talrerex.HurricaneXOL.Engine;
 
 namespace Engine.Scene
 {

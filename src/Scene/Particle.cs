@@ -2,6 +2,7 @@ using Microsoft.Xna.Framework;
 using Engine.Base;
 using Engine.Device;
 using Engine.Animation;
+using com.talrerex.HurricaneXOL.Engine;
 
 namespace Engine.Scene
 {

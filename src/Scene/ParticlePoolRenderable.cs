@@ -105,12 +105,12 @@ namespace Engine.Scene
 
         public bool ContainsLitable()
         {
-            return (_mtlFlags & (ulong)Material2.Flag.LITABLE) != 0;
+            return (_mtlFlags & (ulong)Material2.PropertyFlag.PF_LITABLE) != 0;
         }
 
         public bool ContainsScreenRefraction()
         {
-            return (_mtlFlags & (ulong)Material2.Flag.SCREEN_REFRACTION) != 0;
+            return (_mtlFlags & (ulong)Material2.PropertyFlag.PF_TRANSLUCENT_REFRACTION) != 0;
         }
 
         /// <summary>
@@ -204,7 +204,7 @@ namespace Engine.Scene
                 mtl = _data.material;
             }
 
-            ParticlePoolRenderableCreator.ParticlePoolRenderableTask task = ParticlePoolRenderableCreator.Instance.NewTask(
+            RenderTask task = ParticlePoolRenderableCreator.Instance.NewTask(
                                                                                 _data,
                                                                                 _local,
                                                                                 ref _globalTransform,

@@ -1,9 +1,7 @@
 using Engine.Base;
 using Microsoft.Xna.Framework.Graphics;
 using com.talrerex.HurricaneXOL.Base;
-using com.talrerex.HurricaneXOL.Resource;
 using Microsoft.Xna.Framework;
-using com.talrerex.HurricaneXOL.Render;
 using Microsoft.Xna.Framework.Content;
 
 namespace Engine.Scene

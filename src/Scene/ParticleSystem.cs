@@ -439,7 +439,7 @@ namespace Engine.Scene
 			particleSystem.SetPreRun(desc.preRunFrames);
 			particleSystem.SetTexAnimationData(desc.animStart, desc.animDuration, desc.animInterval, desc.playMode);
 
-			foreach (ParticleActionDesc pad in desc.actions)
+			foreach (ParticleSystemDesc.ActionDesc pad in desc.actions)
 			{
 				// Actions whose type cannot be created are dropped. The rest run each frame in
 				// description order.

@@ -28,13 +28,13 @@ namespace Engine.Scene
 
         #region ILightCreator 成员
 
-        public com.talrerex.QuavoMex.Engine.ILight Create(ResourceManager resMgr)
+        public com.talrerex.HurricaneXOL.Engine.ILight Create(ResourceManager resMgr)
         {
             ProjectLight light = new ProjectLight();
             return light;
         }
 
-        public bool LoadLightData(BinaryReader reader, com.talrerex.QuavoMex.Engine.ILight light, ResourceManager resMgr, float fileVersion)
+        public bool LoadLightData(BinaryReader reader, com.talrerex.HurricaneXOL.Engine.ILight light, ResourceManager resMgr, float fileVersion)
         {
             // Assumes the light came from Create on this creator; any other type leaves pl null
             // and the next access throws.

@@ -12,7 +12,7 @@ namespace Engine.Scene
         /// <summary>
         /// Defaults to no camera facing, so UpdateFaceToCamera changes nothing until this is set.
         /// </summary>
-        private FaceToCameraType _faceToCamera = FaceToCameraType.NoFaceToCamera;
+        private FaceToCameraType _faceToCamera = FaceToCameraType.None;
 
         public FaceToCameraType FaceToCamera
         {
@@ -223,7 +223,7 @@ namespace Engine.Scene
             // Attach points depend on the transform that was just overridden. They are
             // re-evaluated and children are marked dirty so attached actors follow the facing
             // pose, not the raw one.
-            if (_faceToCamera != FaceToCameraType.NoFaceToCamera
+            if (_faceToCamera != FaceToCameraType.None
                 && _renderable.GetAttachPointNum() > 0 //存在关联点
                 && GetChildNum() > 0)
             {
@@ -413,7 +413,7 @@ namespace Engine.Scene
             GetAABB(ref aabb);
             for (int i = 0; i < 6; ++i)
             {
-                if (PlaneClipCode.FRONT == AABB.AABBClipPlane(ref aabb, ref viewState.frustum[i]))
+                if (PlaneClipCode.Front == AABB.AABBClipPlane(ref aabb, ref viewState.frustum[i]))
                 {
                     return true;
                 }

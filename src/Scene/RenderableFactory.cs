@@ -5,9 +5,9 @@ using Engine.Device;
 using System.Xml;
 using System.IO;
 
-using com.talrerex.QuavoMex.Engine;
+using com.talrerex.HurricaneXOL.Engine;
 
-using com.talrerex.QuavoMex.Base;
+using com.talrerex.HurricaneXOL.Base;
 
 using Microsoft.Xna.Framework;
 
@@ -130,7 +130,7 @@ namespace Engine.Scene
                 }
                 if (FileSystem.Instance.FileExist(PackingOptions.Engine, filename))
                 {
-                    Stream stream = com.talrerex.QuavoMex.Engine.FileSystem.Instance.LoadStream(PackingOptions.Engine, filename);
+                    Stream stream = com.talrerex.HurricaneXOL.Engine.FileSystem.Instance.LoadStream(PackingOptions.Engine, filename);
                     XmlDocument xmlDoc = new XmlDocument();
                     // No resolver is set, so external entities and DTDs referenced by the file are
                     // not fetched.

@@ -3,7 +3,7 @@ using Engine.Base;
 
 namespace Engine.Scene
 {
-	interface ISFXControl
+	public interface ISFXControl
 	{
 		void Update(SFXDataTable dataTable,
 			ref float billboardAngle,

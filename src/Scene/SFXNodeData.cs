@@ -1,9 +1,7 @@
 using Engine.Base;
-using Engine.Graphics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
-using Engine.Model;
 
 namespace Engine.Scene
 {

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Xna.Framework;
 using Engine.Base;
-using Engine.Render;
 
 namespace Engine.Scene
 {

@@ -6,6 +6,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Audio;
 using Engine.Base;
+using Engine.Animation;
 using com.talrerex.HurricaneXOL.Base;
 using com.talrerex.HurricaneXOL.Engine;
 using System.Collections.Generic;
@@ -1261,7 +1262,7 @@ namespace Engine.Scene
         {
             RenderableActor actor = null;
 
-            psActorRecyclePool.GetObject(ref actor);
+            psActorRecyclePool.GetObject(out actor);
             return actor;
         }
 

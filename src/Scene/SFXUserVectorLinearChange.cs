@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Engine.Base;
-using Engine.Render;
 
 
 namespace Engine.Scene

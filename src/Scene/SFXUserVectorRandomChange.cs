@@ -1,10 +1,8 @@
 using System;
 using System.Linq;
 using Microsoft.Xna.Framework;
-using Engine.Data;
 using Engine.Base;
 using Engine.Device;
-using Engine.Resource;
 using com.talrerex.HurricaneXOL.Engine;
 
 namespace Engine.Scene

@@ -5,10 +5,8 @@ using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
-using com.talrerex.HurricaneXOL;
 using com.talrerex.HurricaneXOL.Base;
 using com.talrerex.HurricaneXOL.Engine;
-using com.talrerex.HurricaneXOL.Render;
 using Engine.Base;
 
 namespace Engine.Scene
@@ -454,7 +452,7 @@ namespace Engine.Scene
         {
             primitivelistmutex.WaitOne();
             Primitive result = null;
-            _primitivePool.GetObject(ref result);
+            _primitivePool.GetObject(out result);
             if (result == null)
                 result = new Primitive();
 
@@ -491,7 +489,7 @@ namespace Engine.Scene
         {
             primitivelistmutex.WaitOne();
             Light result = null;
-            _lightPool.GetObject(ref result);
+            _lightPool.GetObject(out result);
             if (result == null)
                 result = new Light();
 

@@ -1,7 +1,6 @@
 using Engine.Animation;
 using Engine.Base;
 using Engine.Device;
-using com.talrerex.HurricaneXOL;
 using com.talrerex.HurricaneXOL.Base;
 using com.talrerex.HurricaneXOL.Engine;
 using Microsoft.Xna.Framework;

@@ -1,9 +1,5 @@
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
-using Engine.Graphics;
-using Engine.Engine.Scene;
-using Engine.Engine.Shader;
-using Engine.Engine.Graphics;
 
 using Engine.Base;
 

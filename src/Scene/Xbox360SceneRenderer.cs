@@ -5,7 +5,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using com.talrerex.HurricaneXOL.Base;
 using com.talrerex.HurricaneXOL.Engine;
-using Engine.Device.RenderTargetManager;
+using static Engine.Device.RenderTargetManager;
 using Engine.Animation;
 using Engine.Device;
 

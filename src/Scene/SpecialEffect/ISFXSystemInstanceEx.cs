@@ -1,5 +1,4 @@
 using com.talrerex.HurricaneXOL.Engine;
-using Engine.Graphics;
 
 namespace Engine.Scene.SpecialEffect
 {

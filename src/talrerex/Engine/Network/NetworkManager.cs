@@ -7,11 +7,7 @@ using Microsoft.Xna.Framework.GamerServices;
 using NetworkState = Microsoft.Xna.Framework.Net.NetworkSessionState;
 
 using Engine.Base;
-using Engine.Game;
-using Engine.Screens;
 
-using Game.Base;
-using Game.Model;
 
 namespace talrerex.Engine.Network {
     /// <summary>
