@@ -1,17 +1,32 @@
-using System;
-using System.IO;
-using System.Xml;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
-using com.talrerex.HurricaneXOL.Base;
-using com.talrerex.HurricaneXOL.Engine;
+using System.Collections.Generic;
 
 namespace Engine.Base
 {
+    /// <summary>A ulong-keyed map. Adding a key again replaces its value.</summary>
     public class FastUIntMap<T>
     {
-        public FastUIntMap(int capacity) => throw null;
-        public void Add(ulong key, T value) => throw null;
-        public bool Find(ulong key, ref T value) => throw null;
+        private readonly Dictionary<ulong, T> _map;
+
+        public FastUIntMap(int capacity)
+        {
+            _map = new Dictionary<ulong, T>(capacity);
+        }
+
+        public void Add(ulong key, T value)
+        {
+            _map[key] = value;
+        }
+
+        /// <summary>Sets value and returns true when the key is present; otherwise leaves value alone.</summary>
+        public bool Find(ulong key, ref T value)
+        {
+            T found;
+            if (!_map.TryGetValue(key, out found))
+            {
+                return false;
+            }
+            value = found;
+            return true;
+        }
     }
 }

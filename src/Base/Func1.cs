@@ -1,12 +1,5 @@
-using System;
-using System.IO;
-using System.Xml;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
-using com.talrerex.HurricaneXOL.Base;
-using com.talrerex.HurricaneXOL.Engine;
-
 namespace Engine.Base
 {
+    /// <summary>A one-argument callback (the texture-load callback of ResourceManager).</summary>
     public delegate TResult Func1<T, TResult>(T arg);
 }

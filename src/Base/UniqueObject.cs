@@ -1,10 +1,4 @@
-using System;
-using System.IO;
-using System.Xml;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
-using com.talrerex.HurricaneXOL.Base;
-using com.talrerex.HurricaneXOL.Engine;
+using System.Threading;
 
 namespace Engine.Base
 {
@@ -13,8 +7,18 @@ namespace Engine.Base
         int GetUniqueID();
     }
 
+    /// <summary>
+    /// Gives every object a distinct ID (1, 2, 3, ... in construction order, across threads), used
+    /// as a cache key for meshes, skeletons, materials and vertex formats.
+    /// </summary>
     public class UniqueObject : IUniqueObject
     {
-        public int GetUniqueID() => throw null;
+        private static int _lastID;
+        private readonly int _uniqueID = Interlocked.Increment(ref _lastID);
+
+        public int GetUniqueID()
+        {
+            return _uniqueID;
+        }
     }
 }

@@ -1,16 +1,16 @@
-using System;
-using System.IO;
-using System.Xml;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
-using com.talrerex.HurricaneXOL.Base;
-using com.talrerex.HurricaneXOL.Engine;
 
 namespace Engine.Scene
 {
+    /// <summary>
+    /// A helper object of the scene file: an actor with a box size and nothing to render.
+    /// </summary>
     public class DummyActor : BaseActor
     {
-        public DummyActor() => throw null;
-        public Vector3 Size { get => throw null; set => throw null; }
+        public DummyActor()
+        {
+        }
+
+        public Vector3 Size { get; set; }
     }
 }

@@ -1,25 +1,46 @@
-// Placeholder declarations for Microsoft.Xna.Framework.Graphics (XNA 3.1).
-// Signatures follow XNA 3.1; members are added as the project's code needs them.
-#pragma warning disable
+// Stand-in for XNA Framework 3.1 (Microsoft.Xna.Framework.Graphics.Color, which lives in the Graphics
+// namespace in 3.1), written for this engine: only the members the engine calls.
 using System;
 
 namespace Microsoft.Xna.Framework.Graphics
 {
-    // ---------------- Color (in .Graphics in XNA 3.1; moved to Microsoft.Xna.Framework in 4.0) -------------
+    /// <summary>Bytes R, G, B, A packed as 0xAARRGGBB (B in the lowest byte).</summary>
     [Serializable]
     public struct Color : IEquatable<Color>
     {
-        public Color(Vector3 vector) => throw null;
-        public Color(Vector4 vector) => throw null;
-        public uint PackedValue { get => throw null; set => throw null; }
-        public static Color White => throw null;
-        public static Color Black => throw null;
-        public static Color Cyan => throw null;
+        private uint _packedValue;
 
-        public static bool operator ==(Color a, Color b) => throw null;
-        public static bool operator !=(Color a, Color b) => throw null;
-        public bool Equals(Color other) => throw null;
-        public override bool Equals(object obj) => throw null;
-        public override int GetHashCode() => throw null;
+        /// <summary>Components 0..1 (clamped, rounded); A = 255.</summary>
+        public Color(Vector3 vector)
+        {
+            _packedValue = Pack(vector.X, vector.Y, vector.Z, 1f);
+        }
+
+        /// <summary>Components 0..1 (clamped, rounded); A from W.</summary>
+        public Color(Vector4 vector)
+        {
+            _packedValue = Pack(vector.X, vector.Y, vector.Z, vector.W);
+        }
+
+        public uint PackedValue { get => _packedValue; set => _packedValue = value; }
+        public static Color White => new Color { _packedValue = 0xFFFFFFFF };
+        public static Color Black => new Color { _packedValue = 0xFF000000 };
+        public static Color Cyan => new Color { _packedValue = 0xFF00FFFF };
+
+        public static bool operator ==(Color a, Color b) => a._packedValue == b._packedValue;
+        public static bool operator !=(Color a, Color b) => a._packedValue != b._packedValue;
+        public bool Equals(Color other) => _packedValue == other._packedValue;
+        public override bool Equals(object obj) => obj is Color other && _packedValue == other._packedValue;
+        public override int GetHashCode() => _packedValue.GetHashCode();
+
+        private static uint Pack(float r, float g, float b, float a)
+        {
+            return (ToByte(a) << 24) | (ToByte(r) << 16) | (ToByte(g) << 8) | ToByte(b);
+        }
+
+        private static uint ToByte(float value)
+        {
+            return (uint)(Math.Clamp(value, 0f, 1f) * 255f + 0.5f);
+        }
     }
 }

@@ -1,73 +1,301 @@
-// Placeholder declarations for Microsoft.Xna.Framework (XNA 3.1).
-// Math types are stubbed with their full XNA 3.1 public API (signatures as in XNA 3.1) so that
-// overload resolution is faithful; the usage report lists only what the code actually uses.
-#pragma warning disable
+// Stand-in for XNA Framework 3.1 written for this engine (no window, no sound, no network card):
+// the game loop and the device setup. Run() creates the device through the GraphicsDeviceManager,
+// then ticks Update and Draw at a fixed step of 1/60 s, about 60 times a second, until Exit();
+// Ctrl+C stands for closing the window.
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using Microsoft.Xna.Framework.Content;
+using Microsoft.Xna.Framework.Graphics;
 
 namespace Microsoft.Xna.Framework
 {
-    // ---- game loop / application ----
     public class Game : IDisposable
     {
-        public Game() => throw null;
-        public Microsoft.Xna.Framework.Content.ContentManager Content => throw null;
-        public GameServiceContainer Services => throw null;
-        public Microsoft.Xna.Framework.Graphics.GraphicsDevice GraphicsDevice => throw null;
-        public void Run() => throw null;
-        public void Exit() => throw null;
-        protected virtual void Initialize() => throw null;
-        protected virtual void LoadContent() => throw null;
-        protected virtual void UnloadContent() => throw null;
-        protected virtual void Update(GameTime gameTime) => throw null;
-        protected virtual void Draw(GameTime gameTime) => throw null;
-        protected virtual void OnExiting(object sender, EventArgs args) => throw null;
-        protected virtual void Dispose(bool disposing) => throw null;
-        public void Dispose() => throw null;
+        private static readonly TimeSpan TargetElapsedTime = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 60);
+
+        private readonly GameServiceContainer _services = new GameServiceContainer();
+        private readonly ContentManager _content;
+        private GraphicsDeviceManager _graphicsDeviceManager;
+        private volatile bool _exitRequested;
+
+        public Game()
+        {
+            _content = new ContentManager(_services);
+        }
+
+        public ContentManager Content
+        {
+            get { return _content; }
+        }
+
+        public GameServiceContainer Services
+        {
+            get { return _services; }
+        }
+
+        public GraphicsDevice GraphicsDevice
+        {
+            get { return _graphicsDeviceManager == null ? null : _graphicsDeviceManager.GraphicsDevice; }
+        }
+
+        /// <summary>
+        /// Set by the GraphicsDeviceManager made for this game, so that Run can create the device.
+        /// </summary>
+        internal GraphicsDeviceManager GraphicsDeviceManager
+        {
+            set { _graphicsDeviceManager = value; }
+        }
+
+        /// <summary>
+        /// Creates the device, calls Initialize, then runs ticks until Exit is called; Exit ends the
+        /// loop after the current tick, then OnExiting and UnloadContent run.
+        /// </summary>
+        public void Run()
+        {
+            ConsoleCancelEventHandler closeWindow = (sender, e) =>
+            {
+                e.Cancel = true;
+                Exit();
+            };
+            Console.CancelKeyPress += closeWindow;
+            try
+            {
+                if (_graphicsDeviceManager != null)
+                {
+                    _graphicsDeviceManager.CreateDevice();
+                }
+                Initialize();
+
+                Stopwatch clock = Stopwatch.StartNew();
+                TimeSpan nextTick = clock.Elapsed;
+                TimeSpan total = TimeSpan.Zero;
+                while (!_exitRequested)
+                {
+                    total += TargetElapsedTime;
+                    GameTime gameTime = new GameTime(total, TargetElapsedTime);
+                    Update(gameTime);
+                    Draw(gameTime);
+                    if (GraphicsDevice != null)
+                    {
+                        GraphicsDevice.Present();
+                    }
+
+                    // A tick that ran late moves the schedule on rather than hurrying the next ones.
+                    nextTick += TargetElapsedTime;
+                    TimeSpan wait = nextTick - clock.Elapsed;
+                    if (wait > TimeSpan.Zero)
+                    {
+                        if (!_exitRequested)
+                        {
+                            Thread.Sleep(wait);
+                        }
+                    }
+                    else
+                    {
+                        nextTick = clock.Elapsed;
+                    }
+                }
+
+                OnExiting(this, EventArgs.Empty);
+                UnloadContent();
+            }
+            finally
+            {
+                Console.CancelKeyPress -= closeWindow;
+            }
+        }
+
+        public void Exit()
+        {
+            _exitRequested = true;
+        }
+
+        protected virtual void Initialize()
+        {
+            LoadContent();
+        }
+
+        protected virtual void LoadContent()
+        {
+        }
+
+        protected virtual void UnloadContent()
+        {
+        }
+
+        protected virtual void Update(GameTime gameTime)
+        {
+        }
+
+        protected virtual void Draw(GameTime gameTime)
+        {
+        }
+
+        protected virtual void OnExiting(object sender, EventArgs args)
+        {
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                if (_graphicsDeviceManager != null)
+                {
+                    _graphicsDeviceManager.Dispose();
+                }
+                _content.Dispose();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
     }
 
     public class GameTime
     {
-        public GameTime(TimeSpan totalGameTime, TimeSpan elapsedGameTime) => throw null;
-        public TimeSpan ElapsedGameTime => throw null;
-        public TimeSpan TotalGameTime => throw null;
+        private readonly TimeSpan _totalGameTime;
+        private readonly TimeSpan _elapsedGameTime;
+
+        public GameTime(TimeSpan totalGameTime, TimeSpan elapsedGameTime)
+        {
+            _totalGameTime = totalGameTime;
+            _elapsedGameTime = elapsedGameTime;
+        }
+
+        public TimeSpan ElapsedGameTime
+        {
+            get { return _elapsedGameTime; }
+        }
+
+        public TimeSpan TotalGameTime
+        {
+            get { return _totalGameTime; }
+        }
     }
 
     public class GameServiceContainer : IServiceProvider
     {
-        public void AddService(Type type, object provider) => throw null;
-        public object GetService(Type type) => throw null;
+        private readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
+
+        /// <summary>
+        /// Throws ArgumentException when a provider for the type is already there.
+        /// </summary>
+        public void AddService(Type type, object provider)
+        {
+            _services.Add(type, provider);
+        }
+
+        /// <summary>
+        /// The provider added for the type, or null.
+        /// </summary>
+        public object GetService(Type type)
+        {
+            object provider;
+            _services.TryGetValue(type, out provider);
+            return provider;
+        }
     }
 
     public class GraphicsDeviceManager : IDisposable
     {
-        public GraphicsDeviceManager(Game game) => throw null;
-        public Microsoft.Xna.Framework.Graphics.GraphicsDevice GraphicsDevice => throw null;
-        public bool IsFullScreen { get => throw null; set => throw null; }
-        public Microsoft.Xna.Framework.Graphics.ShaderProfile MinimumPixelShaderProfile { get => throw null; set => throw null; }
-        public Microsoft.Xna.Framework.Graphics.ShaderProfile MinimumVertexShaderProfile { get => throw null; set => throw null; }
-        public bool PreferMultiSampling { get => throw null; set => throw null; }
-        public Microsoft.Xna.Framework.Graphics.SurfaceFormat PreferredBackBufferFormat { get => throw null; set => throw null; }
-        public int PreferredBackBufferHeight { get => throw null; set => throw null; }
-        public int PreferredBackBufferWidth { get => throw null; set => throw null; }
-        public Microsoft.Xna.Framework.Graphics.DepthFormat PreferredDepthStencilFormat { get => throw null; set => throw null; }
-        public bool SynchronizeWithVerticalRetrace { get => throw null; set => throw null; }
+        private GraphicsDevice _device;
+
+        public GraphicsDeviceManager(Game game)
+        {
+            game.GraphicsDeviceManager = this;
+            PreferredBackBufferWidth = 800;
+            PreferredBackBufferHeight = 600;
+            PreferredBackBufferFormat = SurfaceFormat.Color;
+            PreferredDepthStencilFormat = DepthFormat.Depth24;
+            SynchronizeWithVerticalRetrace = true;
+        }
+
+        public GraphicsDevice GraphicsDevice
+        {
+            get { return _device; }
+        }
+
+        public bool IsFullScreen { get; set; }
+        public ShaderProfile MinimumPixelShaderProfile { get; set; }
+        public ShaderProfile MinimumVertexShaderProfile { get; set; }
+        public bool PreferMultiSampling { get; set; }
+        public SurfaceFormat PreferredBackBufferFormat { get; set; }
+        public int PreferredBackBufferHeight { get; set; }
+        public int PreferredBackBufferWidth { get; set; }
+        public DepthFormat PreferredDepthStencilFormat { get; set; }
+        public bool SynchronizeWithVerticalRetrace { get; set; }
 
         public event EventHandler DeviceCreated;
         public event EventHandler DeviceReset;
         public event EventHandler DeviceResetting;
         public event EventHandler<PreparingDeviceSettingsEventArgs> PreparingDeviceSettings;
-        public void Dispose() => throw null;
+
+        /// <summary>
+        /// Fills the presentation parameters from the preferred settings, lets PreparingDeviceSettings
+        /// change them, then creates the device from them and raises DeviceCreated. The stand-in
+        /// device has no multisampling, so PreferMultiSampling leaves MultiSampleType.None.
+        /// </summary>
+        internal void CreateDevice()
+        {
+            PresentationParameters pp = new PresentationParameters();
+            pp.BackBufferWidth = PreferredBackBufferWidth;
+            pp.BackBufferHeight = PreferredBackBufferHeight;
+            pp.BackBufferFormat = PreferredBackBufferFormat;
+            pp.EnableAutoDepthStencil = true;
+            pp.AutoDepthStencilFormat = PreferredDepthStencilFormat;
+            pp.MultiSampleType = MultiSampleType.None;
+            pp.MultiSampleQuality = 0;
+
+            GraphicsDeviceInformation info = new GraphicsDeviceInformation();
+            info.Adapter = GraphicsAdapter.DefaultAdapter;
+            info.DeviceType = DeviceType.Hardware;
+            info.PresentationParameters = pp;
+            if (PreparingDeviceSettings != null)
+            {
+                PreparingDeviceSettings(this, new PreparingDeviceSettingsEventArgs(info));
+            }
+
+            _device = new GraphicsDevice(info.Adapter, info.DeviceType, IntPtr.Zero, info.PresentationParameters);
+            if (DeviceCreated != null)
+            {
+                DeviceCreated(this, EventArgs.Empty);
+            }
+        }
+
+        public void Dispose()
+        {
+            if (_device != null)
+            {
+                _device.Dispose();
+                _device = null;
+            }
+        }
     }
 
     public class GraphicsDeviceInformation
     {
-        public Microsoft.Xna.Framework.Graphics.GraphicsAdapter Adapter { get => throw null; set => throw null; }
-        public Microsoft.Xna.Framework.Graphics.DeviceType DeviceType { get => throw null; set => throw null; }
-        public Microsoft.Xna.Framework.Graphics.PresentationParameters PresentationParameters { get => throw null; set => throw null; }
+        public GraphicsAdapter Adapter { get; set; }
+        public DeviceType DeviceType { get; set; }
+        public PresentationParameters PresentationParameters { get; set; }
     }
 
     public class PreparingDeviceSettingsEventArgs : EventArgs
     {
-        public GraphicsDeviceInformation GraphicsDeviceInformation => throw null;
+        private readonly GraphicsDeviceInformation _graphicsDeviceInformation;
+
+        public PreparingDeviceSettingsEventArgs(GraphicsDeviceInformation graphicsDeviceInformation)
+        {
+            _graphicsDeviceInformation = graphicsDeviceInformation;
+        }
+
+        public GraphicsDeviceInformation GraphicsDeviceInformation
+        {
+            get { return _graphicsDeviceInformation; }
+        }
     }
 }

@@ -1,7 +1,9 @@
-// Placeholder declarations for Microsoft.Xna.Framework.Graphics (XNA 3.1).
-// Signatures follow XNA 3.1; members are added as the project's code needs them.
-#pragma warning disable
+// Stand-in for XNA Framework 3.1 (Microsoft.Xna.Framework.Graphics) written for this engine: only the
+// members the engine calls. No pixels: the device keeps the state set on it and counts what would
+// have been drawn. Resources are in GraphicsResources.cs, effects in GraphicsEffects.cs, Color in
+// Color.cs.
 using System;
+using System.Collections.ObjectModel;
 
 namespace Microsoft.Xna.Framework.Graphics
 {
@@ -93,7 +95,8 @@ namespace Microsoft.Xna.Framework.Graphics
     public enum CullMode
     {
         None = 1,
-        CullClockwiseFace = 2
+        CullClockwiseFace = 2,
+        CullCounterClockwiseFace = 3
     }
 
     public enum FillMode
@@ -146,6 +149,7 @@ namespace Microsoft.Xna.Framework.Graphics
 
     public enum DeviceType
     {
+        Hardware = 1,
         Reference = 2
     }
 
@@ -181,18 +185,37 @@ namespace Microsoft.Xna.Framework.Graphics
     [Serializable]
     public struct VertexElement
     {
-        public VertexElement(short stream, short offset, VertexElementFormat elementFormat, VertexElementMethod elementMethod, VertexElementUsage elementUsage, byte usageIndex) => throw null;
-        public VertexElementFormat VertexElementFormat { get => throw null; set => throw null; }
-        public VertexElementMethod VertexElementMethod { get => throw null; set => throw null; }
-        public VertexElementUsage VertexElementUsage { get => throw null; set => throw null; }
-        public byte UsageIndex { get => throw null; set => throw null; }
+        public VertexElement(short stream, short offset, VertexElementFormat elementFormat, VertexElementMethod elementMethod, VertexElementUsage elementUsage, byte usageIndex)
+        {
+            Stream = stream;
+            Offset = offset;
+            VertexElementFormat = elementFormat;
+            VertexElementMethod = elementMethod;
+            VertexElementUsage = elementUsage;
+            UsageIndex = usageIndex;
+        }
+
+        public short Stream { get; set; }
+        public short Offset { get; set; }
+        public VertexElementFormat VertexElementFormat { get; set; }
+        public VertexElementMethod VertexElementMethod { get; set; }
+        public VertexElementUsage VertexElementUsage { get; set; }
+        public byte UsageIndex { get; set; }
     }
 
-    public class VertexDeclaration : IDisposable
+    public class VertexDeclaration : GraphicsResource
     {
-        public VertexDeclaration(GraphicsDevice graphicsDevice, VertexElement[] elements) => throw null;
-        public VertexElement[] GetVertexElements() => throw null;
-        public void Dispose() => throw null;
+        private readonly VertexElement[] _elements;
+
+        public VertexDeclaration(GraphicsDevice graphicsDevice, VertexElement[] elements) : base(graphicsDevice)
+        {
+            _elements = (VertexElement[])elements.Clone();
+        }
+
+        public VertexElement[] GetVertexElements()
+        {
+            return (VertexElement[])_elements.Clone();
+        }
     }
 
     [Serializable]
@@ -201,7 +224,12 @@ namespace Microsoft.Xna.Framework.Graphics
         public Vector3 Position;
         public Vector3 Normal;
         public Vector2 TextureCoordinate;
-        public static readonly VertexElement[] VertexElements;
+        public static readonly VertexElement[] VertexElements =
+        {
+            new VertexElement(0, 0, VertexElementFormat.Vector3, VertexElementMethod.Default, VertexElementUsage.Position, 0),
+            new VertexElement(0, 12, VertexElementFormat.Vector3, VertexElementMethod.Default, VertexElementUsage.Normal, 0),
+            new VertexElement(0, 24, VertexElementFormat.Vector2, VertexElementMethod.Default, VertexElementUsage.TextureCoordinate, 0)
+        };
     }
 
     [Serializable]
@@ -210,273 +238,278 @@ namespace Microsoft.Xna.Framework.Graphics
         public Vector3 Position;
         public Color Color;
         public Vector2 TextureCoordinate;
-        public static readonly VertexElement[] VertexElements;
-    }
-
-    // ---------------- resources ----------------
-    public abstract class GraphicsResource : IDisposable
-    {
-        public GraphicsDevice GraphicsDevice => throw null;
-
-        public void Dispose() => throw null;
-    }
-
-    public abstract class Texture : GraphicsResource
-    {
-    }
-
-    public class Texture2D : Texture
-    {
-    }
-
-    public class Texture3D : Texture
-    {
-    }
-
-    public class TextureCube : Texture
-    {
-    }
-
-    public abstract class RenderTarget : GraphicsResource
-    {
-        public int Width => throw null;
-        public int Height => throw null;
-    }
-
-    public class RenderTarget2D : RenderTarget
-    {
-        public RenderTarget2D(GraphicsDevice graphicsDevice, int width, int height, int numberLevels, SurfaceFormat format, MultiSampleType multiSampleType, int multiSampleQuality, RenderTargetUsage usage) => throw null;
-        public Texture2D GetTexture() => throw null;
-    }
-
-    public class DepthStencilBuffer : IDisposable
-    {
-        public DepthStencilBuffer(GraphicsDevice graphicsDevice, int width, int height, DepthFormat format, MultiSampleType multiSampleType, int multiSampleQuality) => throw null;
-        public void Dispose() => throw null;
-    }
-
-    public class VertexBuffer : GraphicsResource
-    {
-        public VertexBuffer(GraphicsDevice graphicsDevice, int sizeInBytes, BufferUsage usage) => throw null;
-        public VertexBuffer(GraphicsDevice graphicsDevice, Type vertexType, int elementCount, BufferUsage usage) => throw null;
-        public void SetData<T>(int offsetInBytes, T[] data, int startIndex, int elementCount, int vertexStride)
-            where T : struct => throw null;
-        public void SetData<T>(int offsetInBytes, T[] data, int startIndex, int elementCount, int vertexStride, SetDataOptions options)
-            where T : struct => throw null;
-    }
-
-    public class DynamicVertexBuffer : VertexBuffer
-    {
-        public DynamicVertexBuffer(GraphicsDevice graphicsDevice, int sizeInBytes, BufferUsage usage) : base(graphicsDevice, sizeInBytes, usage) => throw null;
-        public DynamicVertexBuffer(GraphicsDevice graphicsDevice, Type vertexType, int elementCount, BufferUsage usage) : base(graphicsDevice, vertexType, elementCount, usage) => throw null;
-    }
-
-    public class IndexBuffer : GraphicsResource
-    {
-        public IndexBuffer(GraphicsDevice graphicsDevice, int sizeInBytes, BufferUsage usage, IndexElementSize elementSize) => throw null;
-        public IndexBuffer(GraphicsDevice graphicsDevice, Type indexType, int elementCount, BufferUsage usage) => throw null;
-        public void SetData<T>(int offsetInBytes, T[] data, int startIndex, int elementCount)
-            where T : struct => throw null;
-    }
-
-    // ---------------- effects ----------------
-    public class EffectPool : IDisposable
-    {
-        public EffectPool() => throw null;
-        public void Dispose() => throw null;
-    }
-
-    public class Effect : GraphicsResource
-    {
-        public EffectTechnique CurrentTechnique { get => throw null; set => throw null; }
-        public EffectParameterCollection Parameters => throw null;
-        public EffectTechniqueCollection Techniques => throw null;
-
-        public virtual Effect Clone(GraphicsDevice device) => throw null;
-        public void Begin() => throw null;
-        public void End() => throw null;
-    }
-
-
-
-    public sealed class EffectParameter
-    {
-        public string Name => throw null;
-        public string Semantic => throw null;
-
-        public void SetArrayRange(int start, int end) => throw null;
-        public void SetValue(bool value) => throw null;
-        public void SetValue(bool[] value) => throw null;
-        public void SetValue(int value) => throw null;
-        public void SetValue(int[] value) => throw null;
-        public void SetValue(float value) => throw null;
-        public void SetValue(float[] value) => throw null;
-        public void SetValue(Matrix value) => throw null;
-        public void SetValue(Matrix[] value) => throw null;
-        public void SetValue(Quaternion value) => throw null;
-        public void SetValue(Quaternion[] value) => throw null;
-        public void SetValue(Vector2 value) => throw null;
-        public void SetValue(Vector2[] value) => throw null;
-        public void SetValue(Vector3 value) => throw null;
-        public void SetValue(Vector3[] value) => throw null;
-        public void SetValue(Vector4 value) => throw null;
-        public void SetValue(Vector4[] value) => throw null;
-        public void SetValue(string value) => throw null;
-        public void SetValue(Texture value) => throw null;
-    }
-
-    public sealed class EffectParameterCollection : System.Collections.Generic.IEnumerable<EffectParameter>
-    {
-        public int Count => throw null;
-
-        public EffectParameter this[int index] => throw null;
-        public System.Collections.Generic.IEnumerator<EffectParameter> GetEnumerator() => throw null;
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => throw null;
-    }
-
-    public sealed class EffectTechnique
-    {
-        public string Name => throw null;
-        public EffectPassCollection Passes => throw null;
-    }
-
-    public sealed class EffectTechniqueCollection : System.Collections.Generic.IEnumerable<EffectTechnique>
-    {
-        public int Count => throw null;
-
-        public EffectTechnique this[int index] => throw null;
-        public System.Collections.Generic.IEnumerator<EffectTechnique> GetEnumerator() => throw null;
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => throw null;
-    }
-
-    public sealed class EffectPass
-    {
-        public void Begin() => throw null;
-        public void End() => throw null;
-    }
-
-    public sealed class EffectPassCollection : System.Collections.Generic.IEnumerable<EffectPass>
-    {
-        public int Count => throw null;
-
-        public EffectPass this[int index] => throw null;
-        public System.Collections.Generic.IEnumerator<EffectPass> GetEnumerator() => throw null;
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => throw null;
+        public static readonly VertexElement[] VertexElements =
+        {
+            new VertexElement(0, 0, VertexElementFormat.Vector3, VertexElementMethod.Default, VertexElementUsage.Position, 0),
+            new VertexElement(0, 12, VertexElementFormat.Color, VertexElementMethod.Default, VertexElementUsage.Color, 0),
+            new VertexElement(0, 16, VertexElementFormat.Vector2, VertexElementMethod.Default, VertexElementUsage.TextureCoordinate, 0)
+        };
     }
 
     // ---------------- device ----------------
     [Serializable]
     public struct Viewport
     {
-        public int X { get => throw null; set => throw null; }
-        public int Y { get => throw null; set => throw null; }
-        public int Width { get => throw null; set => throw null; }
-        public int Height { get => throw null; set => throw null; }
-        public float MinDepth { get => throw null; set => throw null; }
-        public float MaxDepth { get => throw null; set => throw null; }
-        public float AspectRatio => throw null;
+        public int X { get; set; }
+        public int Y { get; set; }
+        public int Width { get; set; }
+        public int Height { get; set; }
+        public float MinDepth { get; set; }
+        public float MaxDepth { get; set; }
+
+        public float AspectRatio
+        {
+            get { return Height == 0 ? 0f : Width / (float)Height; }
+        }
     }
 
+    /// <summary>
+    /// Keeps every state set on it and draws nothing. DrawCallCount, PrimitiveCount, ClearCount,
+    /// LastClearColor and PresentCount are stand-in extras (not in XNA) so that a caller can see
+    /// what a frame would have drawn.
+    /// </summary>
     public class GraphicsDevice : IDisposable
     {
-        public RenderState RenderState => throw null;
-        public ClipPlaneCollection ClipPlanes => throw null;
-        public DepthStencilBuffer DepthStencilBuffer { get => throw null; set => throw null; }
-        public IndexBuffer Indices { get => throw null; set => throw null; }
-        public PresentationParameters PresentationParameters => throw null;
-        public VertexDeclaration VertexDeclaration { get => throw null; set => throw null; }
-        public VertexStreamCollection Vertices => throw null;
-        public Viewport Viewport { get => throw null; set => throw null; }
+        private readonly RenderTarget2D[] _renderTargets = new RenderTarget2D[4];
 
-        public void Clear(ClearOptions options, Color color, float depth, int stencil) => throw null;
-        public void DrawIndexedPrimitives(PrimitiveType primitiveType, int baseVertex, int minVertexIndex, int numVertices, int startIndex, int primitiveCount) => throw null;
-        public void DrawPrimitives(PrimitiveType primitiveType, int startVertex, int primitiveCount) => throw null;
+        public GraphicsDevice(GraphicsAdapter adapter, DeviceType deviceType, IntPtr renderWindowHandle, PresentationParameters presentationParameters)
+        {
+            PresentationParameters = presentationParameters;
+            RenderState = new RenderState();
+            ClipPlanes = new ClipPlaneCollection();
+            Vertices = new VertexStreamCollection();
+            if (presentationParameters.EnableAutoDepthStencil)
+            {
+                DepthStencilBuffer = new DepthStencilBuffer(this, presentationParameters.BackBufferWidth, presentationParameters.BackBufferHeight,
+                    presentationParameters.AutoDepthStencilFormat, presentationParameters.MultiSampleType, presentationParameters.MultiSampleQuality);
+            }
+            ResetViewport(presentationParameters.BackBufferWidth, presentationParameters.BackBufferHeight);
+        }
+
+        public RenderState RenderState { get; private set; }
+        public ClipPlaneCollection ClipPlanes { get; private set; }
+        public DepthStencilBuffer DepthStencilBuffer { get; set; }
+        public IndexBuffer Indices { get; set; }
+        public PresentationParameters PresentationParameters { get; private set; }
+        public VertexDeclaration VertexDeclaration { get; set; }
+        public VertexStreamCollection Vertices { get; private set; }
+        public Viewport Viewport { get; set; }
+        public bool IsDisposed { get; private set; }
+
+        // Stand-in extras: what the frames so far would have drawn.
+        public int DrawCallCount { get; private set; }
+        public int PrimitiveCount { get; private set; }
+        public int ClearCount { get; private set; }
+        public Color LastClearColor { get; private set; }
+        public int PresentCount { get; private set; }
+
+        public void Clear(ClearOptions options, Color color, float depth, int stencil)
+        {
+            ClearCount++;
+            LastClearColor = color;
+        }
+
+        public void DrawIndexedPrimitives(PrimitiveType primitiveType, int baseVertex, int minVertexIndex, int numVertices, int startIndex, int primitiveCount)
+        {
+            CountDraw(primitiveCount);
+        }
+
+        public void DrawPrimitives(PrimitiveType primitiveType, int startVertex, int primitiveCount)
+        {
+            CountDraw(primitiveCount);
+        }
+
         public void DrawUserPrimitives<T>(PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int primitiveCount)
-            where T : struct => throw null;
+            where T : struct
+        {
+            CountDraw(primitiveCount);
+        }
+
         public void DrawUserIndexedPrimitives<T>(PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int numVertices, short[] indexData, int indexOffset, int primitiveCount)
-            where T : struct => throw null;
-        public void SetRenderTarget(int renderTargetIndex, RenderTarget2D renderTarget) => throw null;
-        public void Dispose() => throw null;
+            where T : struct
+        {
+            CountDraw(primitiveCount);
+        }
+
+        public void Present()
+        {
+            PresentCount++;
+        }
+
+        /// <summary>
+        /// As in XNA, setting target 0 resets the viewport to the whole target (the back buffer for
+        /// null).
+        /// </summary>
+        public void SetRenderTarget(int renderTargetIndex, RenderTarget2D renderTarget)
+        {
+            _renderTargets[renderTargetIndex] = renderTarget;
+            if (renderTargetIndex == 0)
+            {
+                if (renderTarget == null)
+                    ResetViewport(PresentationParameters.BackBufferWidth, PresentationParameters.BackBufferHeight);
+                else
+                    ResetViewport(renderTarget.Width, renderTarget.Height);
+            }
+        }
+
+        public RenderTarget GetRenderTarget(int renderTargetIndex)
+        {
+            return _renderTargets[renderTargetIndex];
+        }
+
+        public void Dispose()
+        {
+            IsDisposed = true;
+        }
+
+        internal void CountDraw(int primitiveCount)
+        {
+            DrawCallCount++;
+            PrimitiveCount += primitiveCount;
+        }
+
+        private void ResetViewport(int width, int height)
+        {
+            Viewport viewport = new Viewport();
+            viewport.Width = width;
+            viewport.Height = height;
+            viewport.MaxDepth = 1;
+            Viewport = viewport;
+        }
     }
 
     public sealed class ClipPlane
     {
-        public bool IsEnabled { get => throw null; set => throw null; }
-        public Plane Plane { get => throw null; set => throw null; }
+        public bool IsEnabled { get; set; }
+        public Plane Plane { get; set; }
     }
 
     public sealed class ClipPlaneCollection
     {
-        public ClipPlane this[int index] => throw null;
-        public void EnableAll() => throw null;
-        public void DisableAll() => throw null;
+        private readonly ClipPlane[] _planes = { new ClipPlane(), new ClipPlane(), new ClipPlane(), new ClipPlane(), new ClipPlane(), new ClipPlane() };
+
+        internal ClipPlaneCollection()
+        {
+        }
+
+        public ClipPlane this[int index]
+        {
+            get { return _planes[index]; }
+        }
+
+        public void EnableAll()
+        {
+            foreach (ClipPlane p in _planes)
+                p.IsEnabled = true;
+        }
+
+        public void DisableAll()
+        {
+            foreach (ClipPlane p in _planes)
+                p.IsEnabled = false;
+        }
     }
 
     public sealed class VertexStream
     {
-        public void SetSource(VertexBuffer vb, int offsetInBytes, int vertexStride) => throw null;
+        public VertexBuffer VertexBuffer { get; private set; }
+        public int OffsetInBytes { get; private set; }
+        public int VertexStride { get; private set; }
+
+        public void SetSource(VertexBuffer vb, int offsetInBytes, int vertexStride)
+        {
+            VertexBuffer = vb;
+            OffsetInBytes = offsetInBytes;
+            VertexStride = vertexStride;
+        }
     }
 
+    /// <summary>The 16 vertex stream slots of a device.</summary>
     public sealed class VertexStreamCollection
     {
-        public VertexStream this[int index] => throw null;
+        private readonly VertexStream[] _streams = new VertexStream[16];
+
+        internal VertexStreamCollection()
+        {
+            for (int i = 0; i < _streams.Length; i++)
+                _streams[i] = new VertexStream();
+        }
+
+        public VertexStream this[int index]
+        {
+            get { return _streams[index]; }
+        }
     }
 
     public class PresentationParameters
     {
-        public int BackBufferWidth { get => throw null; set => throw null; }
-        public int BackBufferHeight { get => throw null; set => throw null; }
-        public SurfaceFormat BackBufferFormat { get => throw null; set => throw null; }
-        public bool EnableAutoDepthStencil { get => throw null; set => throw null; }
-        public MultiSampleType MultiSampleType { get => throw null; set => throw null; }
-        public int MultiSampleQuality { get => throw null; set => throw null; }
+        public int BackBufferWidth { get; set; }
+        public int BackBufferHeight { get; set; }
+        public SurfaceFormat BackBufferFormat { get; set; } = SurfaceFormat.Color;
+        public bool EnableAutoDepthStencil { get; set; }
+        public DepthFormat AutoDepthStencilFormat { get; set; } = DepthFormat.Depth24;
+        public MultiSampleType MultiSampleType { get; set; }
+        public int MultiSampleQuality { get; set; }
     }
 
+    /// <summary>A plain bag of render states, starting at XNA's (Direct3D 9's) defaults.</summary>
     public sealed class RenderState
     {
-        public bool AlphaBlendEnable { get => throw null; set => throw null; }
-        public BlendFunction AlphaBlendOperation { get => throw null; set => throw null; }
-        public Blend AlphaDestinationBlend { get => throw null; set => throw null; }
-        public Blend AlphaSourceBlend { get => throw null; set => throw null; }
-        public bool AlphaTestEnable { get => throw null; set => throw null; }
-        public Color BlendFactor { get => throw null; set => throw null; }
-        public BlendFunction BlendFunction { get => throw null; set => throw null; }
-        public ColorWriteChannels ColorWriteChannels { get => throw null; set => throw null; }
-        public ColorWriteChannels ColorWriteChannels1 { get => throw null; set => throw null; }
-        public ColorWriteChannels ColorWriteChannels2 { get => throw null; set => throw null; }
-        public ColorWriteChannels ColorWriteChannels3 { get => throw null; set => throw null; }
-        public CullMode CullMode { get => throw null; set => throw null; }
-        public bool DepthBufferEnable { get => throw null; set => throw null; }
-        public CompareFunction DepthBufferFunction { get => throw null; set => throw null; }
-        public bool DepthBufferWriteEnable { get => throw null; set => throw null; }
-        public Blend DestinationBlend { get => throw null; set => throw null; }
-        public FillMode FillMode { get => throw null; set => throw null; }
-        public bool PointSpriteEnable { get => throw null; set => throw null; }
-        public int ReferenceStencil { get => throw null; set => throw null; }
-        public bool SeparateAlphaBlendEnabled { get => throw null; set => throw null; }
-        public Blend SourceBlend { get => throw null; set => throw null; }
-        public StencilOperation StencilDepthBufferFail { get => throw null; set => throw null; }
-        public bool StencilEnable { get => throw null; set => throw null; }
-        public StencilOperation StencilFail { get => throw null; set => throw null; }
-        public CompareFunction StencilFunction { get => throw null; set => throw null; }
-        public int StencilMask { get => throw null; set => throw null; }
-        public StencilOperation StencilPass { get => throw null; set => throw null; }
-        public int StencilWriteMask { get => throw null; set => throw null; }
+        internal RenderState()
+        {
+        }
+
+        public bool AlphaBlendEnable { get; set; }
+        public BlendFunction AlphaBlendOperation { get; set; } = BlendFunction.Add;
+        public Blend AlphaDestinationBlend { get; set; } = Blend.Zero;
+        public Blend AlphaSourceBlend { get; set; } = Blend.One;
+        public bool AlphaTestEnable { get; set; }
+        public Color BlendFactor { get; set; } = Color.White;
+        public BlendFunction BlendFunction { get; set; } = BlendFunction.Add;
+        public ColorWriteChannels ColorWriteChannels { get; set; } = ColorWriteChannels.All;
+        public ColorWriteChannels ColorWriteChannels1 { get; set; } = ColorWriteChannels.All;
+        public ColorWriteChannels ColorWriteChannels2 { get; set; } = ColorWriteChannels.All;
+        public ColorWriteChannels ColorWriteChannels3 { get; set; } = ColorWriteChannels.All;
+        public CullMode CullMode { get; set; } = CullMode.CullCounterClockwiseFace;
+        public bool DepthBufferEnable { get; set; } = true;
+        public CompareFunction DepthBufferFunction { get; set; } = CompareFunction.LessEqual;
+        public bool DepthBufferWriteEnable { get; set; } = true;
+        public Blend DestinationBlend { get; set; } = Blend.Zero;
+        public FillMode FillMode { get; set; } = FillMode.Solid;
+        public bool PointSpriteEnable { get; set; }
+        public int ReferenceStencil { get; set; }
+        public bool SeparateAlphaBlendEnabled { get; set; }
+        public Blend SourceBlend { get; set; } = Blend.One;
+        public StencilOperation StencilDepthBufferFail { get; set; } = StencilOperation.Keep;
+        public bool StencilEnable { get; set; }
+        public StencilOperation StencilFail { get; set; } = StencilOperation.Keep;
+        public CompareFunction StencilFunction { get; set; } = CompareFunction.Always;
+        public int StencilMask { get; set; } = -1;
+        public StencilOperation StencilPass { get; set; } = StencilOperation.Keep;
+        public int StencilWriteMask { get; set; } = -1;
     }
 
+    /// <summary>The one adapter of the stand-in; it renders nothing.</summary>
     public sealed class GraphicsAdapter
     {
-        public static System.Collections.ObjectModel.ReadOnlyCollection<GraphicsAdapter> Adapters => throw null;
-        public string Description => throw null;
-    }
+        private static readonly GraphicsAdapter _default = new GraphicsAdapter("XNA 3.1 stand-in adapter (no rendering)");
+        private static readonly ReadOnlyCollection<GraphicsAdapter> _adapters = new ReadOnlyCollection<GraphicsAdapter>(new[] { _default });
 
-    public class SpriteBatch : GraphicsResource
-    {
-        public SpriteBatch(GraphicsDevice graphicsDevice) => throw null;
-        public void Begin(SpriteBlendMode blendMode, SpriteSortMode sortMode, SaveStateMode stateMode) => throw null;
-        public void Draw(Texture2D texture, Vector2 position, Color color) => throw null;
-        public void Draw(Texture2D texture, Rectangle destinationRectangle, Rectangle? sourceRectangle, Color color) => throw null;
-        public void End() => throw null;
-    }
+        private GraphicsAdapter(string description)
+        {
+            Description = description;
+        }
 
+        public static GraphicsAdapter DefaultAdapter
+        {
+            get { return _default; }
+        }
+
+        public static ReadOnlyCollection<GraphicsAdapter> Adapters
+        {
+            get { return _adapters; }
+        }
+
+        public string Description { get; private set; }
+    }
 }

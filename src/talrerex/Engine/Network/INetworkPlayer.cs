@@ -1,13 +1,8 @@
-using System;
-using System.IO;
-using System.Xml;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
-using com.talrerex.HurricaneXOL.Base;
-using com.talrerex.HurricaneXOL.Engine;
-
 namespace talrerex.Engine.Network
 {
+    /// <summary>
+    /// Marks a player that a local gamer drives (LocalNetworkPlayer); nothing is called through it.
+    /// </summary>
     public interface INetworkPlayer
     {
     }

@@ -9,6 +9,16 @@ namespace com.talrerex.HurricaneXOL.Base
     {
         public Vector3 center;
         public float radius;
-        public static PlaneClipCode SphereClipPlane(ref Sphere sphere, ref Plane plane) => throw null;
+
+        /// <summary>The plane's normal is taken to be unit length, as frustum planes are.</summary>
+        public static PlaneClipCode SphereClipPlane(ref Sphere sphere, ref Plane plane)
+        {
+            float distance = Vector3.Dot(plane.Normal, sphere.center) + plane.D;
+            if (distance < -sphere.radius)
+            {
+                return PlaneClipCode.All;
+            }
+            return distance >= sphere.radius ? PlaneClipCode.None : PlaneClipCode.Cross;
+        }
     }
 }

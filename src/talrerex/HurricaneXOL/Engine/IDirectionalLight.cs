@@ -11,5 +11,8 @@ namespace com.talrerex.HurricaneXOL.Engine
         Matrix ShadowMatrix { get; }
 
         float DepthBias { get; }
+
+        /// <summary>Recomputes ShadowMatrix for the given view with lisPSM.</summary>
+        void UpdateShadowMatrix(ViewState viewState, LisPSM lisPSM);
     }
 }

@@ -10,7 +10,9 @@ namespace com.talrerex.HurricaneXOL.Engine
     {
         POINT,
         LC_DIRECTIONAL,
+        /// <summary>Ambient light filling a ball round its position.</summary>
         LC_GLOBE,
+        /// <summary>Projected (spot) light.</summary>
         LC_SPOT
     }
 }

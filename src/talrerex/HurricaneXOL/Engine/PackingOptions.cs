@@ -6,6 +6,10 @@ using Microsoft.Xna.Framework.Graphics;
 namespace com.talrerex.HurricaneXOL.Engine
 {
     using com.talrerex.HurricaneXOL.Base;
+    /// <summary>
+    /// The package a file would come from. Files are loose on disk, so it does not change where
+    /// FileSystem looks.
+    /// </summary>
     public enum PackingOptions
     {
         Any,

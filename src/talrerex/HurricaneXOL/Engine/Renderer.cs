@@ -10,7 +10,8 @@ namespace com.talrerex.HurricaneXOL.Engine
     {
         public enum RenderLayer
         {
-            RL_TRANSLUCENCE_MAIN
+            /// <summary>The translucent layer sorted by distance (RenderPipeline takes 0 as 8 too).</summary>
+            RL_TRANSLUCENCE_MAIN = 8
         }
     }
 }

@@ -10,6 +10,14 @@ namespace com.talrerex.HurricaneXOL.Engine
     {
         public delegate void Execute(float deltaTime, ViewState viewState);
         public Execute excute;
-        public void DoExecute(float deltaTime, ViewState viewState) => throw null;
+
+        /// <summary>Runs the task's delegate; a task without one does nothing.</summary>
+        public void DoExecute(float deltaTime, ViewState viewState)
+        {
+            if (excute != null)
+            {
+                excute(deltaTime, viewState);
+            }
+        }
     }
 }

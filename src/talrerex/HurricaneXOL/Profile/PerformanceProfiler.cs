@@ -1,35 +1,100 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
 namespace com.talrerex.HurricaneXOL.Profile
 {
+    /// <summary>
+    /// Times named elements. Each (processor, category) pair keeps its own stack of open elements,
+    /// so elements of one pair may nest; EndProfileElement closes the latest one of the pair and adds
+    /// its time to the total of its name.
+    /// </summary>
     public class PerformanceProfiler
     {
-        public static PerformanceProfiler DefaultInstance => throw null;
+        private static readonly PerformanceProfiler _defaultInstance = new PerformanceProfiler();
 
-        public void BeginProfileElement(int processorType, int hardwareCategory, string name) => throw null;
-        public void EndProfileElement(int processorType, int hardwareCategory) => throw null;
-        public void CountClippedSfxActor() => throw null;
+        private readonly Stopwatch _clock = Stopwatch.StartNew();
+        private readonly Dictionary<long, Stack<KeyValuePair<string, long>>> _open = new Dictionary<long, Stack<KeyValuePair<string, long>>>();
+        private readonly Dictionary<string, long> _totals = new Dictionary<string, long>();
+        private readonly object _lock = new object();
+        private int _clippedSfxActors;
+
+        public static PerformanceProfiler DefaultInstance => _defaultInstance;
+
+        /// <summary>How many SFX actors have been culled by the view.</summary>
+        public int ClippedSfxActorCount => _clippedSfxActors;
+
+        public void BeginProfileElement(int processorType, int hardwareCategory, string name)
+        {
+            long key = ((long)processorType << 32) | (uint)hardwareCategory;
+            lock (_lock)
+            {
+                Stack<KeyValuePair<string, long>> stack;
+                if (!_open.TryGetValue(key, out stack))
+                {
+                    stack = new Stack<KeyValuePair<string, long>>();
+                    _open.Add(key, stack);
+                }
+                stack.Push(new KeyValuePair<string, long>(name, _clock.ElapsedTicks));
+            }
+        }
+
+        /// <summary>Closing a pair that has no open element does nothing.</summary>
+        public void EndProfileElement(int processorType, int hardwareCategory)
+        {
+            long key = ((long)processorType << 32) | (uint)hardwareCategory;
+            lock (_lock)
+            {
+                Stack<KeyValuePair<string, long>> stack;
+                if (!_open.TryGetValue(key, out stack) || stack.Count == 0)
+                {
+                    return;
+                }
+                KeyValuePair<string, long> element = stack.Pop();
+                long total;
+                _totals.TryGetValue(element.Key, out total);
+                _totals[element.Key] = total + _clock.ElapsedTicks - element.Value;
+            }
+        }
+
+        /// <summary>Time spent in the closed elements of that name.</summary>
+        public TimeSpan GetTotalTime(string name)
+        {
+            lock (_lock)
+            {
+                long ticks;
+                _totals.TryGetValue(name, out ticks);
+                return TimeSpan.FromSeconds((double)ticks / Stopwatch.Frequency);
+            }
+        }
+
+        public void CountClippedSfxActor()
+        {
+            System.Threading.Interlocked.Increment(ref _clippedSfxActors);
+        }
+
         public static class PROFILER_RENDER_TYPE
         {
             public const int TYPE_INFO = 0;
         }
     }
 
+    /// <summary>Processor groups; the values do not collide with the other element groups.</summary>
     public enum ProcessorType
     {
-        XNA
+        XNA = 1
     }
 
     public enum HardwareCategory
     {
-        UNCLASSIFIED
+        UNCLASSIFIED = 0
     }
 
     public enum ProfileElements
     {
-        Others
+        Others = 2
     }
 }
