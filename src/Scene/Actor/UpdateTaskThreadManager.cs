@@ -84,11 +84,15 @@ namespace Engine.Scene.Actor
                 _threads[i].Start();                //start the thread
             }
         }
+        /// <summary>
+        /// The workers wait on their start mutex for good; as background threads they no longer
+        /// keep the process alive and end with it.
+        /// </summary>
         public void ReleaseAllThread()
         {
             for (int i = 0; i < _threads.Length; i++)
             {
-                _threads[i].Abort();
+                _threads[i].IsBackground = true;
             }
         }
         //多线程执行任务，若 UseMultiThread设为true,则分THREAD_NUM个线程执行，否则单线程执行
