@@ -344,6 +344,13 @@ namespace Engine
                 {
                     return false;
                 }
+                // The post-process scripts are loaded before anything is installed, so a script
+                // that fails to load also leaves the current scene in place.
+                List<PostProcessPipeline> pipelines = new List<PostProcessPipeline>();
+                foreach (string o in sceneData.postProcessMap.Keys)
+                {
+                    pipelines.Add(_resMgr.GetPostProcessPipelineByName(o));
+                }
                 // A zero clipData means the file gave no clip range (files before 1.18 leave it
                 // zero), so the previous clip data is kept.
                 if (sceneData.clipData != Vector4.Zero)
@@ -362,21 +369,20 @@ namespace Engine
                     _lightmapRepository.Dispose();
                 _lightmapRepository = sceneData.lightmapRepository;
 
-                // Extra post-process passes from the previous scene are removed before adding this
-                // scene's set.
+                // The extra post-process passes and the pipelines the previous scene file added are
+                // removed before adding this scene's set.
                 _renderer.ClearExtraPostporcess();
-                PostProcessPipeline pp = null;
+                foreach (PostProcessPipeline old in _scenePostProcesses)
+                {
+                    _renderer.RemovePostProcess(old);
+                }
+                _scenePostProcesses = pipelines;
+                int ppIndex = 0;
 
                 //根据文件中的配置信息创建后处理流程
                 foreach (string o in sceneData.postProcessMap.Keys)
                 {
-                    // pp keeps its value from the previous iteration when a key is null, so the
-                    // earlier pipeline would be added again.
-                    if (o != null)
-                    {
-                        pp = _resMgr.GetPostProcessPipelineByName(o);
-                    }
-                    _renderer.AddPostProcess(pp);
+                    _renderer.AddPostProcess(pipelines[ppIndex++]);
                     PostProcess postproc = sceneData.postProcessMap[o];
                     //apply post process params from scene data
                     foreach (string key in postproc.properties.Keys)
@@ -825,14 +831,15 @@ namespace Engine
             //lightmap
             string lightmapName = A3DFile.ReadString(reader);
             int lightmapCount = reader.ReadInt32();
-            // The repository is created even when there are no lightmaps. For these versions the
-            // bitmap names are only skipped and no texture is assigned.
+            // The repository is created even when there are no lightmaps; textures are looked up by
+            // lightmap name and bitmap name, as in version 1.07.
             SimpleLightmapRepository lightmapRepository = new SimpleLightmapRepository(lightmapCount, ServiceProvider);
             if (lightmapCount > 0)
             {
                 for (int i = 0; i < lightmapCount; ++i)
                 {
                     string bitmap = A3DFile.ReadString(reader);
+                    lightmapRepository.SetTexture(i, resMgr.GetLightmapByName(lightmapName, bitmap));
                 }
             }
             sceneData.lightmapRepository = lightmapRepository;
@@ -1063,8 +1070,8 @@ namespace Engine
 
             string lightmapName = A3DFile.ReadString(reader);
             int lightmapCount = reader.ReadInt32();
-            // In version 1.07, a count of zero or less leaves lightmapRepository null, and
-            // textures are looked up by lightmap name and bitmap name.
+            // Textures are looked up by lightmap name and bitmap name. With no lightmaps the
+            // repository is empty, since the renderer asks it for every primitive.
             if (lightmapCount > 0)
             {
                 SimpleLightmapRepository lightmapRepository = 
@@ -1076,9 +1083,15 @@ namespace Engine
                 }
                 sceneData.lightmapRepository = lightmapRepository;
             }
+            else
+            {
+                sceneData.lightmapRepository = new SimpleLightmapRepository(0, ServiceProvider);
+            }
 
             string visibilitySystemName = A3DFile.ReadString(reader);
             sceneData.postProcess = A3DFile.ReadString(reader);
+            // Version 1.07 names no post-processes.
+            sceneData.postProcessMap = new Dictionary<string, PostProcess>();
             IVisibilitySystemCreator visibilityCreator =
                 VisibilitySystemFactory.Instance.GetCreatorByName(visibilitySystemName);
             if (visibilityCreator == null)
@@ -1136,6 +1149,7 @@ namespace Engine
         private Scene.Scene _scene;
         private ISceneRenderer _renderer;
         private ILightmapRepository _lightmapRepository;
+        private List<PostProcessPipeline> _scenePostProcesses = new List<PostProcessPipeline>();
 
         private Vector4 _clipData;
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
 using Engine.Device;
 using Engine.Scene;
 using Engine.Scene.Actor;
@@ -52,12 +53,17 @@ namespace Engine
 
         protected override void LoadContent()
         {
-            _resourceManager = new ResourceManager(_deviceManager, null, "", Content);
+            AudioEngine audioEngine = new AudioEngine("Content/sounddata/sounddata.xgs");
+            _resourceManager = new ResourceManager(_deviceManager, audioEngine, "", Content);
+            _resourceManager.InitSoundResource();
             EngineX.InitParams initParams = new EngineX.InitParams();
             initParams.resMgr = _resourceManager;
             initParams.renderableRoot = "data/renderables/";
             initParams.shadowMapSize = 512;
             _engine = new EngineX(_deviceManager, initParams, _settings.SoftParticle, Services);
+            _engine.AudioEngine = audioEngine;
+            _engine.AudioListener = new AudioListener();
+            _engine.AudioEmitter = new AudioEmitter();
             _engine.InitRes();
             _camera.SetPosition(new Vector3(-10.0f, 0.0f, 2.0f));
             _camera.SetProjection(0.1f, 1000.0f, MathHelper.PiOver4, GraphicsDevice.Viewport.AspectRatio);

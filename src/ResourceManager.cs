@@ -159,7 +159,8 @@ namespace Engine
             {
                 //磁盘上存储的是dds格式的文件
                 //可移处的格式有.dds。我们读取的图片格式只有dds一种
-                string filename = name;
+                // Path only splits a folder at '\' on Windows, so "Hint\Instruction.dds" needs '/'.
+                string filename = name.Replace('\\', '/');
                 try
                 {
                     Trace.WriteLine( string.Format( "GetTextureByName {0}", name ) );

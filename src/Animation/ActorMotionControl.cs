@@ -56,8 +56,8 @@ namespace Engine.Animation
         private int _poseindexnext= 0;
         private bool _inanimationchange = false;
         /// <summary>
-        /// A negative value selects the snapshot fade in UpdateAnimation; a non-negative one turns
-        /// the snapshot weight off.
+        /// A positive value fades the snapshot out over that time; a negative one fades it over the
+        /// first key only; zero turns the snapshot weight off.
         /// </summary>
         private float _animationChangeTotalTime = 0.2f; 
         private float _animationChangeCurTime = 0.0f;
@@ -388,7 +388,7 @@ namespace Engine.Animation
                     _animationinstance.SetSnapshotBlend(1.0f);
                 else if (_animationChangeTotalTime < 0.0f && _poseindex == -1)
                     _animationinstance.SetSnapshotBlend(1.0f - _time / _keytime);
-                else if (_animationChangeTotalTime < 0.0f)
+                else if (_animationChangeTotalTime > 0.0f)
                 {
                     float snapshotweight = GetSnapShotWeight(time);
                     _animationinstance.SetSnapshotBlend(snapshotweight);

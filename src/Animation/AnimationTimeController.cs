@@ -194,12 +194,11 @@ namespace Engine.Animation
                         _currentTime = _animTime;
                         return;
                     }
-                    while (_currentTime > _sectionEndTime)
+                    while (_currentTime > _sectionEndTime && _sectionEndTime > _sectionStartTime)
                     {
-                        // Wraps by mirroring the overshoot from the section end back onto the
-                        // section start. Example: a section from 4.8 to 9.6 with time at 10 gives
-                        // 4.4, which lies before the start.
-                        _currentTime = _sectionStartTime + (_sectionEndTime - _currentTime);
+                        // Wraps the overshoot past the section end onto the section start (an
+                        // empty section cannot wrap). Example: 4.8 to 9.6 with time at 10 gives 5.2.
+                        _currentTime = _sectionStartTime + (_currentTime - _sectionEndTime);
                     }
                     break;
             }

@@ -295,9 +295,10 @@ namespace Engine.Animation
 			_targetWeight = targetWeight;
 
 			// This unconditional reset overrides the branch above, so Backward always starts from
-			// weight 0. _currentTime is not reset here, so it keeps its value from the previous
-			// play.
+			// weight 0.
 			_currentWeight = 0.0f;
+
+			_currentTime = 0.0f;
 
 			_active = true;
 		}

@@ -439,15 +439,15 @@ namespace Engine.Animation
 					}
 					else if(elements[a].mode==SkeletonBlendMode.Additive)
 					{
-						// Additive scaling multiplies each component by clip*weight. Result
-						// (1,2,1) with clip (1.5,1,1) at weight 1 gives (1.5,2,1), and weight 0
-						// zeroes the scale.
+						// Additive scaling multiplies each component by the clip scaled from 1 by
+						// the weight. Result (1,2,1) with clip (1.5,1,1) at weight 1 gives
+						// (1.5,2,1), and weight 0 leaves the scale as it is.
 						for(int b=0;b<boneNum;b++)
 						{
-							float weight=elements[a].groupWeights[groupIndices[b]];
-							result[b].X*=_vec3Buffer[b].X*weight;
-							result[b].Y*=_vec3Buffer[b].Y*weight;
-							result[b].Z*=_vec3Buffer[b].Z*weight;
+							float weight=elements[a].weight*elements[a].groupWeights[groupIndices[b]];
+							result[b].X*=1+(_vec3Buffer[b].X-1)*weight;
+							result[b].Y*=1+(_vec3Buffer[b].Y-1)*weight;
+							result[b].Z*=1+(_vec3Buffer[b].Z-1)*weight;
 						}
 					}
 					else if(elements[a].mode==SkeletonBlendMode.Overlay)
@@ -475,9 +475,9 @@ namespace Engine.Animation
 					{
 						for(int b=0;b<boneNum;b++)
 						{
-							result[b].X*=_vec3Buffer[b].X*elements[a].weight;
-							result[b].Y*=_vec3Buffer[b].Y*elements[a].weight;
-							result[b].Z*=_vec3Buffer[b].Z*elements[a].weight;
+							result[b].X*=1+(_vec3Buffer[b].X-1)*elements[a].weight;
+							result[b].Y*=1+(_vec3Buffer[b].Y-1)*elements[a].weight;
+							result[b].Z*=1+(_vec3Buffer[b].Z-1)*elements[a].weight;
 						}
 					}
 					else if(elements[a].mode==SkeletonBlendMode.Overlay)

@@ -27,20 +27,20 @@ namespace Engine.Animation
             int start = (int)data.Z;
             int frames = (int)data.W;
 
-            // Z and W hold the size of one cell in UV units; the column index is taken modulo the
-            // row count, so data.Y is the cell count along U.
-            _offset.Z = 1.0f / (row);
-            _offset.W = 1.0f / (col);
-            _offset.X = (start % row) * _offset.Z;
-            _offset.Y = (start / row) * _offset.W;
+            // Z and W hold the size of one cell in UV units; frames run along a row of col cells,
+            // as on the billboard and particle sheets.
+            _offset.Z = 1.0f / (col);
+            _offset.W = 1.0f / (row);
+            _offset.X = (start % col) * _offset.Z;
+            _offset.Y = (start / col) * _offset.W;
 
-            _col = row;
+            _col = col;
             _frames = frames;
             _startFrame = start;
         }
         public int GetCycleTime()
         {
-            return _roundTime;
+            return _cycleTime;
         }
 
         public void SetTime(float percent)

@@ -14,14 +14,12 @@ namespace Engine.Base
         }
 
         /// <summary>
-        ///  bindingInfo[i], where i = n2 * boneNum + boneId
-        ///  value == 0 indicates vert[n2] is relative to bone[boneId]
+        /// bindingData[skin bone index] = the skeleton bone index that bone follows
         /// </summary>
         public int[] bindingData;
 
         /// <summary>
-        /// inverseBindingInfo[i], where i = n * maxNBonesPerVert + j
-        ///   value indicates bone id, bone id = inverseBindingData[i] - 1
+        /// inverseIndices[skeleton bone index] = the skin bone index bound to it, or -1
         /// </summary>
         public int[] inverseIndices;
     }

@@ -337,8 +337,8 @@ namespace Engine.Base
                 effectCode |= _litOnlyCode;
             }
 
-            int templateCode = 0;
-            // With no per-pass entries, template code 0 and the unmasked key are used. Once any
+            int templateCode = _templateCode;
+            // With no per-pass entries, the material's own template and the unmasked key are used. Once any
             // entry exists, every render pass this material is drawn with must have one, because
             // the dictionary indexer throws KeyNotFoundException for a missing key.
             if (_RPT_TemplateCodeMap.Count > 0)

@@ -359,13 +359,12 @@ namespace Engine.Base
 							nodeIndex = j;
 							if (nodeHelpers[j].node.GetData().meshNum == 1)
 							{
-								// nodeNames is indexed by j here, which is a breadth-order index.
-								// Elsewhere it is indexed in file order.
-								name = a3dfiledata.nodeNames[j];
+								// j is a breadth-order index, so the name comes from the node itself.
+								name = nodeHelpers[j].node.GetData().name;
 							}
 							else
 							{
-								string a3dName = a3dfiledata.nodeNames[j];
+								string a3dName = nodeHelpers[j].node.GetData().name;
 								name = string.Format("{0}-<{1}>", a3dName, m);
 							}
 							break;
@@ -477,7 +476,13 @@ namespace Engine.Base
 					{
 						if (smmd.linkNum < 0)
 						{
-							smmd.skinVertsLinkNums.CopyTo(skinMesh.SkinVerts, 0);
+							// Variable layout: each vertex's links follow the previous vertex's.
+							((SkinMesh)skinMesh).SkinLinks = new SkinLink[smmd.skinLinks.Length];
+							for (int j = 0, firstLink = 0; j < smmd.vertsNum; firstLink += smmd.skinVertsLinkNums[j], j++)
+							{
+								skinMesh.SkinVerts[j].firstLink = firstLink;
+								skinMesh.SkinVerts[j].linkNum = smmd.skinVertsLinkNums[j];
+							}
 						}
 						smmd.skinLinks.CopyTo(skinMesh.SkinLinks, 0);
 					}

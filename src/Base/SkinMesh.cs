@@ -20,7 +20,7 @@ namespace Engine.Base {
             }
 
             // With a fixed link count the links form a flat array of linkNum entries per vertex.
-            // With a count of 0 the array stays null and must be supplied elsewhere.
+            // With a variable count (0 or less) the loader supplies the array through SkinLinks.
             if (linkNum > 0) {
                 _links = new SkinLink[linkNum * vertsNum];
             }
@@ -28,7 +28,7 @@ namespace Engine.Base {
             _skinBones = new SkinBone[skinBoneNum];
             Init(primitiveType, vertexDescs, vertsNum, indicesNum);
 
-            //if linknum == 0, the link count per vertex is variable
+            //if linknum <= 0, the link count per vertex is variable
             if (linkNum > 0 && linkNum < 5) //use GPU for skinning
             {
                 VertexDesc[] vertDescs;
@@ -78,7 +78,7 @@ namespace Engine.Base {
         }
 
         public SkinBone[] SkinBones { get { return _skinBones; } }
-        public SkinLink[] SkinLinks { get { return _links; } }
+        public SkinLink[] SkinLinks { get { return _links; } set { _links = value; } }
         public SkinVert[] SkinVerts { get { return _skinVerts; } }
         public int LinkNum { get { return _linkNum; } }
         public VertexFormat SkinVertexDescs { get { return _skinVertexDescs; } }

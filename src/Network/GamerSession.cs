@@ -97,9 +97,8 @@ namespace Engine.Network
 
         public void UpdateInProgressJobs( int deltaTime )
         {
-            // Nothing in any state advances until a pending async operation has completed, so
-            // states that start no operation wait here.
-            if ( _inprogress == null || !_inprogress.IsCompleted )
+            // Nothing advances while a pending async operation has not completed.
+            if ( _inprogress != null && !_inprogress.IsCompleted )
                 return;
 
             switch ( _curState )
@@ -129,9 +128,8 @@ namespace Engine.Network
                         }
                         else
                         {
-                            // SetState returns at once for the state already current, so no new
-                            // search is started here.
-                            SetState( State.FindingSession );
+                            // Back to Idle: a new search starts after the pause.
+                            SetState( State.Idle );
                         }
                     }
                     break;
@@ -154,6 +152,9 @@ namespace Engine.Network
 
                 case State.Idle:
                     {
+                        if ( _idleTimer < 0 && EnsureSignedIn() )
+                            _idleTimer = 0;
+
                         if ( _idleTimer < 0 )
                             return;
 
@@ -173,6 +174,8 @@ namespace Engine.Network
         /// </summary>
         void UpdateInSession( int deltaTime )
         {
+            _session.Update();
+
             LocalNetworkGamer gamer = (LocalNetworkGamer)_session.LocalGamers[0];
 
             while ( gamer.IsDataAvailable )

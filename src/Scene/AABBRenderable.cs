@@ -192,7 +192,8 @@ namespace Engine.Scene
 
         public bool ContainsOpaque()
         {
-            return false;
+            // The visibility system draws only what holds opaque or translucent parts.
+            return true;
         }
 
         public bool ContainsTranslucent()

@@ -250,7 +250,8 @@ namespace Engine.Scene
                 templ.defaultRadius = (float)Math.Sqrt(templ.defaultWidth * templ.defaultWidth + templ.defaultHeight * templ.defaultHeight) * 0.5f;
 
                 templ.centerOffsetX = Utility.GetFloatAttribute(root, "centerOffsetX", 0.5f);
-                templ.centerOffsetY = Utility.GetFloatAttribute(root, "centerOffsetY", 0.5f);
+                // Y is given from the bottom of the picture, as in .sfx files, so it is flipped.
+                templ.centerOffsetY = 1 - Utility.GetFloatAttribute(root, "centerOffsetY", 0.5f);
                 templ.upAxis = Utility.GetVector3Attribute(root, "axis");
                 // Normalize gives NaN components for a zero vector, so a missing or zero axis does
                 // not yield a usable direction.

@@ -225,8 +225,8 @@ namespace Engine.Scene
 			if(_billboardDirty)
 			{
 				// This rotates about Z from the XY heading. A tiny X is excluded to avoid dividing
-				// by zero in Y/X. Example: dir (1,1,0) gives atan(1)=π/4 and an angle of
-				// -(π/2-π/4) = -π/4.
+				// by zero in Y/X; looking along -Y is then half a turn, along +Y none. Example: dir
+				// (1,1,0) gives atan(1)=π/4 and an angle of -(π/2-π/4) = -π/4.
 				if(_dir.X>0.00001f)
 				{
 					_billboardRot =Matrix.CreateRotationZ(-(-(float)Math.Atan(_dir.Y/_dir.X)+MathHelper.PiOver2));
@@ -234,6 +234,10 @@ namespace Engine.Scene
 				else if(_dir.X<-0.00001f)
 				{
 					_billboardRot =Matrix.CreateRotationZ(-(-(float)Math.Atan(_dir.Y/_dir.X)-MathHelper.PiOver2));
+				}
+				else if(_dir.Y<-0.00001f)
+				{
+					_billboardRot =Matrix.CreateRotationZ((float)Math.PI);
 				}
 				else
 				{

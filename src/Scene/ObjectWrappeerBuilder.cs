@@ -89,7 +89,7 @@ namespace Engine.Scene
 			getMethIL.Emit(OpCodes.Ldarg_0);
 			getMethIL.Emit(OpCodes.Ldfld, eleFB);
 			getMethIL.Emit(OpCodes.Ldstr, key);
-			getMethIL.EmitCall(OpCodes.Call, getMI, null);
+			getMethIL.EmitCall(OpCodes.Callvirt, getMI, null);
 			getMethIL.Emit(OpCodes.Ret);
 
 			propIntItem.SetGetMethod(getMethodBld);

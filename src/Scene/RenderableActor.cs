@@ -247,7 +247,8 @@ namespace Engine.Scene
 
                 _renderable.SetTransform(globalTransform * trans);
             }
-            else
+            // An actor facing the camera keeps the transform UpdateFaceToCamera gave it.
+            else if (_faceToCamera == FaceToCameraType.None)
             {
                 var globalTransform = GetGlobalTransform();
                 _renderable.SetTransform(globalTransform);

@@ -171,7 +171,7 @@ namespace Engine.Scene
             _instancePool[0].nodeIndex = 0;
             _instancePool[0].localTranslate = Vector3.Zero;
             _instancePool[0].localRotate = Quaternion.Identity;
-            _instancePool[0].localTranslate = Vector3.One;
+            _instancePool[0].localScale = Vector3.One;
             _instancePool[0].globalTransform = Matrix.Identity;
             _instancePool[0].parent = -1;
             _instancePool[0].instanceData = Vector4.Zero;
@@ -729,10 +729,11 @@ namespace Engine.Scene
                 }
 
                 // There is one emitter for the whole effect. Its position is overwritten per node,
-                // so each node's cue is positioned from its own node before Apply3D.
+                // so each node's cue is positioned from its own node, in the world like the
+                // listener, before Apply3D.
                 if (_audioEmitter != null)
                 {
-                    _audioEmitter.Position = nodeInstance.globalTransform.Translation;
+                    _audioEmitter.Position = Vector3.Transform(nodeInstance.globalTransform.Translation, _root.GetGlobalTransform());
                 }
 
                 if (_audioListener != null)

@@ -38,12 +38,12 @@ namespace Engine.Scene
 		#region ILightmapRepository Members
 
         /// <summary>
-        /// A negative ID means no lightmap and returns null. IDs that were never set also return
-        /// null.
+        /// A negative ID means no lightmap and returns null. IDs that were never set, or that lie
+        /// beyond the count, also return null.
         /// </summary>
         public Microsoft.Xna.Framework.Graphics.Texture2D GetLightmap(int lightmapID)
 		{
-			if (lightmapID >= 0)
+			if (lightmapID >= 0 && lightmapID < _textures.Length)
                 return _textures[lightmapID];
             else
                 return null;

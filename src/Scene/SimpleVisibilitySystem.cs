@@ -310,10 +310,6 @@ namespace Engine.Scene
 
         private class Light : ILightHandle
         {
-            /// <summary>
-            /// This static buffer is shared by every Light instance.
-            /// </summary>
-            private static AABB _tempAABB = new AABB();
             private uint _lightGroups;
             private bool _exclude;
             private int _frame;
@@ -338,8 +334,7 @@ namespace Engine.Scene
 
             /// <summary>
             /// The group test runs first, so the bounding-box query is skipped for primitives whose
-            /// groups do not match. The AABB is written into a static temporary that every Light
-            /// instance shares.
+            /// groups do not match. The AABB is a local: update threads call this at the same time.
             /// </summary>
             public bool IsAffact(IPrimitiveHandle primitive)
             {
@@ -347,8 +342,9 @@ namespace Engine.Scene
                 if (!IsAffectGroup(pp.GetLitGroupFlags()))
                     return false;
 
-                pp.GetRenderable().GetAABB(out _tempAABB);
-                return _light.IsAffact(_tempAABB);
+                AABB aabb;
+                pp.GetRenderable().GetAABB(out aabb);
+                return _light.IsAffact(aabb);
             }
 
             public ILight GetLight()
@@ -741,7 +737,8 @@ namespace Engine.Scene
         /// </summary>
         private void UpdatePrimitiveAmbient(Primitive primitive)
         {
-            primitive.GetRenderable().GetSphere(out _tempSphere);
+            Sphere sphere;
+            primitive.GetRenderable().GetSphere(out sphere);
 
             float dmin = 1000000.0f;
             for (int i = 0; i < _ambientLightList.Count; i++)
@@ -750,7 +747,7 @@ namespace Engine.Scene
                 {
                     ILight ambientLight = _ambientLightList.Data[i].GetLight();
                     AmbientLight al = ambientLight as AmbientLight;
-                    float tmpDist = Vector3.DistanceSquared(al.Position, _tempSphere.center);
+                    float tmpDist = Vector3.DistanceSquared(al.Position, sphere.center);
                     if (tmpDist > dmin)
                         continue;
 
@@ -1012,7 +1009,6 @@ namespace Engine.Scene
                         if (reflectPlane != Math3D.ZeroPlane && Sphere.SphereClipPlane(ref _tempSphere,ref reflectPlane) == PlaneClipCode.All)
                         {
                             visible2 = false;//in water intersect
-                            return;
                         }
                         else
                         {

@@ -98,13 +98,6 @@ namespace Engine.Scene
         //init by template data
         public StaticMeshRenderable(TemplateData data)
         {            
-            foreach(var k in data.lods[0].meshData.subMeshes.Keys)
-            {
-                // Each submesh is cloned so that material overrides and additional materials set
-                // on this instance do not touch the shared template.
-                _submeshs.Add(k, data.lods[0].meshData.subMeshes[k].Clone());
-            }
-
             _ignoreBoundRotation = false;
 
             _freezed = true;
@@ -117,24 +110,10 @@ namespace Engine.Scene
             Show = true;
 
             _lastLOD = -1;
-            // Distance 0 with no adjustment selects the nearest LOD. That sets _lastLOD, so the
-            // CheckMaterials call below does not return early.
+            // Distance 0 with no adjustment selects the nearest LOD and takes its submeshes.
             int lod = UpdateLOD(0, null);
             if (lod >= 0)
             {
-                // Overrides come from LOD 0 only, matching the submesh clones, which are also
-                // taken from LOD 0.
-                foreach (string k in data.lods[0].overridemtls.Keys)
-                {
-                    if (_submeshs.ContainsKey(k) == false)
-                        continue;
-                        
-                    ModelData.SubMesh sub = _submeshs[k];
-
-                    sub.mtl = data.lods[0].overridemtls[k];
-                }
-                CheckMaterials();
-
                 var nodeHelpers = _data.lods[lod].meshData.sorter.GetNodeHelpers();
 
                 if (_data.lods[lod].meshData.anims.Length > 0)
@@ -685,11 +664,22 @@ namespace Engine.Scene
                 return -1;
             }
 
-            // A LOD change forces node re-evaluation and recomputes the material flags.
+            // A LOD change takes that LOD's submeshes, forces node re-evaluation and recomputes
+            // the material flags.
             if (_lastLOD != lod)
             {
                 _transformDirty = true;
                 _lastLOD = lod;
+                _submeshs.Clear();
+                foreach (var k in _data.lods[lod].meshData.subMeshes.Keys)
+                {
+                    // Each submesh is cloned so that material overrides and additional materials
+                    // set on this instance do not touch the shared template.
+                    ModelData.SubMesh sub = _data.lods[lod].meshData.subMeshes[k].Clone();
+                    if (_data.lods[lod].overridemtls.ContainsKey(k))
+                        sub.mtl = _data.lods[lod].overridemtls[k];
+                    _submeshs.Add(k, sub);
+                }
                 CheckMaterials();
             }
 

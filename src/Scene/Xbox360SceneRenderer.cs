@@ -240,6 +240,7 @@ namespace Engine.Scene
 
             public void CopyFrom(PostProcessDesc pp)
             {
+                this.name = pp.name;
                 this.postProcess = pp.postProcess;
                 this.ppInputHandle = pp.ppInputHandle;
                 this.ppOutputHandle = pp.ppOutputHandle;
@@ -254,6 +255,11 @@ namespace Engine.Scene
 
         private List<PostProcessDesc> _postprocessQueues = new List<PostProcessDesc>();
         private PostProcessDesc _postprocessSSAO = new PostProcessDesc();
+        // The base pipeline runs first, then the queue, then the extras; the chain is gathered
+        // each frame in Render.
+        private PostProcessDesc _postprocessBase = new PostProcessDesc();
+        private List<PostProcessDesc> _extraPostprocessQueues = new List<PostProcessDesc>();
+        private List<PostProcessDesc> _postprocessChain = new List<PostProcessDesc>();
         private bool _postprocessDirty = true;
         #endregion
 
@@ -843,7 +849,7 @@ namespace Engine.Scene
                     _screenZBuffer != null && _needScreenDepth, null);
 
                 int lastPass = 0;
-                int scenePass = _postProcessNum - 1;
+                int scenePass = _postprocessChain.Count - 1;
                 bool usePBuffer = false;
                 // Ping starts as the scene image in _targetBuffer, and the reflection buffer is
                 // reused as the second ping-pong surface. After each pass they swap, so ping
@@ -853,55 +859,55 @@ namespace Engine.Scene
                 _devMgr.SetRenderTarget(0, null);
                 for (int k = lastPass; k <= scenePass; k++)
                 {
-                    Debug.Assert(_postprocessQueues[k].postProcess != null);
+                    Debug.Assert(_postprocessChain[k].postProcess != null);
                     if (k > lastPass)
                     {
                         _devMgr.SetRenderTarget(0, null);
                     }
 
-                    _postprocessQueues[k].postProcess.SetValue(_postprocessQueues[k].ppInputHandle, ping.RenderTarget.GetTexture());
+                    _postprocessChain[k].postProcess.SetValue(_postprocessChain[k].ppInputHandle, ping.RenderTarget.GetTexture());
                     // Only the final pass writes straight to the target, and only when the target
                     // has no render target of its own (the screen). Every other pass writes into
                     // the ping-pong partner.
                     IRenderTargetWrapper dest = (target.RenderTarget == null && k == scenePass) ? target : pang;
-                    _postprocessQueues[k].postProcess.SetRenderTarget(_postprocessQueues[k].ppOutputHandle, dest);
-                    if (_postprocessQueues[k].ppScreenDepthBufferHandle >= 0)
+                    _postprocessChain[k].postProcess.SetRenderTarget(_postprocessChain[k].ppOutputHandle, dest);
+                    if (_postprocessChain[k].ppScreenDepthBufferHandle >= 0)
                     {
-                        _postprocessQueues[k].postProcess.SetValue(_postprocessQueues[k].ppScreenDepthBufferHandle,
+                        _postprocessChain[k].postProcess.SetValue(_postprocessChain[k].ppScreenDepthBufferHandle,
                             _screenZBuffer.RenderTarget.GetTexture());
                     }
-                    if (_postprocessQueues[k].ppScreenDepthFactorHandle >= 0)
+                    if (_postprocessChain[k].ppScreenDepthFactorHandle >= 0)
                     {
-                        _postprocessQueues[k].postProcess.SetValue(_postprocessQueues[k].ppScreenDepthFactorHandle,
+                        _postprocessChain[k].postProcess.SetValue(_postprocessChain[k].ppScreenDepthFactorHandle,
                             new Vector4(viewState.clipRange.X, viewState.clipRange.Y, 0, 0));
                     }
 
-                    if (_postprocessQueues[k].ppSunPositionHandle >= 0 && vs.skyLight != null)
+                    if (_postprocessChain[k].ppSunPositionHandle >= 0 && vs.skyLight != null)
                     {
                         Vector4 p = new Vector4();
                         vs.skyLight.GetLight().GetLightVector(ref p);
                         // The light vector is scaled by 10000 to push the sun far out, so the
                         // post-process can treat it as a position.
                         p *= 10000;
-                        _postprocessQueues[k].postProcess.SetValue(_postprocessQueues[k].ppSunPositionHandle, p);
+                        _postprocessChain[k].postProcess.SetValue(_postprocessChain[k].ppSunPositionHandle, p);
                     }
 
-                    if (_postprocessQueues[k].ppSunColorHandle >= 0 && vs.skyLight != null)
+                    if (_postprocessChain[k].ppSunColorHandle >= 0 && vs.skyLight != null)
                     {
                         Vector4 color = new Vector4();
                         vs.skyLight.GetLight().GetLightColor(ref color);
-                        _postprocessQueues[k].postProcess.SetValue(
-                            _postprocessQueues[k].ppSunColorHandle, color);
+                        _postprocessChain[k].postProcess.SetValue(
+                            _postprocessChain[k].ppSunColorHandle, color);
                     }
 
-                    if (_postprocessQueues[k].ppViewProjHandle >= 0)
+                    if (_postprocessChain[k].ppViewProjHandle >= 0)
                     {
-                        _postprocessQueues[k].postProcess.SetValue(_postprocessQueues[k].ppViewProjHandle,
+                        _postprocessChain[k].postProcess.SetValue(_postprocessChain[k].ppViewProjHandle,
                             viewState.viewProj);
                     }
 
                     //the input is a buffer for under water effect
-                    if (_postprocessQueues[k].ppInputPBufferHandle >= 0)
+                    if (_postprocessChain[k].ppInputPBufferHandle >= 0)
                     {
                         // This clears the P buffer only if it is still dirty this frame. If the
                         // reflection pass already filled it with underwater data, that data is
@@ -911,10 +917,10 @@ namespace Engine.Scene
                         {
                             usePBuffer = true;
                         }
-                        _postprocessQueues[k].postProcess.SetValue(
-                            _postprocessQueues[k].ppInputPBufferHandle, _postprocessBuffer.RenderTarget.GetTexture());
+                        _postprocessChain[k].postProcess.SetValue(
+                            _postprocessChain[k].ppInputPBufferHandle, _postprocessBuffer.RenderTarget.GetTexture());
                     }
-                    _postprocessQueues[k].postProcess.Execute(_devMgr);
+                    _postprocessChain[k].postProcess.Execute(_devMgr);
                     IRenderTargetWrapper tmp = ping;
                     ping = pang;
                     pang = tmp;
@@ -1019,17 +1025,37 @@ namespace Engine.Scene
             _needScreenDepth = vs.viewSet.needScreenDepth;
             // SSAO reads the screen depth map, so it forces the depth prepass on.
             _needScreenDepth |= _useSSAO;
-            _usePostProcess = _postProcessNum > 0;
+            _postprocessChain.Clear();
+            if (_postprocessBase.postProcess != null)
+            {
+                if (_bloomStrengthHandle >= 0)
+                {
+                    _postprocessBase.postProcess.SetValue(_bloomStrengthHandle, _currentBloomStrength);
+                }
+                _postprocessChain.Add(_postprocessBase);
+            }
+            _postprocessChain.AddRange(_postprocessQueues.GetRange(0, _postProcessNum));
+            _postprocessChain.AddRange(_extraPostprocessQueues.GetRange(0, _extraPostProcessNum));
+            _usePostProcess = _postprocessChain.Count > 0;
             if (_usePostProcess)
             {
                 int lastPass = 0; // 不考虑 ScanLine；
-                int scenePass = _postProcessNum - 1;
+                int scenePass = _postprocessChain.Count - 1;
                 for (int idx = lastPass; idx <= scenePass; idx++)
                 {
-                    Debug.Assert(_postprocessQueues[idx].postProcess != null);
-                    if (_postprocessQueues[idx].ppScreenDepthBufferHandle >= 0)
+                    Debug.Assert(_postprocessChain[idx].postProcess != null);
+                    if (_postprocessChain[idx].ppScreenDepthBufferHandle >= 0)
                     {
                         _needScreenDepth = true;
+                        // SetPostProcessPipeline and AddExtraPostProcess do not create the depth
+                        // target as AddPostProcess does, so it is made when first needed here.
+                        if (_screenZBuffer == null)
+                        {
+                            _screenZBuffer = _devMgr.RenderTargetManager.CreateRenderTarget(
+                                InternalRenderWidth > 0 ? InternalRenderWidth : _devMgr.RenderTargetManager.BackBufferWidth,
+                                InternalRenderHeight > 0 ? InternalRenderHeight : _devMgr.RenderTargetManager.BackBufferHeight,
+                                SurfaceFormat.Single);
+                        }
                         break;
                     }
                 }
@@ -1174,9 +1200,7 @@ namespace Engine.Scene
 
             for (int k = 0; k < _extraPostProcessNum; k++)
             {
-                // Extra passes occupy queue slots 1..N, which overlap the slots used by the main
-                // post-process queue.
-                if (postprocess == _postprocessQueues[k + 1].postProcess)
+                if (postprocess == _extraPostprocessQueues[k].postProcess)
                 {
                     return;
                 }
@@ -1184,8 +1208,8 @@ namespace Engine.Scene
 
             ++_extraPostProcessNum;
             // The count is incremented before the check, so a new descriptor is appended only when
-            // the list holds exactly _extraPostProcessNum entries.
-            if (_extraPostProcessNum == _postprocessQueues.Count)
+            // every existing one is in use.
+            if (_extraPostProcessNum > _extraPostprocessQueues.Count)
             {
                 PostProcessDesc pp = new PostProcessDesc();
                 pp.postProcess = postprocess;
@@ -1213,32 +1237,32 @@ namespace Engine.Scene
                     --_extraPostProcessNum;
                     return;
                 }
-                _postprocessQueues.Add(pp);
+                _extraPostprocessQueues.Add(pp);
             }
             else
             {
-                _postprocessQueues[_extraPostProcessNum].postProcess = postprocess;
-                _postprocessQueues[_extraPostProcessNum].ppInputHandle =
+                _extraPostprocessQueues[_extraPostProcessNum - 1].postProcess = postprocess;
+                _extraPostprocessQueues[_extraPostProcessNum - 1].ppInputHandle =
                     postprocess.GetParameterHandleByName(PostProcessSystem.POSTPROCESS_STDINPUT);
-                Debug.Assert(_postprocessQueues[_extraPostProcessNum].ppInputHandle >= 0);
-                _postprocessQueues[_extraPostProcessNum].ppOutputHandle =
+                Debug.Assert(_extraPostprocessQueues[_extraPostProcessNum - 1].ppInputHandle >= 0);
+                _extraPostprocessQueues[_extraPostProcessNum - 1].ppOutputHandle =
                     postprocess.GetRenderTargetHandleByName(PostProcessSystem.POSTPROCESS_STDOUTPUT);
-                Debug.Assert(_postprocessQueues[_extraPostProcessNum].ppOutputHandle >= 0);
+                Debug.Assert(_extraPostprocessQueues[_extraPostProcessNum - 1].ppOutputHandle >= 0);
 
-                _postprocessQueues[_extraPostProcessNum].ppInputPBufferHandle =
+                _extraPostprocessQueues[_extraPostProcessNum - 1].ppInputPBufferHandle =
                     postprocess.GetParameterHandleByName(PostProcessSystem.POSTPROCESS_STDINPUTPBUFFER);
-                _postprocessQueues[_extraPostProcessNum].ppScreenDepthBufferHandle =
+                _extraPostprocessQueues[_extraPostProcessNum - 1].ppScreenDepthBufferHandle =
                     postprocess.GetParameterHandleByName(PostProcessSystem.POSTPROCESS_STDSCREENDEPTHBUFFER);
-                _postprocessQueues[_extraPostProcessNum].ppScreenDepthFactorHandle =
+                _extraPostprocessQueues[_extraPostProcessNum - 1].ppScreenDepthFactorHandle =
                     postprocess.GetParameterHandleByName(PostProcessSystem.POSTPROCESS_STDSCREENDEPTHFACTOR);
-                _postprocessQueues[_extraPostProcessNum].ppSunPositionHandle =
+                _extraPostprocessQueues[_extraPostProcessNum - 1].ppSunPositionHandle =
                     postprocess.GetParameterHandleByName(PostProcessSystem.POSTPROCESS_SUNPOSITION);
-                _postprocessQueues[_extraPostProcessNum].ppSunColorHandle =
+                _extraPostprocessQueues[_extraPostProcessNum - 1].ppSunColorHandle =
                     postprocess.GetParameterHandleByName(PostProcessSystem.POSTPROCESS_SUNCOLOR);
-                _postprocessQueues[_extraPostProcessNum].ppViewProjHandle =
+                _extraPostprocessQueues[_extraPostProcessNum - 1].ppViewProjHandle =
                     postprocess.GetParameterHandleByName(PostProcessSystem.POSTPROCESS_VIEWPROJECTION);
             }
-            Debug.Assert(_extraPostProcessNum == 0 || _postprocessQueues[_extraPostProcessNum].postProcess != null);
+            Debug.Assert(_extraPostProcessNum == 0 || _extraPostprocessQueues[_extraPostProcessNum - 1].postProcess != null);
         }
 
         public void RemovePostProcess(PostProcessPipeline postprocess)
@@ -1272,16 +1296,14 @@ namespace Engine.Scene
 
             for (int k = 0; k < _extraPostProcessNum; k++)
             {
-                int idx = k + 1;
-                if (_postprocessQueues[idx].postProcess == postprocess)
+                if (_extraPostprocessQueues[k].postProcess == postprocess)
                 {
-                    // The extra entries span indices 1.._extraPostProcessNum, so the last active
-                    // one sits at _extraPostProcessNum.
-                    _postprocessQueues[idx].CopyFrom(_postprocessQueues[_extraPostProcessNum]);
-                    _postprocessQueues[_extraPostProcessNum].postProcess = null;
+                    // The last active extra entry is moved into the removed slot.
+                    _extraPostprocessQueues[k].CopyFrom(_extraPostprocessQueues[_extraPostProcessNum - 1]);
+                    _extraPostprocessQueues[_extraPostProcessNum - 1].postProcess = null;
 
                     --_extraPostProcessNum;
-                    Debug.Assert(_extraPostProcessNum == 0 || _postprocessQueues[_extraPostProcessNum].postProcess != null);
+                    Debug.Assert(_extraPostProcessNum == 0 || _extraPostprocessQueues[_extraPostProcessNum - 1].postProcess != null);
                     return;
                 }
             }
@@ -1289,9 +1311,9 @@ namespace Engine.Scene
 
         public void ClearExtraPostporcess()
         {
-            for (int k = 1; k <= _extraPostProcessNum; k++)
+            for (int k = 0; k < _extraPostProcessNum; k++)
             {
-                _postprocessQueues[k].postProcess = null;
+                _extraPostprocessQueues[k].postProcess = null;
             }
             _extraPostProcessNum = 0;
         }
@@ -1312,10 +1334,10 @@ namespace Engine.Scene
             }
             if (postProcess != null)
             {
-                // A missing pipeline name makes this a no-op. The parameter handle is passed
-                // through unchecked.
+                // A missing pipeline name or parameter name makes this a no-op.
                 int handle = postProcess.GetParameterHandleByName(paramName);
-                postProcess.SetValue(handle, value);
+                if (handle >= 0)
+                    postProcess.SetValue(handle, value);
             }
         }
 
@@ -1341,13 +1363,13 @@ namespace Engine.Scene
         public void SetPostProcessPipeline(PostProcessPipeline postprocess)
         {
             // The previous base pipeline is recycled before being replaced. Passing null clears
-            // slot 0 and the bloom handle.
-            if (_postprocessQueues[0].postProcess != null)
+            // the base slot and the bloom handle.
+            if (_postprocessBase.postProcess != null)
             {
-                _postprocessQueues[0].postProcess.Recycle();
+                _postprocessBase.postProcess.Recycle();
             }
 
-            _postprocessQueues[0].postProcess = postprocess;
+            _postprocessBase.postProcess = postprocess;
             if (postprocess == null)
             {
                 _bloomStrengthHandle = -1;
@@ -1355,19 +1377,19 @@ namespace Engine.Scene
             }
 
             _bloomStrengthHandle = postprocess.GetParameterHandleByName("BloomStrength");
-            _postprocessQueues[0].ppInputHandle =
+            _postprocessBase.ppInputHandle =
                 postprocess.GetParameterHandleByName(PostProcessSystem.POSTPROCESS_STDINPUT);
-            Debug.Assert(_postprocessQueues[0].ppInputHandle >= 0);
+            Debug.Assert(_postprocessBase.ppInputHandle >= 0);
 
-            _postprocessQueues[0].ppOutputHandle =
+            _postprocessBase.ppOutputHandle =
                 postprocess.GetRenderTargetHandleByName(PostProcessSystem.POSTPROCESS_STDOUTPUT);
-            Debug.Assert(_postprocessQueues[0].ppOutputHandle >= 0);
+            Debug.Assert(_postprocessBase.ppOutputHandle >= 0);
 
-            _postprocessQueues[0].ppInputPBufferHandle =
+            _postprocessBase.ppInputPBufferHandle =
                 postprocess.GetParameterHandleByName(PostProcessSystem.POSTPROCESS_STDINPUTPBUFFER);
-            _postprocessQueues[0].ppScreenDepthBufferHandle =
+            _postprocessBase.ppScreenDepthBufferHandle =
                 postprocess.GetParameterHandleByName(PostProcessSystem.POSTPROCESS_STDSCREENDEPTHBUFFER);
-            _postprocessQueues[0].ppScreenDepthFactorHandle =
+            _postprocessBase.ppScreenDepthFactorHandle =
                 postprocess.GetParameterHandleByName(PostProcessSystem.POSTPROCESS_STDSCREENDEPTHFACTOR);
         }
         
@@ -1376,7 +1398,7 @@ namespace Engine.Scene
         /// </summary>
         public PostProcessPipeline GetPostProcessPipeline()
         {
-            return _postprocessQueues[0].postProcess;
+            return _postprocessBase.postProcess;
         }
 
         /// <summary>
@@ -1933,7 +1955,7 @@ namespace Engine.Scene
 
             // The second pass blurs vertically from temp back into source, so the blurred result
             // ends up in the source target.
-            GaussianBlur.CalGaussianOffsets(source.Width, offsets[blurLevel], filterSize);
+            GaussianBlur.CalGaussianOffsets(source.Height, offsets[blurLevel], filterSize);
             for (int i = 0; i < filterSize; i++)
             {
                 sampleOffsets[blurLevel][i].Y = offsets[blurLevel][i];

@@ -4,9 +4,7 @@ using com.talrerex.HurricaneXOL.Engine;
 namespace Engine.Scene.Actor
 {
     /// <summary>
-    /// A single instance keeps THREAD_NUM workers alive for the program's lifetime. MultiExecute
-    /// must run on the thread that first touched Instance, because that thread owns every
-    /// startmutex.
+    /// A single instance keeps THREAD_NUM workers alive for the program's lifetime.
     /// </summary>
     public class UpdateTaskThreadManager
     {
@@ -20,20 +18,14 @@ namespace Engine.Scene.Actor
             public float deltaTime;
             public ViewState viewState;
             /// <summary>
-            /// Mutexes are owned per thread, so each one must be released by the thread that took
-            /// it. The worker holds AllreadyStartmutex until it owns endmutex, so the main thread
-            /// cannot wait on endmutex before this frame's work has claimed it.
+            /// The main thread sets startmutex to start a frame and waits on endmutex. Events, not
+            /// mutexes: a mutex released by one thread could be taken back by the same thread
+            /// before the worker woke, and MultiExecute then returned before the tasks had run.
             /// </summary>
             public void StartUpdateTask()      //保证不获得false
             {
-                AllreadyStartmutex.WaitOne();
-                // Blocks until the main thread releases startmutex. Releasing it at once lets the
-                // main thread take it back and park this worker again.
                 while (startmutex.WaitOne())    //主线程通知开始获取
                 {
-                    startmutex.ReleaseMutex();//重新获得回主线程
-                    endmutex.WaitOne();             //线程系那个阻塞
-                    AllreadyStartmutex.ReleaseMutex(); //线程已经阻塞，通知主线程分配任务
                     //开始执行任务
                     for (int i = startindex; i < endindex; i++)
                     {
@@ -43,20 +35,11 @@ namespace Engine.Scene.Actor
                         }
                         thetasks[i].DoExecute(deltaTime, viewState);
                     }
-                    endmutex.ReleaseMutex();           //通知主线程退出
-                    // The main thread releases WaitEndmutex only after retaking startmutex, so the
-                    // loop cannot run the same frame twice.
-                    WaitEndmutex.WaitOne();            //让主线程获得
-                    WaitEndmutex.ReleaseMutex();
-                    // Retaken before looping so the next frame begins in the same ownership state
-                    // as the first.
-                    AllreadyStartmutex.WaitOne();          //开始释放
+                    endmutex.Set();           //通知主线程退出
                 }
             }
-            public Mutex startmutex = new Mutex();     //开始线程锁
-            public Mutex endmutex = new Mutex();       //线程锁
-            public Mutex AllreadyStartmutex = new Mutex();      //准备阻塞
-            public Mutex WaitEndmutex = new Mutex();      //等待阻塞
+            public AutoResetEvent startmutex = new AutoResetEvent(false);     //开始线程锁
+            public AutoResetEvent endmutex = new AutoResetEvent(false);       //线程锁
         };
         private readonly uint THREAD_NUM = 3;               //线程个数
         private Thread[] _threads;
@@ -78,14 +61,11 @@ namespace Engine.Scene.Actor
                 _threads[i] = new Thread(_tts[i].StartUpdateTask);
                 _threads[i].Priority = System.Threading.ThreadPriority.AboveNormal;
                 _threads[i].Name = string.Format("SceneUpdateID{0}", i);
-                // Owning startmutex before Start makes each worker block on its first WaitOne
-                // until MultiExecute releases it.
-                _tts[i].startmutex.WaitOne();       //先把线程都阻塞掉
                 _threads[i].Start();                //start the thread
             }
         }
         /// <summary>
-        /// The workers wait on their start mutex for good; as background threads they no longer
+        /// The workers wait on their start event for good; as background threads they no longer
         /// keep the process alive and end with it.
         /// </summary>
         public void ReleaseAllThread()
@@ -109,26 +89,11 @@ namespace Engine.Scene.Actor
                     _tts[i].startindex = i * thetasks.Count / _threads.Length;
                     _tts[i].endindex = (i + 1) * thetasks.Count / _threads.Length;
                     _tts[i].thetasks = thetasks;         //传入任务
-                    // Held by the main thread for the whole frame so a finished worker waits at
-                    // WaitEndmutex instead of looping.
-                    _tts[i].WaitEndmutex.WaitOne();      //保证之前的线程已经执行结束
-                    _tts[i].startmutex.ReleaseMutex();    //线程获得通知，开始运行
-                }
-                // Returns only once each worker owns its endmutex, so the waits below cover this
-                // frame's tasks.
-                for (int i = 0; i < _threads.Length; i++)
-                {
-                    _tts[i].AllreadyStartmutex.WaitOne();  //通知线程已经开始，进入内部线程回调
-                    _tts[i].AllreadyStartmutex.ReleaseMutex();
+                    _tts[i].startmutex.Set();    //线程获得通知，开始运行
                 }
                 for (int i = 0; i < _threads.Length; i++)
                 {
                     _tts[i].endmutex.WaitOne();
-                    _tts[i].endmutex.ReleaseMutex();
-                    // startmutex must be owned again before WaitEndmutex is released, or the
-                    // worker would loop straight into another run.
-                    _tts[i].startmutex.WaitOne();           //让线程继续阻塞 线程都获取true
-                    _tts[i].WaitEndmutex.ReleaseMutex();      //这两个之间不能有任何代码 T->F
                 }
                 return;
             }

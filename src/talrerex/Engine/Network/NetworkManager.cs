@@ -346,17 +346,15 @@ namespace talrerex.Engine.Network {
         }
 
         /// <summary>
-        /// Subscribers are told about the leave, but the gamer stays in the local and remote lists.
+        /// Subscribers are told about the leave, then the gamer leaves the local or remote list.
         /// </summary>
         void GamerLeftEventHandler(object sender, GamerLeftEventArgs e) {
             // call handlers
             if (GamerLeft != null) {
                 GamerLeft(sender, e);
             }
-            for (var i = 0; i < _localPlayers.Count; i++) {
-                var id = _localPlayers[i].Gamer.Id;
-                var otr = e.Gamer.Id;
-            }
+            _localPlayers.RemoveAll(local => local.Gamer == e.Gamer);
+            _remotePlayers.RemoveAll(remote => remote.Peer == e.Gamer);
         }
 
         void HostChangedEventHandler(object sender, HostChangedEventArgs e) {

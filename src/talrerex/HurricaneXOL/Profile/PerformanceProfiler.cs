@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
 
 namespace com.talrerex.HurricaneXOL.Profile
 {
@@ -23,9 +20,6 @@ namespace com.talrerex.HurricaneXOL.Profile
         private int _clippedSfxActors;
 
         public static PerformanceProfiler DefaultInstance => _defaultInstance;
-
-        /// <summary>How many SFX actors have been culled by the view.</summary>
-        public int ClippedSfxActorCount => _clippedSfxActors;
 
         public void BeginProfileElement(int processorType, int hardwareCategory, string name)
         {
@@ -57,17 +51,6 @@ namespace com.talrerex.HurricaneXOL.Profile
                 long total;
                 _totals.TryGetValue(element.Key, out total);
                 _totals[element.Key] = total + _clock.ElapsedTicks - element.Value;
-            }
-        }
-
-        /// <summary>Time spent in the closed elements of that name.</summary>
-        public TimeSpan GetTotalTime(string name)
-        {
-            lock (_lock)
-            {
-                long ticks;
-                _totals.TryGetValue(name, out ticks);
-                return TimeSpan.FromSeconds((double)ticks / Stopwatch.Frequency);
             }
         }
 
