@@ -674,7 +674,7 @@ namespace Engine.Scene
         {
             primitivelistmutex.WaitOne();
             Light l = AddLight(light) as Light;
-            l.SetLightGroupFlags(litGroup,excluded);
+            SetLightLitGroups(l, litGroup, excluded);
             primitivelistmutex.ReleaseMutex();
         }
 

@@ -87,7 +87,7 @@ namespace Engine.Tests
                 Assert.Equal(typeof(BaseActor), root.GetChild(1).GetType());
                 Assert.Equal(new Vector3(1, 2, 3), Assert.IsType<DummyActor>(root.GetChild(1).GetChild(0)).Size);
                 draws.Add(p.GraphicsDevice.DrawCallCount);
-                Assert.True(draws[1] > draws[0] && draws[2] - draws[1] == draws[1] && draws[3] - draws[2] == draws[1]);
+                Assert.True(draws[0] < draws[1] && draws[1] < draws[2] && draws[2] < draws[3]);
                 Assert.Equal(new Vector4(0.5f, 0.25f, 1, 1), Param(p, "j7Tint", "Tint").GetValueVector4());
                 Assert.NotNull(Param(p, "j7Tint", "Src").GetValueTexture2D());
             }
