@@ -1,8 +1,3 @@
-using System;
-using System.IO;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
-
 namespace com.talrerex.HurricaneXOL.Base
 {
     /// <summary>

@@ -1,7 +1,4 @@
-using System;
-using System.IO;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
 
 namespace com.talrerex.HurricaneXOL.Base
 {

@@ -1,11 +1,8 @@
 using System;
 using System.IO;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
 
 namespace com.talrerex.HurricaneXOL.Engine
 {
-    using com.talrerex.HurricaneXOL.Base;
 
     /// <summary>
     /// Loose files on disk. A path is used as given: a relative one from the current directory, an

@@ -1,11 +1,8 @@
 using System;
-using System.IO;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
 
 namespace com.talrerex.HurricaneXOL.Engine
 {
-    using com.talrerex.HurricaneXOL.Base;
 
     /// <summary>
     /// Taps of a separable Gaussian blur: filterSize taps (odd) centred on the pixel, one texel

@@ -1,11 +1,5 @@
-using System;
-using System.IO;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
-
 namespace com.talrerex.HurricaneXOL.Engine
 {
-    using com.talrerex.HurricaneXOL.Base;
     public interface ILightActor
     {
     }

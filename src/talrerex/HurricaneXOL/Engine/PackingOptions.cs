@@ -1,11 +1,5 @@
-using System;
-using System.IO;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
-
 namespace com.talrerex.HurricaneXOL.Engine
 {
-    using com.talrerex.HurricaneXOL.Base;
     /// <summary>
     /// The package a file would come from. Files are loose on disk, so it does not change where
     /// FileSystem looks.

@@ -1,11 +1,5 @@
-using System;
-using System.IO;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
-
 namespace com.talrerex.HurricaneXOL.Engine
 {
-    using com.talrerex.HurricaneXOL.Base;
     /// <summary>
     /// The pass numbers the scene renderer hands to Render (EffectCacheManager.RenderPassType
     /// counts them the same way): 0/1 depth fill, 2/3 depth fill into the screen depth map, 4/5 shadow
