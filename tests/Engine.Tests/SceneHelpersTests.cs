@@ -290,5 +290,26 @@ namespace Engine.Tests
                 Assert.Equal(Matrix.CreateTranslation(-10, 0, 1), bound);
             }
         }
+
+        [Fact]
+        public void TheLightmapCollectorKeepsEveryReferenceAndStartsAfreshOnANewCount()
+        {
+            LightmapReferenceCollector collector = new LightmapReferenceCollector();
+            collector.SetLightmapCount(2);
+            for (int i = 0; i < 6; i++)
+            {
+                collector.AddIndex(1, 10 + i);
+            }
+            collector.AddIndex(0, 7);
+
+            Assert.Equal(6, collector.GetLightmapReferenceCount(1));
+            Assert.Equal(15, collector.GetLightmapReference(1, 5));
+            Assert.Equal(7, collector.GetLightmapReference(0, 0));
+
+            collector.SetLightmapCount(20);
+            Assert.Equal(20, collector.LightMapCount);
+            Assert.Equal(0, collector.GetLightmapReferenceCount(1));
+            Assert.Equal(0, collector.GetLightmapReferenceCount(19));
+        }
     }
 }

@@ -132,7 +132,6 @@ namespace Engine.Tests
         {
             using (TestWorld world = new TestWorld())
             {
-                TestAssets.AddVertexBuffers(world, 64);
                 string small = TestAssets.StaticMesh(world, "sm_small", null, "", true);
                 A3DFile large = A3DWriter.NewFile();
                 A3DWriter.AddNode(large, "Root", -1, -1, 0, 1, Vector3.Zero, Quaternion.Identity, Vector3.One);

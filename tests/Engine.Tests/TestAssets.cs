@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Engine.Base;
-using Engine.Device;
 using Microsoft.Xna.Framework;
 
 namespace Engine.Tests
@@ -90,21 +89,6 @@ namespace Engine.Tests
                 }
             }
             return name;
-        }
-
-        /// <summary>
-        /// Gives the world's settings static vertex buffers of these strides (the shipped settings
-        /// have one of stride 32; an instanced quad needs 64). Call before Run.
-        /// </summary>
-        public static void AddVertexBuffers(TestWorld world, params int[] strides)
-        {
-            Settings settings = Settings.Load(world.PathOf(Program.SettingsFile));
-            foreach (int stride in strides)
-            {
-                settings.StaticVertexBufferManager.Buffers = A3DWriter.Append(settings.StaticVertexBufferManager.Buffers,
-                    new Settings.StaticVertexBufferDesc(1024 * 1024, stride, 1));
-            }
-            settings.Save(world.PathOf(Program.SettingsFile));
         }
     }
 }
