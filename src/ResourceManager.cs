@@ -159,7 +159,7 @@ namespace Engine
             {
                 //磁盘上存储的是dds格式的文件
                 //可移处的格式有.dds。我们读取的图片格式只有dds一种
-                // Path only splits a folder at '\' on Windows, so "Hint\Instruction.dds" needs '/'.
+                // Names keep the separator they are written with; Path only splits a folder at '\' on Windows.
                 string filename = name.Replace('\\', '/');
                 try
                 {
@@ -206,7 +206,7 @@ namespace Engine
             {
                 //磁盘上存储的是dds格式的文件
                 //可移处的格式有.dds。我们读取的图片格式只有dds一种
-                string filename = name;
+                string filename = name.Replace('\\', '/');
                 // Unlike the 2D path this load is not wrapped in a try, so a missing cube texture
                 // throws to the caller.
                 TextureCube texture =
@@ -238,7 +238,7 @@ namespace Engine
             {
                 //磁盘上存储的是dds格式的文件
                 //可移处的格式有.dds。我们读取的图片格式只有dds一种
-				string filename = name;
+				string filename = name.Replace('\\', '/');
                 Texture3D texture =
                     _contentManager.Load<Texture3D>(Path.GetDirectoryName(filename) + "/" + Path.GetFileNameWithoutExtension(filename));
                 //测试资源                

@@ -53,7 +53,7 @@ namespace Microsoft.Xna.Framework.Content
             {
                 string file = FindFile(key);
                 if (file == null)
-                    throw new ContentLoadException(string.Format("File not found: {0}.* in {1}", key, Path.GetFullPath(RootDirectory)));
+                    throw new ContentLoadException(string.Format("File not found: {0}.* in {1}", key, Path.Combine(Directory.GetCurrentDirectory(), RootDirectory)));
                 asset = Create(typeof(T), file);
                 _loaded.Add(key, asset);
             }

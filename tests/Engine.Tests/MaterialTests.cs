@@ -188,9 +188,16 @@ namespace Engine.Tests
                 Settings settings = Settings.Load(Program.SettingsFile);
                 settings.controllerType = EngineX.ControllerType.Keyboard1;
                 settings.Save(Program.SettingsFile);
+                // A material naming the hint texture gets the controller's one too.
+                string name = TestAssets.StaticMesh(world, "j10_hint", null, "", false, "J10Hint");
+                world.Write("data/models/j10_hint_mtl.mtl", "<material effect=\"J10Hint\"><DiffuseMap value=\"Hint\\Instruction.dds\"/></material>");
+                TestAssets.AddEffect(world, "J10Hint_" + (DiffuseMap | Fog), TestAssets.MaterialDeclarations);
+                SceneWriter scene = new SceneWriter { FogEnable = true };
+                scene.Actors.Add(SceneWriter.Renderable("hint", "StaticMesh", name, Matrix.CreateTranslation(5, 0, 2)));
+                world.Write("data/scenes/j10hint.scene", scene.ToBytes());
                 try
                 {
-                    world.Run(null, 1, p =>
+                    TestProgram run = world.Run(world.PathOf("data/scenes/j10hint.scene"), 1, p =>
                     {
                         Assert.Same(p.Content.Load<Texture2D>("Hint/Instruction_kb1"), p.ResourceManager.GetTextureByName(@"Hint\Instruction.dds"));
                         for (int type = 0; type < suffixes.Length; type++)
@@ -200,6 +207,8 @@ namespace Engine.Tests
                             Assert.Same(p.Content.Load<Texture2D>("Hint/Instruction" + suffixes[type]), p.ResourceManager.GetTextureByName(@"Hint\Instruction.dds"));
                         }
                     });
+                    Assert.Same(run.Content.Load<Texture2D>("Hint/Instruction_kb1"),
+                        run.DeviceManager.EffectManager.GetEffectByName("J10Hint_" + (DiffuseMap | Fog)).GetParameterBySemantic("DiffuseMap").GetValueTexture2D());
                 }
                 finally
                 {

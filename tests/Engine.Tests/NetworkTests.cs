@@ -116,6 +116,26 @@ namespace Engine.Tests
         }
 
         [Fact]
+        public void APeerIsToldWhenTheHostEndsTheSession()
+        {
+            NetworkManager<Player>.ShowSignIn();
+            NetworkManager<Player> host = Manager(), guest = Manager();
+            int ended = 0;
+            guest.SessionEnded += (s, e) => ended++;
+            host.CreateSessionAsHost();
+            host.Update();
+            guest.FindSession(4);
+            guest.Update();
+            guest.JoinSession();
+            guest.Update();
+
+            host.Abort();
+            guest.Update();
+            guest.Update();
+            Assert.Equal(1, ended);
+        }
+
+        [Fact]
         public void AsyncStatesGoFromFindToListingToJoinedAndResetClearsThem()
         {
             NetworkManager<Player>.ShowSignIn();

@@ -233,8 +233,13 @@ namespace Engine.Tests
                 SceneWriter scene = new SceneWriter { Version = 1.12f, LightmapName = "j7lm" };
                 scene.Lightmaps.Add("lm0.dds");
                 scene.AddPrimitive("StaticMesh", mesh, Matrix.CreateTranslation(0, 0, 2));
+                SceneWriter missing = new SceneWriter { Version = 1.12f, LightmapName = "j7lm" };
+                missing.Lightmaps.Add("gone.dds");
+                string gone = Write(world, "gone", missing), error = null;
 
-                TestProgram p = world.Run(Write(world, "lightmap", scene), 1);
+                TestProgram p = world.Run(Write(world, "lightmap", scene), 1, q => q.Engine.LoadSceneFromFile(gone, out error));
+
+                Assert.Contains("File not found: data/lightmaps/j7lm/gone.* in", error);
 
                 Texture2D lightmap = p.Engine.GetCurrentSceneState().lightmapRepository.GetLightmap(0);
                 Assert.NotNull(lightmap);

@@ -222,8 +222,6 @@ namespace Engine.Tests
             using (TestWorld world = new TestWorld())
             {
                 string name = ArmMesh(world, "sm_bound");
-                world.Write("data/materials/Common/m_helper_1.mtl", "<material effect=\"TestHelper\" litable=\"false\"/>");
-                TestAssets.AddEffect(world, "TestHelper_0", TestAssets.MaterialDeclarations);
                 string scene = WriteScene(world, SceneWriter.Renderable("box", "StaticMesh", name, Matrix.Identity));
 
                 TestProgram program = world.Run(scene, 1, p =>

@@ -292,6 +292,13 @@ namespace talrerex.Engine.Network {
             _networkSession.HostChanged += HostChangedEventHandler;
             _networkSession.GameStarted += NetworkSession_GameStarted;
             _networkSession.GameEnded += NetworkSession_GameEnded;
+            _networkSession.SessionEnded += NetworkSession_SessionEnded;
+        }
+
+        void NetworkSession_SessionEnded(object sender, NetworkSessionEndedEventArgs e) {
+            if (SessionEnded != null) {
+                SessionEnded(sender, e);
+            }
         }
 
         void NetworkSession_GameEnded(object sender, GameEndedEventArgs e) {

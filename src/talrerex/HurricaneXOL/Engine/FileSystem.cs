@@ -9,7 +9,8 @@ namespace com.talrerex.HurricaneXOL.Engine
     /// absolute one as it is; '\' is taken as a separator. The package option names where a file
     /// would come from and does not change where it is looked up. The Get*Path methods give names
     /// in the same form, which ResourceManager and EffectManager hand to the ContentManager (as
-    /// asset names under its root) or back to this class.
+    /// asset names under its root) or back to this class; texture names keep their '\', as the
+    /// engine compares them, and are converted where the file is opened.
     /// </summary>
     public class FileSystem
     {
@@ -52,12 +53,12 @@ namespace com.talrerex.HurricaneXOL.Engine
 
         public string GetTexturePath(string name)
         {
-            return ToLocal(name);
+            return name;
         }
 
         public string GetTexturePathRelative(string name)
         {
-            return ToLocal(name);
+            return name;
         }
 
         private static string ToLocal(string path)
