@@ -246,9 +246,6 @@ namespace Engine.Scene
                     SFXNodeData nodeData = _nodeDatas[i];
                     SFXNode node = nodes[i];
 
-                    if (node.generateEndFrame > 0 && _lastFrame >= node.generateEndFrame)
-                        continue;
-
                     if (node.generateLimit > 0)
                     {
                         int count = _generateNumTrackPools[firstInstance.childGenTrackAddr].generateNum[childIndex];
@@ -759,13 +756,15 @@ namespace Engine.Scene
                     Debug.Assert(node.childNum > 0);
 
                     // childIndex counts only the children that have a generateLimit, in child
-                    // order. It must line up with the slots AllocGenNumAddr reserved from
-                    // trackChildNum.
-                    int childIndex = 0;
+                    // order, before any of them is skipped, so that it lines up with the slots
+                    // AllocGenNumAddr reserved from trackChildNum.
+                    int childIndex = -1;
                     for (int j = node.firstChild; j < node.firstChild + node.childNum; ++j)
                     {
                         SFXNode child = nodes[j];
                         SFXNodeUnique childUnique = nodesUnique[j];
+                        if (child.generateLimit > 0)
+                            childIndex++;
 
                         if (childUnique.active == false)
                             continue;
@@ -786,7 +785,6 @@ namespace Engine.Scene
                             generateNum = Math.Min(generateNum, child.generateLimit - count);
                             if (generateNum <= 0)
                             {
-                                childIndex++;
                                 continue;
                             }
                         }
@@ -815,7 +813,6 @@ namespace Engine.Scene
                             // The count is charged with the planned generateNum after the burst
                             // has been created.
                             _generateNumTrackPools[_instancePool[slotHandle].childGenTrackAddr].generateNum[childIndex] += generateNum;
-                            childIndex++;
                         }
 
                     }

@@ -321,6 +321,42 @@ namespace Engine.Tests
             }
         }
 
+        [Fact]
+        public void EachLimitedChildCountsItsOwnSpawnsAndTheEffectEndsWhenAllAreSpent()
+        {
+            using (TestWorld world = new TestWorld())
+            {
+                List<string> spawns = new List<string>();
+                List<bool> active = new List<bool>();
+                world.Run(EmptyScene(world), 1, p =>
+                {
+                    world.Write("data/sfx/limits.sfx", @"<root FPS='1'><node name='r'>
+  <node name='early' generate_duration='2' generate_limit='1' generate_life_min='1' generate_life_max='1' generate_interval='1'/>
+  <node name='late' generate_start_frame='3' generate_limit='1' generate_life_min='1' generate_life_max='1' generate_interval='1'/>
+  <node name='pulse' generate_limit='2' generate_life_min='1' generate_life_max='1' generate_interval='4'/>
+</node></root>");
+                    SFXActor actor = Spawn(p, "limits", Matrix.Identity);
+                    for (int i = 1; i <= 3; i++)
+                    {
+                        EngineExtesion.SetRPC(actor.Instance, i, (int age, ref SFXNodeInstance n, SFXSystem s) =>
+                        {
+                            if (age == 0)
+                                spawns.Add(s.GetNodes()[n.nodeIndex].nodeName + n.activateFrame);
+                        });
+                    }
+                    actor.Activate();
+                    for (int i = 0; i < 7; i++)
+                    {
+                        actor.Instance.Update(1.0f, new ViewState());
+                        active.Add(actor.IsActive);
+                    }
+                });
+                // Every child lives one frame; once the last of pulse's two is gone the effect is spent.
+                Assert.Equal(new[] { "early0", "pulse0", "late3", "pulse4" }, spawns.ToArray());
+                Assert.Equal(new[] { true, true, true, true, false, false, false }, active.ToArray());
+            }
+        }
+
         /// <summary>
         /// A particle system from action lines "Type[@start] data", as a .sfx particlesystem
         /// describes them; its actions look data names up in the given table.
