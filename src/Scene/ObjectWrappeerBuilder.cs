@@ -90,6 +90,10 @@ namespace Engine.Scene
 			getMethIL.Emit(OpCodes.Ldfld, eleFB);
 			getMethIL.Emit(OpCodes.Ldstr, key);
 			getMethIL.EmitCall(OpCodes.Callvirt, getMI, null);
+			if (val.GetType().IsValueType)
+			{
+				getMethIL.Emit(OpCodes.Unbox_Any, val.GetType());
+			}
 			getMethIL.Emit(OpCodes.Ret);
 
 			propIntItem.SetGetMethod(getMethodBld);
@@ -109,6 +113,10 @@ namespace Engine.Scene
 			getMethIL.Emit(OpCodes.Ldfld, prevSetFB);
 			getMethIL.Emit(OpCodes.Ldstr, key);
 			getMethIL.Emit(OpCodes.Ldarg_1);
+			if (val.GetType().IsValueType)
+			{
+				getMethIL.Emit(OpCodes.Box, val.GetType());
+			}
 			getMethIL.Emit(OpCodes.Call, prevSet.GetType().GetMethod("Invoke"));
 			getMethIL.Emit(OpCodes.Brfalse, retLabel);
 
@@ -119,6 +127,10 @@ namespace Engine.Scene
 			getMethIL.Emit(OpCodes.Ldfld, eleFB);
 			getMethIL.Emit(OpCodes.Ldstr, key);
 			getMethIL.Emit(OpCodes.Ldarg_1);
+			if (val.GetType().IsValueType)
+			{
+				getMethIL.Emit(OpCodes.Box, val.GetType());
+			}
 			getMethIL.EmitCall(OpCodes.Callvirt, setMI, null);
 			
 
@@ -126,6 +138,10 @@ namespace Engine.Scene
 			getMethIL.Emit(OpCodes.Ldfld, postSetFB);
 			getMethIL.Emit(OpCodes.Ldstr, key);
 			getMethIL.Emit(OpCodes.Ldarg_1);
+			if (val.GetType().IsValueType)
+			{
+				getMethIL.Emit(OpCodes.Box, val.GetType());
+			}
 			getMethIL.Emit(OpCodes.Call, postSet.GetType().GetMethod("Invoke"));
 
 			getMethIL.MarkLabel(retLabel);

@@ -168,15 +168,24 @@ namespace Engine.Tests
             }
         }
 
+        /// <summary>A container that keeps its entries as given, value types boxed.</summary>
+        private class Bag : Dictionary<string, object>, IPropertyContainer
+        {
+            public IEnumerable<string> PropertyNames
+            {
+                get { return Keys; }
+            }
+        }
+
         [Fact]
-        public void WrapperPropertiesReadAndWriteThePostProcessBagThroughTheCallbacks()
+        public void WrapperPropertiesReadAndWriteTheContainersEntriesThroughTheCallbacks()
         {
             PostProcess bloom = new PostProcess("Bloom");
             bloom["Strength"] = "0.5";
             List<string> calls = new List<string>();
-            object wrapper = ObjectWrappeerBuilder.Build(bloom,
-                (name, value) => { calls.Add("pre " + name + "=" + value); return (string)value != "refused"; },
-                (name, value) => calls.Add("post " + name + "=" + value));
+            ObjectWrappeerBuilder.PrevSet prevSet = (name, value) => { calls.Add("pre " + name + "=" + value); return !"refused".Equals(value); };
+            ObjectWrappeerBuilder.PostSet postSet = (name, value) => calls.Add("post " + name + "=" + value);
+            object wrapper = ObjectWrappeerBuilder.Build(bloom, prevSet, postSet);
             System.Reflection.PropertyInfo strength = wrapper.GetType().GetProperty("Strength");
 
             Assert.Equal(typeof(string), strength.PropertyType);
@@ -187,6 +196,21 @@ namespace Engine.Tests
             Assert.Equal("0.75", bloom["Strength"]);
             Assert.Equal("0.75", strength.GetValue(wrapper));
             Assert.Equal(new[] { "pre Strength=0.75", "post Strength=0.75", "pre Strength=refused" }, calls);
+
+            Bag numbers = new Bag { { "Radius", 1.5f }, { "Passes", 3 } };
+            object numberWrapper = ObjectWrappeerBuilder.Build(numbers, prevSet, postSet);
+            System.Reflection.PropertyInfo radius = numberWrapper.GetType().GetProperty("Radius");
+            System.Reflection.PropertyInfo passes = numberWrapper.GetType().GetProperty("Passes");
+
+            Assert.Equal(typeof(float), radius.PropertyType);
+            Assert.Equal(1.5f, radius.GetValue(numberWrapper));
+            Assert.Equal(3, passes.GetValue(numberWrapper));
+            radius.SetValue(numberWrapper, 4f);
+            passes.SetValue(numberWrapper, 7);
+
+            Assert.Equal(4f, numbers["Radius"]);
+            Assert.Equal(7, passes.GetValue(numberWrapper));
+            Assert.Equal(new[] { "pre Radius=4", "post Radius=4", "pre Passes=7", "post Passes=7" }, calls.GetRange(3, 4));
         }
 
         private static void AssertNear(Vector3 expected, Vector3 actual)
