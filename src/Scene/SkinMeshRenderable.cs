@@ -418,7 +418,7 @@ namespace Engine.Scene
                 }
                 else
                 {
-                    mtl = (Material2)(submesh.mtl);
+                    mtl = _data.lods[0].GetMaterial(submesh.meshname, AlternativeIdx);
                 }
                 // A submesh's main material and its additional passes are filtered independently,
                 // so an additional pass can still be queued when the main material is rejected.

@@ -421,7 +421,7 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
         // without an entry stay null.
         data.alternativeMtls[ stralt ] = new Material2[ data.meshData.subMeshes.Count ];
 
-        XmlNodeList materials = mtlRoot.SelectNodes( "node" );
+        XmlNodeList materials = altMtl.SelectNodes( "node" );
         for( int i = 0; i < materials.Count; ++i )
         {
           string nodename = Utility.GetStringAttribute( materials[ i ], "name" );

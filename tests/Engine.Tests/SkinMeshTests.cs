@@ -104,7 +104,8 @@ namespace Engine.Tests
         /// "still" (Arm at 0), "raise" (Arm 0..90 degrees in one second), "turn" (Root at 90, Arm
         /// 0..90), "poses" (pose samples 0 plain/mirrored at 0/0 degrees, 1 at 90/-90), the
         /// skeleton definition (Root in part "body", Arm in "arm"), the materials and the .rdb
-        /// "name" of a two-link model on node "Body" with the given tracks.
+        /// "name" of a two-link model on node "Body" with the given tracks and an alternative
+        /// "other" that draws "Body" with the SkinOther material.
         /// </summary>
         private static void WriteSkin(TestWorld world, string name, string tracks)
         {
@@ -121,6 +122,7 @@ namespace Engine.Tests
             TestAssets.WriteModel(world, "data/skin/" + name + ".a3d", Model("Body", 2, "skin"));
             world.Write("data/renderables/SkinMesh/" + name + ".rdb",
                 "<root type=\"SkinMesh\" model=\"data/skin/" + name + ".a3d\"><bound><aabb max=\"3,3,3\" min=\"-3,-3,-3\"/><sphere radius=\"5\" center=\"0,0,0\"/></bound>" +
+                "<alternativeNodes><alternative name=\"other\"><node name=\"Body\" mtl=\"data/skin/other\"/></alternative></alternativeNodes>" +
                 "<animation skeleton_def=\"data/skin/def\">" + tracks + "</animation></root>");
         }
 
@@ -312,6 +314,31 @@ namespace Engine.Tests
 
                 Assert.True(draws[2] - draws[1] > draws[1] - draws[0]);
                 Assert.Equal(draws[1] - draws[0], draws[4] - draws[3]);
+            }
+        }
+
+        [Fact]
+        public void TheAlternativeNamedByAlternativeIdxDrawsItsOwnMaterialInsteadOfTheBaseOne()
+        {
+            using (TestWorld world = new TestWorld())
+            {
+                WriteSkin(world, "skinalt", "<track id=\"still\" skeleton=\"data/skin/still.a3d\" play=\"forward_loop\"/>");
+                StdEffect skin = null, other = null;
+
+                RunHero(world, "skinalt", 3, (p, hero, n) =>
+                {
+                    if (n == 2)
+                    {
+                        skin = p.DeviceManager.EffectManager.GetEffectByName("SkinTest_1");
+                        other = p.DeviceManager.EffectManager.GetEffectByName("SkinOther_1");
+                        Assert.Equal(2, skin.GetParameterBySemantic("SkinLinkNum").GetValueInt32());
+                        skin.GetParameterBySemantic("SkinLinkNum").SetValue(0);
+                        hero.AlternativeIdx = "other";
+                    }
+                });
+
+                Assert.Equal(0, skin.GetParameterBySemantic("SkinLinkNum").GetValueInt32());
+                Assert.Equal(2, other.GetParameterBySemantic("SkinLinkNum").GetValueInt32());
             }
         }
 
