@@ -11,7 +11,7 @@ namespace Engine.Base
     {
         private static readonly FastFunctions _instance = new FastFunctions();
 
-        public static FastFunctions Instance => _instance;
+        public static FastFunctions Instance { get { return _instance; } }
 
         /// <summary>Uniform in [0, 1).</summary>
         public float FastRand()
@@ -49,6 +49,6 @@ namespace Engine.Base
             return (float)(sigma * Math.Sqrt(-2.0 * Math.Log(u1)) * Math.Cos(2.0 * Math.PI * u2));
         }
 
-        public Random Rand => Random.Shared;
+        public Random Rand { get { return Random.Shared; } }
     }
 }

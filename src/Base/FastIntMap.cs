@@ -41,7 +41,7 @@ namespace Engine.Base
             return true;
         }
 
-        public int Count => _values.Count;
+        public int Count { get { return _values.Count; } }
 
         public T GetData(int index)
         {

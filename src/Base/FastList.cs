@@ -18,8 +18,8 @@ namespace Engine.Base
             _growBy = growBy;
         }
 
-        public T[] Data => _data;
-        public int Count => _count;
+        public T[] Data { get { return _data; } }
+        public int Count { get { return _count; } }
 
         public void Add(T item)
         {

@@ -23,7 +23,7 @@ namespace Engine.Base
         [ThreadStatic]
         private static Stack<long> _ticks;
 
-        public static Log Instance => _instance;
+        public static Log Instance { get { return _instance; } }
 
         public void Info(string format, params object[] args)
         {

@@ -42,7 +42,7 @@ namespace Engine.Base
             return _objects[index];
         }
 
-        public int CurrentUsage => _used;
+        public int CurrentUsage { get { return _used; } }
 
         public void Reset()
         {

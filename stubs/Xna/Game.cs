@@ -3,7 +3,6 @@
 // then ticks Update and Draw at a fixed step of 1/60 s, about 60 times a second, until Exit();
 // Ctrl+C stands for closing the window.
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using Microsoft.Xna.Framework.Content;
@@ -158,12 +157,10 @@ namespace Microsoft.Xna.Framework
 
     public class GameTime
     {
-        private readonly TimeSpan _totalGameTime;
         private readonly TimeSpan _elapsedGameTime;
 
         public GameTime(TimeSpan totalGameTime, TimeSpan elapsedGameTime)
         {
-            _totalGameTime = totalGameTime;
             _elapsedGameTime = elapsedGameTime;
         }
 
@@ -172,32 +169,16 @@ namespace Microsoft.Xna.Framework
             get { return _elapsedGameTime; }
         }
 
-        public TimeSpan TotalGameTime
-        {
-            get { return _totalGameTime; }
-        }
     }
 
     public class GameServiceContainer : IServiceProvider
     {
-        private readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
-
         /// <summary>
-        /// Throws ArgumentException when a provider for the type is already there.
-        /// </summary>
-        public void AddService(Type type, object provider)
-        {
-            _services.Add(type, provider);
-        }
-
-        /// <summary>
-        /// The provider added for the type, or null.
+        /// No provider is ever added, so there is none to give.
         /// </summary>
         public object GetService(Type type)
         {
-            object provider;
-            _services.TryGetValue(type, out provider);
-            return provider;
+            return null;
         }
     }
 

@@ -264,8 +264,8 @@ namespace Microsoft.Xna.Framework.Graphics
     }
 
     /// <summary>
-    /// Keeps every state set on it and draws nothing. DrawCallCount, PrimitiveCount, ClearCount,
-    /// LastClearColor and PresentCount are stand-in extras (not in XNA) so that a caller can see
+    /// Keeps every state set on it and draws nothing. DrawCallCount, PrimitiveCount, ClearCount and
+    /// LastClearColor are stand-in extras (not in XNA) so that a caller can see
     /// what a frame would have drawn.
     /// </summary>
     public class GraphicsDevice : IDisposable
@@ -301,7 +301,6 @@ namespace Microsoft.Xna.Framework.Graphics
         public int PrimitiveCount { get; private set; }
         public int ClearCount { get; private set; }
         public Color LastClearColor { get; private set; }
-        public int PresentCount { get; private set; }
 
         public void Clear(ClearOptions options, Color color, float depth, int stencil)
         {
@@ -333,7 +332,6 @@ namespace Microsoft.Xna.Framework.Graphics
 
         public void Present()
         {
-            PresentCount++;
         }
 
         /// <summary>
@@ -350,11 +348,6 @@ namespace Microsoft.Xna.Framework.Graphics
                 else
                     ResetViewport(renderTarget.Width, renderTarget.Height);
             }
-        }
-
-        public RenderTarget GetRenderTarget(int renderTargetIndex)
-        {
-            return _renderTargets[renderTargetIndex];
         }
 
         public void Dispose()

@@ -116,14 +116,11 @@ namespace Microsoft.Xna.Framework.Graphics
         public void SetValue(string value) { _object = value; }
         public void SetValue(Texture value) { _object = value; }
 
-        public bool GetValueBoolean() { return GetArray<float>(1)[0] != 0f; }
         public int GetValueInt32() { return (int)GetArray<float>(1)[0]; }
         public float GetValueSingle() { return GetArray<float>(1)[0]; }
-        public float[] GetValueSingleArray(int count) { return GetArray<float>(count); }
         public Vector4 GetValueVector4() { return GetArray<Vector4>(1)[0]; }
         public Vector4[] GetValueVector4Array(int count) { return GetArray<Vector4>(count); }
         public Matrix GetValueMatrix() { return GetArray<Matrix>(1)[0]; }
-        public Matrix[] GetValueMatrixArray(int count) { return GetArray<Matrix>(count); }
         public Texture2D GetValueTexture2D() { return _object as Texture2D; }
 
         internal EffectParameter Clone()

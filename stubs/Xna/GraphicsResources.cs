@@ -106,7 +106,7 @@ namespace Microsoft.Xna.Framework.Graphics
         }
     }
 
-    /// <summary>Copies structs in and out of the byte store of a vertex or index buffer.</summary>
+    /// <summary>Copies structs into the byte store of a vertex or index buffer.</summary>
     internal static class BufferBytes
     {
         /// <summary>Element i goes to offsetInBytes + i * stride; a stride of 0 packs the elements.</summary>
@@ -119,14 +119,6 @@ namespace Microsoft.Xna.Framework.Graphics
                 stride = size;
             for (int i = 0; i < elementCount; i++)
                 source.Slice(i * size, size).CopyTo(new Span<byte>(store, offsetInBytes + i * stride, size));
-        }
-
-        /// <summary>Fills data from the start of the store.</summary>
-        internal static void Read<T>(byte[] store, T[] data)
-            where T : struct
-        {
-            Span<byte> target = MemoryMarshal.AsBytes(new Span<T>(data));
-            new ReadOnlySpan<byte>(store, 0, target.Length).CopyTo(target);
         }
     }
 
@@ -155,21 +147,11 @@ namespace Microsoft.Xna.Framework.Graphics
         {
             BufferBytes.Write(_bytes, offsetInBytes, data, startIndex, elementCount, vertexStride);
         }
-
-        public void GetData<T>(T[] data)
-            where T : struct
-        {
-            BufferBytes.Read(_bytes, data);
-        }
     }
 
     public class DynamicVertexBuffer : VertexBuffer
     {
         public DynamicVertexBuffer(GraphicsDevice graphicsDevice, int sizeInBytes, BufferUsage usage) : base(graphicsDevice, sizeInBytes, usage)
-        {
-        }
-
-        public DynamicVertexBuffer(GraphicsDevice graphicsDevice, Type vertexType, int elementCount, BufferUsage usage) : base(graphicsDevice, vertexType, elementCount, usage)
         {
         }
     }
@@ -192,12 +174,6 @@ namespace Microsoft.Xna.Framework.Graphics
             where T : struct
         {
             BufferBytes.Write(_bytes, offsetInBytes, data, startIndex, elementCount, 0);
-        }
-
-        public void GetData<T>(T[] data)
-            where T : struct
-        {
-            BufferBytes.Read(_bytes, data);
         }
     }
 

@@ -47,7 +47,11 @@ namespace Engine.Tests
             s.AddStaticLight("DirectionalLight", 1, SceneWriter.DirectionalLightData(-Vector3.UnitZ, Vector3.One));
             s.Actors.Add(SceneWriter.Renderable("box", "StaticMesh", mesh, Matrix.CreateTranslation(0, 0, 2))
                 .Add(SceneWriter.Light("lamp", "PointLight", SceneWriter.PointLightData(new Vector3(0, 0, 4), Vector3.One, 1, 10))));
-            s.Actors.Add(SceneWriter.Group("group").Add(SceneWriter.Dummy("marker", new Vector3(1, 2, 3))));
+            SceneWriter.Actor marker = SceneWriter.Dummy("marker", new Vector3(1, 2, 3));
+            marker.Transform = Matrix.CreateTranslation(0, 2, 0);
+            SceneWriter.Actor group = SceneWriter.Group("group").Add(marker);
+            group.Transform = Matrix.CreateRotationZ(MathHelper.PiOver2) * Matrix.CreateTranslation(10, 0, 0);
+            s.Actors.Add(group);
             return s;
         }
 
@@ -86,6 +90,9 @@ namespace Engine.Tests
                 Assert.Null(p.Engine.GetLightByName("box"));
                 Assert.Equal(typeof(BaseActor), root.GetChild(1).GetType());
                 Assert.Equal(new Vector3(1, 2, 3), Assert.IsType<DummyActor>(root.GetChild(1).GetChild(0)).Size);
+                Vector3 marker = root.GetChild(1).GetChild(0).GetGlobalTransform().Translation;
+                Assert.Equal(8, marker.X, 4);
+                Assert.Equal(0, marker.Y, 4);
                 draws.Add(p.GraphicsDevice.DrawCallCount);
                 Assert.True(draws[0] < draws[1] && draws[1] < draws[2] && draws[2] < draws[3]);
                 Assert.Equal(new Vector4(0.5f, 0.25f, 1, 1), Param(p, "j7Tint", "Tint").GetValueVector4());

@@ -230,7 +230,10 @@ namespace Engine.Tests
                     Mesh(p, "box").GetAABB(out bound);
                     AABBRenderable box = new AABBRenderable(p.ResourceManager);
                     box.SetAABB(bound.min, bound.max);
-                    new RenderableActor(box).AttachTo(p.Engine.Scene.RootActor, -1);
+                    // Attached under an actor that joins the scene afterwards, as a subtree.
+                    BaseActor holder = new BaseActor();
+                    new RenderableActor(box).AttachTo(holder, -1);
+                    holder.AttachTo(p.Engine.Scene.RootActor, -1);
                 });
 
                 // The two submeshes, the 12 edges of the box, and the copy to the screen.

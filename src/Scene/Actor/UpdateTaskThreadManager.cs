@@ -18,9 +18,8 @@ namespace Engine.Scene.Actor
             public float deltaTime;
             public ViewState viewState;
             /// <summary>
-            /// The main thread sets startmutex to start a frame and waits on endmutex. Events, not
-            /// mutexes: a mutex released by one thread could be taken back by the same thread
-            /// before the worker woke, and MultiExecute then returned before the tasks had run.
+            /// The main thread sets startmutex to start a frame and waits on endmutex, which the
+            /// worker sets once its tasks have run.
             /// </summary>
             public void StartUpdateTask()      //保证不获得false
             {
@@ -65,8 +64,8 @@ namespace Engine.Scene.Actor
             }
         }
         /// <summary>
-        /// The workers wait on their start event for good; as background threads they no longer
-        /// keep the process alive and end with it.
+        /// The workers wait on their start event for good; as background threads they end with
+        /// the process.
         /// </summary>
         public void ReleaseAllThread()
         {

@@ -29,14 +29,9 @@ namespace com.talrerex.HurricaneXOL.Base
         PlaneFar
     }
 
-    /// <summary>The same plane order as PlaneBits.</summary>
+    /// <summary>The near plane's index, in PlaneBits order.</summary>
     public enum FRUSTUM_PLANE
     {
-        FRUSTUM_PLANE_LEFT,
-        FRUSTUM_PLANE_NEAR,
-        FRUSTUM_PLANE_RIGHT,
-        FRUSTUM_PLANE_BOTTOM,
-        FRUSTUM_PLANE_TOP,
-        FRUSTUM_PLANE_FAR
+        FRUSTUM_PLANE_NEAR = PlaneBits.PlaneNear
     }
 }

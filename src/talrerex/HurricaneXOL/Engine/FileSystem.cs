@@ -16,7 +16,7 @@ namespace com.talrerex.HurricaneXOL.Engine
     {
         private static readonly FileSystem _instance = new FileSystem();
 
-        public static FileSystem Instance => _instance;
+        public static FileSystem Instance { get { return _instance; } }
 
         public bool FileExist(PackingOptions option, string path)
         {

@@ -18,7 +18,7 @@ namespace com.talrerex.HurricaneXOL.Profile
         private readonly object _lock = new object();
         private int _clippedSfxActors;
 
-        public static PerformanceProfiler DefaultInstance => _defaultInstance;
+        public static PerformanceProfiler DefaultInstance { get { return _defaultInstance; } }
 
         public void BeginProfileElement(int processorType, int hardwareCategory, string name)
         {
