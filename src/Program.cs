@@ -65,6 +65,10 @@ namespace Engine
             _engine.AudioListener = new AudioListener();
             _engine.AudioEmitter = new AudioEmitter();
             _engine.InitRes();
+            if (_settings.SSAO)
+            {
+                _engine.Renderer.SetPostProcessSSAO(_resourceManager.GetPostProcessPipelineByName("ssao"));
+            }
             _camera.SetPosition(new Vector3(-10.0f, 0.0f, 2.0f));
             _camera.SetProjection(0.1f, 1000.0f, MathHelper.PiOver4, GraphicsDevice.Viewport.AspectRatio);
 

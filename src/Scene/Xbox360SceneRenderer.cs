@@ -414,7 +414,7 @@ namespace Engine.Scene
                 _shadowMapSizeRecip = new Vector2(1.0f / _shadowMapSize, 1.0f / _shadowMapSize);
             }
 
-            if (renderScreenDepth)
+            if (renderScreenDepth || _useSSAO)
             {
                 _screenZBuffer = _devMgr.RenderTargetManager.CreateRenderTarget(
                     screenWidth, screenHeight, SurfaceFormat.HalfSingle);
@@ -1047,8 +1047,7 @@ namespace Engine.Scene
                     if (_postprocessChain[idx].ppScreenDepthBufferHandle >= 0)
                     {
                         _needScreenDepth = true;
-                        // SetPostProcessPipeline and AddExtraPostProcess do not create the depth
-                        // target as AddPostProcess does, so it is made when first needed here.
+                        // The depth target is made here if nothing has made it yet.
                         if (_screenZBuffer == null)
                         {
                             _screenZBuffer = _devMgr.RenderTargetManager.CreateRenderTarget(

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Engine.Device;
 using Engine.Scene;
 using Microsoft.Xna.Framework;
@@ -187,6 +188,32 @@ namespace Engine.Tests
 
                 Assert.Equal(new[] { 2 }, draws);
                 Assert.Equal(4.0f, gain.GetValueSingle());
+            }
+        }
+
+        [Fact]
+        public void WithSSAOOnTheShippedSSAOPassRunsEachFrameOnTheScreenDepth()
+        {
+            string scene;
+            using (TestWorld world = World("0", out scene))
+            {
+                string settings = world.PathOf(Program.SettingsFile);
+                File.WriteAllText(settings, File.ReadAllText(settings).Replace("</Settings>",
+                    "<SSAO>true</SSAO><SoftParticle>false</SoftParticle></Settings>"));
+                Texture2D depth = null;
+                Vector4 range = Vector4.Zero;
+                int[] draws = DrawsAfterEach(world, scene, p => { }, p => { }, p =>
+                {
+                    depth = Param(p, "SSAO_Pass0", "ScreenDepthMap").GetValueTexture2D();
+                    range = Param(p, "SSAO_Pass0", "ScreenDepthFactor").GetValueVector4();
+                });
+
+                // Each frame draws the SSAO pass and the copy to the screen.
+                Assert.Equal(new[] { 2, 2, 2 }, draws);
+                Assert.NotNull(depth);
+                Assert.Equal(0.1f, range.X, 0.001f);
+                Assert.Equal(1000.0f, range.Y, 0.1f);
+                Assert.Equal(1.0f / range.Y, range.W);
             }
         }
 
