@@ -76,6 +76,17 @@ namespace Engine.Tests
             return writer;
         }
 
+        /// <summary>The host creates a session and the guest finds and joins it, each pumping Update as a game does.</summary>
+        static void HostAndJoin(NetworkManager<Player> host, NetworkManager<Player> guest)
+        {
+            host.CreateSessionAsHost();
+            host.Update();
+            guest.FindSession(4);
+            guest.Update();
+            guest.JoinSession();
+            guest.Update();
+        }
+
         [Fact]
         public void TwoManagersHostJoinTalkAndLeave()
         {
@@ -86,12 +97,7 @@ namespace Engine.Tests
             host.GamerLeft += (s, e) => events.Add("host: left " + e.Gamer.Id);
             guest.GamerJoined += (s, e) => events.Add("guest: joined " + e.Gamer.Id);
 
-            host.CreateSessionAsHost();
-            host.Update();
-            guest.FindSession(4);
-            guest.Update();
-            guest.JoinSession();
-            guest.Update();
+            HostAndJoin(host, guest);
             host.Update();
             Assert.Equal(new[] { "host: joined 0", "guest: joined 0", "guest: joined 1", "host: joined 1" }, events);
             Assert.True(guest.RemotePlayers[0].IsHost);
@@ -122,12 +128,7 @@ namespace Engine.Tests
             NetworkManager<Player> host = Manager(), guest = Manager();
             int ended = 0;
             guest.SessionEnded += (s, e) => ended++;
-            host.CreateSessionAsHost();
-            host.Update();
-            guest.FindSession(4);
-            guest.Update();
-            guest.JoinSession();
-            guest.Update();
+            HostAndJoin(host, guest);
 
             host.Abort();
             guest.Update();
