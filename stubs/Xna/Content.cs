@@ -53,7 +53,7 @@ namespace Microsoft.Xna.Framework.Content
             {
                 string file = FindFile(key);
                 if (file == null)
-                    throw new ContentLoadException(string.Format("File not found: {0}.* in {1}", key, Path.Combine(Directory.GetCurrentDirectory(), RootDirectory)));
+                    throw new ContentLoadException(string.Format("File not found: {0}.* in {1}", key, RootPath));
                 asset = Create(typeof(T), file);
                 _loaded.Add(key, asset);
             }
@@ -73,9 +73,15 @@ namespace Microsoft.Xna.Framework.Content
             _loaded.Clear();
         }
 
+        /// <summary>The root resolved against the current directory.</summary>
+        private string RootPath
+        {
+            get { return Path.Combine(Directory.GetCurrentDirectory(), RootDirectory.Replace('\\', '/')); }
+        }
+
         private string FindFile(string assetName)
         {
-            string path = Path.Combine(Directory.GetCurrentDirectory(), RootDirectory.Replace('\\', '/'), assetName);
+            string path = Path.Combine(RootPath, assetName);
             string directory = Path.GetDirectoryName(path);
             string name = Path.GetFileName(path);
             if (!Directory.Exists(directory))
