@@ -412,7 +412,7 @@ namespace Engine.Scene
             foreach (SubMesh submesh in subMeshs.Values)
             {
                 Material2 mtl = null;
-                if (string.IsNullOrEmpty(AlternativeIdx))
+                if (string.IsNullOrEmpty(AlternativeIdx) || !_data.lods[0].meshData.subMeshes.ContainsKey(submesh.meshname))
                 {
                     mtl = (Material2)(submesh.mtl);
                 }

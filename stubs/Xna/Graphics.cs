@@ -270,8 +270,6 @@ namespace Microsoft.Xna.Framework.Graphics
     /// </summary>
     public class GraphicsDevice : IDisposable
     {
-        private readonly RenderTarget2D[] _renderTargets = new RenderTarget2D[4];
-
         public GraphicsDevice(GraphicsAdapter adapter, DeviceType deviceType, IntPtr renderWindowHandle, PresentationParameters presentationParameters)
         {
             PresentationParameters = presentationParameters;
@@ -340,7 +338,6 @@ namespace Microsoft.Xna.Framework.Graphics
         /// </summary>
         public void SetRenderTarget(int renderTargetIndex, RenderTarget2D renderTarget)
         {
-            _renderTargets[renderTargetIndex] = renderTarget;
             if (renderTargetIndex == 0)
             {
                 if (renderTarget == null)

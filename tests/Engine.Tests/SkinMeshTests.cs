@@ -323,6 +323,8 @@ namespace Engine.Tests
             using (TestWorld world = new TestWorld())
             {
                 WriteSkin(world, "skinalt", "<track id=\"still\" skeleton=\"data/skin/still.a3d\" play=\"forward_loop\"/>");
+                TestAssets.WriteModel(world, "data/skin/hat.a3d", Model("Hat", 1, "none"));
+                world.Write("data/skin/althat.part", "<root model=\"data/skin/hat.a3d\" SkinRenable=\"skinalt\"><node name=\"Hat\" mtl=\"data/skin/skin\"/></root>");
                 StdEffect skin = null, other = null;
 
                 RunHero(world, "skinalt", 3, (p, hero, n) =>
@@ -334,10 +336,13 @@ namespace Engine.Tests
                         Assert.Equal(2, skin.GetParameterBySemantic("SkinLinkNum").GetValueInt32());
                         skin.GetParameterBySemantic("SkinLinkNum").SetValue(0);
                         hero.AlternativeIdx = "other";
+                        hero.Avatar.AddSkinMesh(0, PartRenderable.CreateFromFile("data/skin/althat.part", p.ResourceManager));
                     }
                 });
 
-                Assert.Equal(0, skin.GetParameterBySemantic("SkinLinkNum").GetValueInt32());
+                // Only the attached part (its own file, as parts are cached by name), whose one-link
+                // mesh keeps its own material, draws with SkinTest.
+                Assert.Equal(1, skin.GetParameterBySemantic("SkinLinkNum").GetValueInt32());
                 Assert.Equal(2, other.GetParameterBySemantic("SkinLinkNum").GetValueInt32());
             }
         }
