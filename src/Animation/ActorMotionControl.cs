@@ -924,6 +924,8 @@ namespace Engine.Animation
             if (motionBlendcur.posekeyindex == null)
                 return;
 
+            _inanimationchange = false;
+
             if (motionBlendcur.posekeyindex[index] == -1)
             {
                 //find the next one
