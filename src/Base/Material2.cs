@@ -449,7 +449,7 @@ namespace Engine.Base
                 ef.UVAnimationFactor.SetValue(_uvAnimController.GetUVOffset(timeTick));
             }
 
-            if (_parentMtl != null)
+            if (_parentMtl != null && timeTick != _lastTimeTick)
             {
                 // A child material takes its parent's packed phase, so layered materials animate
                 // in step with their base. This copy runs before the child's own update below, and
