@@ -92,7 +92,7 @@ namespace Engine.Device
 			/// </summary>
 			public void SetStream(int index, IVertexSegment segment)
 			{
-				if (index >= vertStreams.Length)
+				while (index >= vertStreams.Length)
 				{
 					IVertexSegment[] t = new IVertexSegment[vertStreams.Length * 2];
 					vertStreams.CopyTo(t, 0);
@@ -188,6 +188,8 @@ namespace Engine.Device
 
 		private void OnDeviceCreated(object sender, System.EventArgs e)
 		{
+			_decls = new FastIntMap<VertexDeclaration>();
+
 			_vertexBufferManager = new VertexBufferManager(
 				_graphics.GraphicsDevice,
 				_settings.StaticVertexBufferManager,
@@ -311,11 +313,11 @@ namespace Engine.Device
 			GraphicsDevice.VertexDeclaration = GetVertexDeclaration(_screenVertElements);
 
 			// Shifts the quad by a small offset in clip space so texels line up with pixels under
-			// Direct3D 9 sampling rules; for an 800 pixel wide viewport xo is -0.5 / 800 =
-			// -0.000625.
-			float xo = -.5f / (float)GraphicsDevice.Viewport.Width;
+			// Direct3D 9 sampling rules; for an 800 pixel wide viewport xo is -1 / 800 =
+			// -0.00125.
+			float xo = -1.0f / (float)GraphicsDevice.Viewport.Width;
 			// Y uses the opposite sign because clip-space Y points up while texture V points down.
-			float yo = .5f / (float)GraphicsDevice.Viewport.Height;
+			float yo = 1.0f / (float)GraphicsDevice.Viewport.Height;
 
 			float l = -1.0f + xo;
 			float r = 1.0f + xo;
