@@ -168,6 +168,7 @@ namespace Engine.Device
             viewEP = effect.GetParameterBySemantic("View");
 
             cameraPositionEP = effect.GetParameterBySemantic("CameraPosition");
+            cameraRightEP = effect.GetParameterBySemantic("CameraRight");
             cameraUpEP = effect.GetParameterBySemantic("CameraUp");
             cameraFrontEP = effect.GetParameterBySemantic("CameraFront");
             SSAOMapEP = effect.GetParameterBySemantic("SSAOMap");
@@ -500,6 +501,10 @@ namespace Engine.Device
             if (desc.technique != "")
             {
                 effect.SetTechnique(effect.GetTechniqueHandleByName(desc.technique));
+            }
+            else
+            {
+                effect.SetTechnique(0);
             }
             Log.Instance.Info(Log.Category.Resource, "load fx {0} ok in {1} ms", effectName, Log.Instance.EndTick());
 
