@@ -39,11 +39,10 @@ namespace Engine.Device
             int vtcnt = mesh.VertsNum;
             mbd.primitiveNum = mesh.PrimitiveNum;
             mbd.vertsNum = vtcnt;
-            // Declarations are cached by the skin vertex descriptor's ID but built from
-            // VertexDescs, so meshes sharing that ID must share the same layout.
-            if (_elementsMap.ContainsKey(mesh.SkinVertexDescs.GetUniqueID()))
+            // Declarations are cached by the ID of the VertexDescs they are built from.
+            if (_elementsMap.ContainsKey(mesh.VertexDescs.GetUniqueID()))
             {
-                mbd.decl = _devMgr.GetVertexDeclaration(_elementsMap[mesh.SkinVertexDescs.GetUniqueID()]);
+                mbd.decl = _devMgr.GetVertexDeclaration(_elementsMap[mesh.VertexDescs.GetUniqueID()]);
             }
             else
             {
@@ -60,7 +59,7 @@ namespace Engine.Device
                     offset += VertexDesc.VertexDataSize[(int)mesh.VertexDescs.vertDescs[i].dataType];
                 }
                 mbd.decl = _devMgr.GetVertexDeclaration(elements);
-                _elementsMap.Add(mesh.SkinVertexDescs.GetUniqueID(), elements);
+                _elementsMap.Add(mesh.VertexDescs.GetUniqueID(), elements);
             }
             int vsize = 0;
             for (int i = 0; i < mesh.Channels.Length; ++i)
