@@ -469,7 +469,7 @@ namespace Engine
                 strPath2 = strPath2.Substring(commonPos);
 
                 //在dictPath1中剩余的子目录数   
-                startPos = strPath1.IndexOf("\\", commonPos);
+                startPos = commonPos - 1;
 
                 //添加相应的目录移动   
                 while ((startPos = strPath1.IndexOf("\\", startPos + 1)) >= 0)
