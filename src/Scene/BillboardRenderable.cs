@@ -573,6 +573,8 @@ namespace Engine.Scene
                     if (!tailTemplate.viewAlign)
                         _tailDirPool = new Vector3[_tailTemplate.tailLength];
                 }
+                if (!tailTemplate.viewAlign && (ReferenceEquals(_tailDirPool,null) || _tailDirPool.Length < _tailTemplate.tailLength))
+                    _tailDirPool = new Vector3[_tailTemplate.tailLength];
 
                 _head = _tail = 0;
                 if (tailTemplate.viewAlign)
