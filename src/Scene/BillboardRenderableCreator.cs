@@ -193,8 +193,8 @@ namespace Engine.Scene
         }
 
         /// <summary>
-        /// Looks for "&lt;type&gt;.rdb" in the common package. Returns null only when that file
-        /// does not exist.
+        /// Looks for "&lt;type&gt;.rdb" in the common package. Returns null when that file
+        /// does not exist or cannot be parsed.
         /// </summary>
         public IRenderable Create(String renderableType, ResourceManager resMgr, bool newformat)
         {
@@ -216,7 +216,7 @@ namespace Engine.Scene
                 templ = CreateImpl(renderableType, path, resMgr);
             }
 
-            return new BillboardRenderable(templ);
+            return templ != null ? new BillboardRenderable(templ) : null;
         }
 
         /// <summary>
@@ -482,7 +482,7 @@ namespace Engine.Scene
                 }
                 else if (renderPassType == 7 || renderPassType == 9)
                 {
-                    if (templ.softEdge)
+                    if (templ.softEdge && index < _eftTranslucentSoft.Length)
                     {
                         switch (templ.blend)
                         {
