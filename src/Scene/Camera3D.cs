@@ -145,15 +145,15 @@ namespace Engine.Scene
 		public float NearPlane
 		{
 			get { return _nearPlane; }
-            // These setters raise no dirty flag, so a new value reaches the matrices only after a
-            // later SetProjection call.
-            set { _nearPlane = value; }
+            // These setters raise the projection dirty flags, so a new value reaches the matrices
+            // on the next rebuild.
+            set { _nearPlane = value; _projDirty = true; _viewProjDirty = true; }
 		}
 
 		public float FarPlane
 		{
             get { return _farPlane; }
-            set { _farPlane = value; }
+            set { _farPlane = value; _projDirty = true; _viewProjDirty = true; }
 		}
 
 		public float FieldOfView
