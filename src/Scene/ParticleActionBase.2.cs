@@ -178,7 +178,7 @@ namespace Engine.Scene
 				// Adds a share of the emitter's movement since the last call. For example, if the
 				// emitter moved by (2,0,0) and inheritVelocity is 0.5, this adds (1,0,0) to the
 				// new particle's velocity.
-				if (inheritVelocity > 0)
+				if (inheritVelocity > 0 && !atBeginning)
 				{
 					Vector3 dir = uniformState.transform.Translation -
 						lastTransform.Translation;
