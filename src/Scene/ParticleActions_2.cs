@@ -607,7 +607,7 @@ namespace Engine.Scene
                     // Renormalise because the blend of vel1 and vel2 is shorter than unit length
                     // whenever the two directions differ.
                     vel.Normalize();
-                    pool[currentHandle].vel = vel * vLen;
+                    pool[currentHandle].vel = vLen > 0 ? vel * vLen : Vector3.Zero;
 
                 }
                 else
@@ -626,7 +626,7 @@ namespace Engine.Scene
                     }
                 }
 
-                if (inheritVelocity > 0)
+                if (inheritVelocity > 0 && !atBeginning)
                 {
                     // Emitter displacement since the previous call, scaled by inheritVelocity. For
                     // example, a move of 4 units with inheritVelocity 0.5 adds 2 units to each new
