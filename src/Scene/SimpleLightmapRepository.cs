@@ -32,7 +32,7 @@ namespace Engine.Scene
 		/// </summary>
 		public void SetTexture(int lightmapID, string path)
 		{
-			_textures[lightmapID] = _cm.Load<Texture2D>(Path.GetDirectoryName(path) + "/" + Path.GetFileNameWithoutExtension(path));
+			_textures[lightmapID] = _cm.Load<Texture2D>(Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path)));
 		}
 
 		#region ILightmapRepository Members
