@@ -469,7 +469,8 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
     bool supportSoftSkin = ( (linkNum > 0) && (linkNum < 5) && ( boneCount <= BONE_INSTANCE_SLOT ) );
     // Selects single-instance bone arrays for the per-instance paths. The batched path selects
     // them again for each chunk.
-    PrepareTempMatrix( boneCount );
+    if( boneCount <= BONE_INSTANCE_SLOT )
+      PrepareTempMatrix( boneCount );
 
     // hardware skin uniformBatch 
     int singleInstanceMaxBoneCount = BONE_INSTANCE_SLOT;
@@ -880,9 +881,10 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
               {
                 transmissiveEW = mtl.GetEffectWrapper( (int) Engine.Scene.Node.RenderType.TRANSMISSIVE, devMgr.EffectCacheManager,
                   cacheCode, devMgr.EffectManager.Global.timeTick );
-                // transmissiveEW is dereferenced without a null check, so a coloured transmissive
-                // material must always supply a TRANSMISSIVE effect.
-                transmissiveEW.SkinLinkNum.SetValue( linkNum );
+                // A coloured transmissive material without a TRANSMISSIVE effect skips the
+                // transmissive draw.
+                if( transmissiveEW != null )
+                  transmissiveEW.SkinLinkNum.SetValue( linkNum );
               }
               // The main pass is skipped only when the material is coloured transmissive, adds no
               // lighting flag beyond flag 0, has no emissive and has no refraction. When skipped,
