@@ -657,7 +657,8 @@ namespace Engine.Scene
                                         // another pass, with its light code as the whole effect
                                         // key. That key has no fog or feature bits. With
                                         // refraction, blending switches to additive for these
-                                        // passes and back to opaque afterwards.
+                                        // passes, back to the material blend before the next
+                                        // task, and to opaque after the last task.
                                         for (int i = 0; i < stdLitContext.extendLightCount; i++)
                                         {
                                             com.talrerex.HurricaneXOL.Engine.ILight light = stdLitContext.lights[stdLitContext.stdLightCount + i];
@@ -674,7 +675,17 @@ namespace Engine.Scene
 
                                         if (transmissive == true)
                                         {
-                                            devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsOpaque);
+                                            if (taski < count - 1 && !mtl.IsColoredTransmissive)
+                                            {
+                                                if (mtl.IsSubract)
+                                                    devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsSubtract);
+                                                else if (mtl.IsAdd)
+                                                    devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsAdd);
+                                                else
+                                                    devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsTranslucent);
+                                            }
+                                            else
+                                                devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsOpaque);
                                         }
                                     }
                                 }
