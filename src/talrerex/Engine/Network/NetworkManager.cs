@@ -51,6 +51,9 @@ namespace talrerex.Engine.Network {
             _activeSessions = null;
             _remotePlayers.Clear();
             _localPlayers.Clear();
+            if (_networkSession != null) {
+                _networkSession.Dispose();
+            }
             _networkSession = null;
             _asyncHelper.Clear();
         }
@@ -266,8 +269,7 @@ namespace talrerex.Engine.Network {
         }
 
         /// <summary>
-        /// Unlike Reset, this keeps the found session list and disposes the session rather than
-        /// just dropping it.
+        /// Unlike Reset, this keeps the found session list.
         /// </summary>
         public void Abort() {
             if (_networkSession != null) {
