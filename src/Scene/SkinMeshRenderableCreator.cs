@@ -684,9 +684,21 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
                       devMgr.Draw( );
                     }
                   }
+                  // The material blend, set once before this loop, is put back for the next
+                  // task; opaque follows the last one.
                   if( isScreenRefractionEnabled )
                   {
-                    devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsOpaque );
+                    if( i < count - 1 && !mtl.IsColoredTransmissive )
+                    {
+                      if( mtl.IsSubract )
+                        devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsSubtract );
+                      else if( mtl.IsAdd )
+                        devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsAdd );
+                      else
+                        devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsTranslucent );
+                    }
+                    else
+                      devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsOpaque );
                   }
                 }
               }
