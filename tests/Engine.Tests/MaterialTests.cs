@@ -152,8 +152,15 @@ namespace Engine.Tests
                 world.Write("data/materials/cached.mtl", "<material effect=\"J10F\"><DiffuseColor value=\"1,1,1,1\"/></material>");
                 world.Write("data/materials/nocube.mtl", "<material effect=\"J10F\"><EnvironmentMap value=\"textures/none.dds\" cubetexture=\"true\"/></material>");
                 TestAssets.AddEffect(world, "J10F_" + (1UL << 20), TestAssets.MaterialDeclarations);
+                TestAssets.AddEffect(world, "J10Default", "", "");
                 world.Run(null, 1, p =>
                 {
+                    // A table row with no technique keeps the effect's first one.
+                    StdEffect plain = p.DeviceManager.EffectManager.GetEffectByName("J10Default");
+                    plain.Begin();
+                    Assert.Equal("T", plain.Effect.CurrentTechnique.Name);
+                    plain.End();
+
                     ResourceManager rm = p.ResourceManager;
                     Material2 mtl = rm.GetMaterialByName("data/materials/cached");
                     Assert.Same(mtl, rm.GetMaterialByName("data/materials/cached"));

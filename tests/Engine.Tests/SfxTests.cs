@@ -414,6 +414,16 @@ namespace Engine.Tests
             Assert.All(Live(Run(world, 1)), q => Assert.InRange(q.pos.X, 5.0f, 6.0f));
             Assert.All(Live(Run(local, 1)), q => Assert.InRange(q.pos.X, 0.0f, 1.0f));
 
+            // The first emission has no earlier emitter place, so nothing is inherited from it.
+            ParticleSystem inherit = Particles(10, null, "Source (point (0,0,0)) 1 0 0 false false 1");
+            inherit.SetTransform(ref at);
+            Assert.Equal(Vector3.Zero, Live(Run(inherit, 1))[0].vel);
+            // A smooth world-space source whose velocity domain gives no speed emits resting particles.
+            SFXDataTable rate = new SFXDataTable();
+            Vector3 one = Vector3.UnitX;
+            rate.RegisterData("Rate", ref one);
+            Assert.All(Live(Run(Particles(10, rate, "SourceV (point (0,0,0)) Rate 0 0 true"), 2, rate)), q => Assert.Equal(Vector3.Zero, q.vel));
+
             // The sink keeps what stays inside the box: particles moving 1 a frame live 2 frames.
             ParticleSystem sink = Run(Particles(100, null, "VelocityD point (1,0,0)", "Source (point (0,0,0)) 1 0 0 false", "Move", "Sink (box ((-1,-1,-1) (1.5,1,1))) false"), 5);
             Assert.Equal(new[] { 1.0f }, Live(sink).ConvertAll(q => q.pos.X).ToArray());
@@ -543,6 +553,26 @@ namespace Engine.Tests
                 // The shaft draws its slices with 1/slices and 1/(slices - 1) in LightCol0.w and LightCol1.w.
                 Assert.Equal(1.0f / 8, program.DeviceManager.EffectManager.Global.lightCol0EP.GetValueVector4().W);
                 Assert.Equal(1.0f / 7, program.DeviceManager.EffectManager.Global.lightCol1EP.GetValueVector4().W);
+
+                // A tail that is not view-aligned, no longer than the one before, records along its own directions.
+                trail.SetBillboardTail(new BillboardRenderable.TailTemplateData { viewAlign = false, tailLength = 4, sliceNum = 1, uvTile = Vector2.One });
+                Vector3 next = Vector3.UnitY, along = Vector3.UnitX;
+                trail.Record(ref next, ref along);
+
+                // A soft-edged trail, for which no soft effect exists, draws with the plain trail effect.
+                world.Write("data/renderables/Billboard/soft.rdb", "<root type='Billboard' texture='tex/trail.dds' width='2' height='1' blend='translucent' soft_edge='true'/>");
+                SceneWriter softScene = new SceneWriter();
+                softScene.Actors.Add(SceneWriter.Renderable("soft", "Billboard", "data/renderables/Billboard/soft", Matrix.Identity));
+                TestProgram softProgram = world.Run(world.Write("data/scenes/soft.scene", softScene.ToBytes()), 3, p =>
+                {
+                    trail = (BillboardRenderable)((RenderableActor)p.Engine.Scene.GetActorByName("soft", null, true)).GetRenderable();
+                    trail.SetBillboardTail(new BillboardRenderable.TailTemplateData { tailLength = 4, sliceNum = 1, uvTile = Vector2.One });
+                }, (p, n) =>
+                {
+                    Vector3 head = new Vector3(0, n, 0), dir = Vector3.UnitX;
+                    trail.Record(ref head, ref dir);
+                });
+                Assert.Equal("BillboardTailTranslucent", softProgram.DeviceManager.CurrentEffect.Effect.CurrentTechnique.Name);
             }
         }
 

@@ -354,12 +354,13 @@ namespace Engine.Tests
             {
                 WriteSkin(world, "skinmotion", "<track id=\"a\" skeleton=\"data/skin/still.a3d\" play=\"forward_loop\"/><track id=\"b\" skeleton=\"data/skin/still.a3d\"/>");
                 float halfway = float.NaN;
+                ActorMotionControl motion = null;
 
                 RunHero(world, "skinmotion", 3, (p, hero, n) =>
                 {
                     if (n == 1)
                     {
-                        ActorMotionControl motion = new ActorMotionControl(hero.AnimationInstance, p.ResourceManager);
+                        motion = new ActorMotionControl(hero.AnimationInstance, p.ResourceManager);
                         motion.UseSnapShot = true;
                         motion.SetPlayMode(PlayMode.PlayLoop);
                         Assert.True(motion.ChangeToPoseKeyIndex("data/skin/poses.a3d", new[] { 1 }, new[] { true }, new float[1], 0, false, 0.1f));
@@ -372,6 +373,36 @@ namespace Engine.Tests
                 });
 
                 Assert.Equal(-45, halfway, 1);
+
+                // Restarting the paused pose table and stepping a frame ends the change: the pose
+                // is read from the table, its key 1 mirrored.
+                motion.SetPlayMode(PlayMode.Pause);
+                Assert.True(motion.ChangeToPoseKeyIndex(0));
+                motion.NextFrame();
+                int action0, action1, animation0, animation1;
+                float blend;
+                motion.GetAnimationActionID(out action0, out action1, out blend, out animation0, out animation1);
+                Assert.Equal(1 * 2 + 1, action0);
+            }
+        }
+
+        [Fact]
+        public void ASkeletonOfMoreBonesThanThePaletteHoldsIsSkinnedOnTheCpu()
+        {
+            using (TestWorld world = new TestWorld())
+            {
+                WriteSkin(world, "skinbig", "<track id=\"big\" skeleton=\"data/skin/big.a3d\" play=\"forward_loop\"/>");
+                A3DFile big = Clip(0, 0, 90);
+                for (int b = 2; b < 80; b++)
+                {
+                    A3DWriter.AddNode(big, "Extra" + b, 0, 0, 0, 0, Vector3.Zero, Quaternion.Identity, Vector3.One);
+                }
+                TestAssets.WriteModel(world, "data/skin/big.a3d", big);
+
+                TestProgram p = RunHero(world, "skinbig", 3);
+
+                // The body is drawn in both of its passes every frame.
+                Assert.Equal(2 * 3, p.GraphicsDevice.DrawCallCount);
             }
         }
     }

@@ -13,14 +13,15 @@ namespace Engine.Tests
         /// <summary>
         /// Adds an effect to the world's effect table (read when the device is created, so call it
         /// before running the program): a blank .fx under Content/fx/test/ holding the given
-        /// declarations (e.g. "texture DiffuseMap : DiffuseMap;") and one technique "T".
+        /// declarations (e.g. "texture DiffuseMap : DiffuseMap;") and one technique "T", which the
+        /// table row names unless given an empty technique.
         /// </summary>
-        public static void AddEffect(TestWorld world, string name, string declarations = "")
+        public static void AddEffect(TestWorld world, string name, string declarations = "", string technique = "T")
         {
             world.Write("Content/fx/test/" + name + ".fx", declarations + "\ntechnique T { pass P0 { } }\n");
             string table = world.PathOf("data/shaders/effects.xml");
             string xml = File.ReadAllText(table).Replace("</root>",
-                "  <effect name=\"" + name + "\" fxfile=\"fx/test/" + name + ".fx\" technique=\"T\"/>\n</root>");
+                "  <effect name=\"" + name + "\" fxfile=\"fx/test/" + name + ".fx\" technique=\"" + technique + "\"/>\n</root>");
             File.WriteAllText(table, xml);
         }
 
