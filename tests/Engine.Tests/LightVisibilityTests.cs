@@ -66,7 +66,7 @@ namespace Engine.Tests
         /// <summary>Runs the scene two frames and returns the visible set of the program's view after them.</summary>
         private static TestProgram Run(TestWorld world, SceneWriter scene, VisibleSet2 set)
         {
-            string file = world.Write("data/scenes/j11.scene", scene.ToBytes());
+            string file = world.Write("data/scenes/vis.scene", scene.ToBytes());
             return world.Run(file, 2, null, (p, n) =>
             {
                 if (n == 2) p.Engine.Scene.VisibilitySystem.GetVisibleSet(set, View(p), 0);
@@ -94,7 +94,7 @@ namespace Engine.Tests
         {
             using (TestWorld world = new TestWorld())
             {
-                string mesh = Assets(world, "j11_job");
+                string mesh = Assets(world, "vis_job");
                 SceneWriter s = new SceneWriter();
                 s.Actors.Add(SceneWriter.Renderable("a", "StaticMesh", mesh, Matrix.CreateTranslation(0, 0, 2), 1));
                 s.Actors.Add(SceneWriter.Renderable("b", "StaticMesh", mesh, Matrix.CreateTranslation(0, 3, 2), 2));
@@ -210,7 +210,7 @@ namespace Engine.Tests
         [Fact]
         public void GroupsAndTheirExclusionDecideWhichLightsAPrimitiveGetsUpToFour()
         {
-            WithRenderables("j11_groups", 2, (p, r) =>
+            WithRenderables("vis_groups", 2, (p, r) =>
             {
                 SimpleVisibilitySystem sys = new SimpleVisibilitySystem();
                 VisibleSet2 set = new VisibleSet2(4, 4, 4);
@@ -250,7 +250,7 @@ namespace Engine.Tests
         {
             using (TestWorld world = new TestWorld())
             {
-                string mesh = TestAssets.StaticMesh(world, "j11_static");
+                string mesh = TestAssets.StaticMesh(world, "vis_static");
                 SceneWriter s = new SceneWriter();
                 s.AddPrimitive("StaticMesh", mesh, Matrix.CreateTranslation(0, 0, 2), 1);
                 s.AddPrimitive("StaticMesh", mesh, Matrix.CreateTranslation(0, 2, 2), 2);
@@ -278,7 +278,7 @@ namespace Engine.Tests
         [Fact]
         public void TheSkyLightIsTheFirstDirectionalOneUnlessAnotherCastsShadows()
         {
-            WithRenderables("j11_sky", 1, (p, r) =>
+            WithRenderables("vis_sky", 1, (p, r) =>
             {
                 SimpleVisibilitySystem sys = new SimpleVisibilitySystem();
                 VisibleSet2 set = new VisibleSet2(4, 4, 4);
@@ -316,7 +316,7 @@ namespace Engine.Tests
         [Fact]
         public void EachPrimitiveTakesTheNearestAmbientCubeAlsoWhenUpdatedByManyThreads()
         {
-            WithRenderables("j11_ambient", 40, (p, r) =>
+            WithRenderables("vis_ambient", 40, (p, r) =>
             {
                 SimpleVisibilitySystem sys = new SimpleVisibilitySystem();
                 VisibleSet2 set = new VisibleSet2(4, 4, 4);
@@ -350,7 +350,7 @@ namespace Engine.Tests
         {
             using (TestWorld world = new TestWorld())
             {
-                string mesh = Assets(world, "j11_water");
+                string mesh = Assets(world, "vis_water");
                 SceneWriter s = new SceneWriter();
                 s.AddPlane(3, Vector3.UnitZ, 0);
                 s.AddPrimitive("StaticMesh", mesh, Matrix.CreateTranslation(0, 2, 0), 1, 3);
@@ -387,10 +387,10 @@ namespace Engine.Tests
         {
             using (TestWorld world = new TestWorld())
             {
-                string mesh = TestAssets.StaticMesh(world, "j11_fog");
+                string mesh = TestAssets.StaticMesh(world, "vis_fog");
                 SceneWriter s = new SceneWriter { FogEnable = true, FogColor = new Vector4(0.1f, 0.2f, 0.3f, 1), FogMin = 5, FogMax = 50 };
                 s.Actors.Add(SceneWriter.Renderable("a", "StaticMesh", mesh, Matrix.CreateTranslation(0, 0, 2)));
-                string file = world.Write("data/scenes/j11.scene", s.ToBytes());
+                string file = world.Write("data/scenes/vis.scene", s.ToBytes());
                 Vector4 wind = new Vector4(1, 0, 0, 0.5f);
 
                 TestProgram p = world.Run(file, 2, q =>

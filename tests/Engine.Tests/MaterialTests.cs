@@ -18,24 +18,24 @@ namespace Engine.Tests
         {
             using (TestWorld world = new TestWorld())
             {
-                string name = TestAssets.StaticMesh(world, "j10_job", null, "", false, "J10Job");
-                world.Write("Content/textures/j10_d.dds", "dds");
-                world.Write("Content/textures/j10_n.dds", "dds");
+                string name = TestAssets.StaticMesh(world, "mat_job", null, "", false, "MatJob");
+                world.Write("Content/textures/mat_d.dds", "dds");
+                world.Write("Content/textures/mat_n.dds", "dds");
                 // A 4 x 2 sheet, 8 frames in 0.4 s then 0.1 s held.
-                world.Write("data/models/j10_job_mtl.mtl", "<material effect=\"J10Job\"><DiffuseMap value=\"textures/j10_d.dds\"/>"
-                    + "<NormalMap value=\"textures\\j10_n.dds\"/><uvanimation enable=\"true\" play_time=\"0.4\" interval=\"0.1\" data=\"4,2,0,8\"/></material>");
-                string variant = "J10Job_" + (DiffuseMap | NormalMap | UVAnimation | Fog);
+                world.Write("data/models/mat_job_mtl.mtl", "<material effect=\"MatJob\"><DiffuseMap value=\"textures/mat_d.dds\"/>"
+                    + "<NormalMap value=\"textures\\mat_n.dds\"/><uvanimation enable=\"true\" play_time=\"0.4\" interval=\"0.1\" data=\"4,2,0,8\"/></material>");
+                string variant = "MatJob_" + (DiffuseMap | NormalMap | UVAnimation | Fog);
                 TestAssets.AddEffect(world, variant, TestAssets.MaterialDeclarations);
                 SceneWriter scene = new SceneWriter { FogEnable = true };
                 scene.Actors.Add(SceneWriter.Renderable("wall", "StaticMesh", name, Matrix.CreateTranslation(5, 0, 2)));
-                world.Write("data/scenes/j10.scene", scene.ToBytes());
+                world.Write("data/scenes/mat.scene", scene.ToBytes());
 
                 // 10 frames of 1/60 s: 166 ms, the fourth frame of the sheet (3 * 50 ms .. 4 * 50 ms).
-                TestProgram p = world.Run(world.PathOf("data/scenes/j10.scene"), 10);
+                TestProgram p = world.Run(world.PathOf("data/scenes/mat.scene"), 10);
 
                 StdEffect effect = p.DeviceManager.EffectManager.GetEffectByName(variant);
-                Assert.Same(p.ResourceManager.GetTextureByName("textures/j10_d.dds"), effect.GetParameterBySemantic("DiffuseMap").GetValueTexture2D());
-                Assert.Same(p.ResourceManager.GetTextureByName("textures/j10_n.dds"), effect.GetParameterBySemantic("NormalMap").GetValueTexture2D());
+                Assert.Same(p.ResourceManager.GetTextureByName("textures/mat_d.dds"), effect.GetParameterBySemantic("DiffuseMap").GetValueTexture2D());
+                Assert.Same(p.ResourceManager.GetTextureByName("textures/mat_n.dds"), effect.GetParameterBySemantic("NormalMap").GetValueTexture2D());
                 Assert.Equal(new Vector4(0.75f, 0, 0.25f, 0.5f), effect.GetParameterBySemantic("UVAnimationFactor").GetValueVector4());
                 Assert.Equal(2 * 10, p.GraphicsDevice.DrawCallCount);
             }
@@ -46,17 +46,17 @@ namespace Engine.Tests
         {
             using (TestWorld world = new TestWorld())
             {
-                string name = TestAssets.StaticMesh(world, "j10_lm", null, "", false, "J10Lm");
-                world.Write("data/models/j10_lm_mtl.mtl", "<material effect=\"J10Lm\"><DiffuseColor value=\"1,1,1,1\"/></material>");
-                string variant = "J10Lm_" + ((1UL << 20) | 64);
+                string name = TestAssets.StaticMesh(world, "mat_lm", null, "", false, "MatLm");
+                world.Write("data/models/mat_lm_mtl.mtl", "<material effect=\"MatLm\"><DiffuseColor value=\"1,1,1,1\"/></material>");
+                string variant = "MatLm_" + ((1UL << 20) | 64);
                 TestAssets.AddEffect(world, variant, TestAssets.MaterialDeclarations);
-                world.Write("data/lightmaps/j10/lm0.dds", "dds");
-                SceneWriter scene = new SceneWriter { Version = 1.07f, LightmapName = "j10", LightmapScale = new Vector3(2, 3, 4) };
+                world.Write("data/lightmaps/mat/lm0.dds", "dds");
+                SceneWriter scene = new SceneWriter { Version = 1.07f, LightmapName = "mat", LightmapScale = new Vector3(2, 3, 4) };
                 scene.Lightmaps.Add("lm0.dds");
                 scene.AddPrimitive("StaticMesh", name, Matrix.CreateTranslation(5, 0, 2));
-                world.Write("data/scenes/j10lm.scene", scene.ToBytes());
+                world.Write("data/scenes/matlm.scene", scene.ToBytes());
 
-                TestProgram p = world.Run(world.PathOf("data/scenes/j10lm.scene"), 1);
+                TestProgram p = world.Run(world.PathOf("data/scenes/matlm.scene"), 1);
 
                 StdEffect effect = p.DeviceManager.EffectManager.GetEffectByName(variant);
                 Assert.NotNull(effect.GetParameterBySemantic("Lightmap").GetValueTexture2D());
@@ -65,10 +65,10 @@ namespace Engine.Tests
             }
         }
 
-        /// <summary>Loads data/materials/&lt;name&gt;.mtl of template J10F with the given root attributes and children.</summary>
+        /// <summary>Loads data/materials/&lt;name&gt;.mtl of template MatF with the given root attributes and children.</summary>
         private static Material2 Mtl(TestWorld world, TestProgram p, string name, string attributes, string children)
         {
-            world.Write("data/materials/" + name + ".mtl", "<material effect=\"J10F\" " + attributes + ">" + children + "</material>");
+            world.Write("data/materials/" + name + ".mtl", "<material effect=\"MatF\" " + attributes + ">" + children + "</material>");
             return p.ResourceManager.CreateMaterialByName("data/materials/" + name);
         }
 
@@ -100,14 +100,14 @@ namespace Engine.Tests
             {
                 foreach (var field in fields)
                 {
-                    TestAssets.AddEffect(world, "J10F_" + (1UL << field.Item3), TestAssets.MaterialDeclarations);
+                    TestAssets.AddEffect(world, "MatF_" + (1UL << field.Item3), TestAssets.MaterialDeclarations);
                 }
                 world.Run(null, 1, p =>
                 {
                     foreach (var field in fields)
                     {
                         Material2 mtl = Mtl(world, p, "f" + field.Item3, field.Item1, field.Item2);
-                        Assert.Equal("J10F_" + (1UL << field.Item3), Variant(p, mtl, 0));
+                        Assert.Equal("MatF_" + (1UL << field.Item3), Variant(p, mtl, 0));
                     }
                 });
             }
@@ -121,23 +121,23 @@ namespace Engine.Tests
             {
                 foreach (ulong code in new[] { 0UL, simple, project, simple | diffuseColor, project | diffuseColor, diffuseColor })
                 {
-                    TestAssets.AddEffect(world, "J10F_" + code, TestAssets.MaterialDeclarations);
+                    TestAssets.AddEffect(world, "MatF_" + code, TestAssets.MaterialDeclarations);
                 }
-                TestAssets.AddEffect(world, "J10P_" + DiffuseMap, TestAssets.MaterialDeclarations);
+                TestAssets.AddEffect(world, "MatP_" + DiffuseMap, TestAssets.MaterialDeclarations);
                 world.Run(null, 1, p =>
                 {
                     Material2 litOnly = Mtl(world, p, "lit", "", "<DiffuseColor value=\"1,1,1,1\" lit_only=\"true\"/>");
-                    Assert.Equal("J10F_0", Variant(p, litOnly, 0));
-                    Assert.Equal("J10F_" + (simple | diffuseColor), Variant(p, litOnly, simple));
-                    Assert.Equal("J10F_" + (project | diffuseColor), Variant(p, litOnly, project));
+                    Assert.Equal("MatF_0", Variant(p, litOnly, 0));
+                    Assert.Equal("MatF_" + (simple | diffuseColor), Variant(p, litOnly, simple));
+                    Assert.Equal("MatF_" + (project | diffuseColor), Variant(p, litOnly, project));
                     Material2 stdOnly = Mtl(world, p, "std", "", "<DiffuseColor value=\"1,1,1,1\" std_only=\"true\"/>");
-                    Assert.Equal("J10F_" + diffuseColor, Variant(p, stdOnly, 0));
-                    Assert.Equal("J10F_" + project, Variant(p, stdOnly, project));
-                    Assert.Equal("J10F_" + simple, Variant(p, Mtl(world, p, "nofog", "enable_fog=\"false\"", ""), simple | Fog));
+                    Assert.Equal("MatF_" + diffuseColor, Variant(p, stdOnly, 0));
+                    Assert.Equal("MatF_" + project, Variant(p, stdOnly, project));
+                    Assert.Equal("MatF_" + simple, Variant(p, Mtl(world, p, "nofog", "enable_fog=\"false\"", ""), simple | Fog));
                     // The pass's own template, with the key cut to the bits it defines.
-                    Material2 perPass = Mtl(world, p, "pass", "", "<renderPass type=\"7\" effect=\"J10P\" maxCode=\"" + DiffuseMap
+                    Material2 perPass = Mtl(world, p, "pass", "", "<renderPass type=\"7\" effect=\"MatP\" maxCode=\"" + DiffuseMap
                         + "\"/><DiffuseMap value=\"t.dds\"/><NormalMap value=\"t.dds\"/>");
-                    Assert.Equal("J10P_" + DiffuseMap, Variant(p, perPass, Fog));
+                    Assert.Equal("MatP_" + DiffuseMap, Variant(p, perPass, Fog));
                 });
             }
         }
@@ -147,16 +147,16 @@ namespace Engine.Tests
         {
             using (TestWorld world = new TestWorld())
             {
-                world.Write("Content/textures/j10_c.dds", "dds");
-                world.Write("Content/textures/j10_cube.dds", "dds");
-                world.Write("data/materials/cached.mtl", "<material effect=\"J10F\"><DiffuseColor value=\"1,1,1,1\"/></material>");
-                world.Write("data/materials/nocube.mtl", "<material effect=\"J10F\"><EnvironmentMap value=\"textures/none.dds\" cubetexture=\"true\"/></material>");
-                TestAssets.AddEffect(world, "J10F_" + (1UL << 20), TestAssets.MaterialDeclarations);
-                TestAssets.AddEffect(world, "J10Default", "", "");
+                world.Write("Content/textures/mat_c.dds", "dds");
+                world.Write("Content/textures/mat_cube.dds", "dds");
+                world.Write("data/materials/cached.mtl", "<material effect=\"MatF\"><DiffuseColor value=\"1,1,1,1\"/></material>");
+                world.Write("data/materials/nocube.mtl", "<material effect=\"MatF\"><EnvironmentMap value=\"textures/none.dds\" cubetexture=\"true\"/></material>");
+                TestAssets.AddEffect(world, "MatF_" + (1UL << 20), TestAssets.MaterialDeclarations);
+                TestAssets.AddEffect(world, "MatDefault", "", "");
                 world.Run(null, 1, p =>
                 {
                     // A table row with no technique keeps the effect's first one.
-                    StdEffect plain = p.DeviceManager.EffectManager.GetEffectByName("J10Default");
+                    StdEffect plain = p.DeviceManager.EffectManager.GetEffectByName("MatDefault");
                     plain.Begin();
                     Assert.Equal("T", plain.Effect.CurrentTechnique.Name);
                     plain.End();
@@ -171,10 +171,10 @@ namespace Engine.Tests
                     Assert.Same(mtl.GetEffectWrapper(7, ecm, 0, 0), mtl.GetEffectWrapper(7, ecm, 0, 0));
                     Assert.Null(mtl.GetEffectWrapper(7, ecm, 1UL << 8, 0));
 
-                    Texture2D texture = rm.GetTextureByName("textures/j10_c.dds");
+                    Texture2D texture = rm.GetTextureByName("textures/mat_c.dds");
                     Assert.NotNull(texture);
-                    Assert.Same(texture, rm.GetTextureByName("textures/j10_c.dds"));
-                    Assert.Same(rm.GetTextureCubeByName("textures/j10_cube.dds"), rm.GetTextureCubeByName("textures/j10_cube.dds"));
+                    Assert.Same(texture, rm.GetTextureByName("textures/mat_c.dds"));
+                    Assert.Same(rm.GetTextureCubeByName("textures/mat_cube.dds"), rm.GetTextureCubeByName("textures/mat_cube.dds"));
                     Assert.Null(rm.GetTextureByName("textures/none.dds"));
                     Assert.Throws<ContentLoadException>(() => rm.GetTextureCubeByName("textures/none.dds"));
                     Assert.Throws<ContentLoadException>(() => rm.GetTextureVolumeByName("textures/none.dds"));
@@ -196,15 +196,15 @@ namespace Engine.Tests
                 settings.controllerType = EngineX.ControllerType.Keyboard1;
                 settings.Save(Program.SettingsFile);
                 // A material naming the hint texture gets the controller's one too.
-                string name = TestAssets.StaticMesh(world, "j10_hint", null, "", false, "J10Hint");
-                world.Write("data/models/j10_hint_mtl.mtl", "<material effect=\"J10Hint\"><DiffuseMap value=\"Hint\\Instruction.dds\"/></material>");
-                TestAssets.AddEffect(world, "J10Hint_" + (DiffuseMap | Fog), TestAssets.MaterialDeclarations);
+                string name = TestAssets.StaticMesh(world, "mat_hint", null, "", false, "MatHint");
+                world.Write("data/models/mat_hint_mtl.mtl", "<material effect=\"MatHint\"><DiffuseMap value=\"Hint\\Instruction.dds\"/></material>");
+                TestAssets.AddEffect(world, "MatHint_" + (DiffuseMap | Fog), TestAssets.MaterialDeclarations);
                 SceneWriter scene = new SceneWriter { FogEnable = true };
                 scene.Actors.Add(SceneWriter.Renderable("hint", "StaticMesh", name, Matrix.CreateTranslation(5, 0, 2)));
-                world.Write("data/scenes/j10hint.scene", scene.ToBytes());
+                world.Write("data/scenes/mathint.scene", scene.ToBytes());
                 try
                 {
-                    TestProgram run = world.Run(world.PathOf("data/scenes/j10hint.scene"), 1, p =>
+                    TestProgram run = world.Run(world.PathOf("data/scenes/mathint.scene"), 1, p =>
                     {
                         Assert.Same(p.Content.Load<Texture2D>("Hint/Instruction_kb1"), p.ResourceManager.GetTextureByName(@"Hint\Instruction.dds"));
                         for (int type = 0; type < suffixes.Length; type++)
@@ -215,7 +215,7 @@ namespace Engine.Tests
                         }
                     });
                     Assert.Same(run.Content.Load<Texture2D>("Hint/Instruction_kb1"),
-                        run.DeviceManager.EffectManager.GetEffectByName("J10Hint_" + (DiffuseMap | Fog)).GetParameterBySemantic("DiffuseMap").GetValueTexture2D());
+                        run.DeviceManager.EffectManager.GetEffectByName("MatHint_" + (DiffuseMap | Fog)).GetParameterBySemantic("DiffuseMap").GetValueTexture2D());
                 }
                 finally
                 {

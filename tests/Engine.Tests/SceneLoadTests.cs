@@ -16,11 +16,11 @@ namespace Engine.Tests
   <param name='Tint' type='vector' default='1,1,1,1'/>
   <rendertarget name='StdOutput' type='variable'/>
   <rendertarget name='Mid' type='local' format='A8R8G8B8' w_ratio='0.5' h_ratio='0.5'/>
-  <node name='half' effect='j7Tint'>
+  <node name='half' effect='loadTint'>
     <param shader_param_name='Src' param_name='StdInput'/>
     <output0 rendertarget='Mid'/>
   </node>
-  <node name='tint' effect='j7Tint'>
+  <node name='tint' effect='loadTint'>
     <param shader_param_name='Src' rendertarget_name='Mid'/>
     <param shader_param_name='Tint' param_name='Tint'/>
     <output0 rendertarget='StdOutput'/>
@@ -30,8 +30,8 @@ namespace Engine.Tests
         static TestWorld World()
         {
             TestWorld world = new TestWorld();
-            TestAssets.AddEffect(world, "j7Tint", "texture Src; float4 Tint;");
-            world.Write("data/postscripts/j7tint.pfx", TintPfx);
+            TestAssets.AddEffect(world, "loadTint", "texture Src; float4 Tint;");
+            world.Write("data/postscripts/loadtint.pfx", TintPfx);
             return world;
         }
 
@@ -76,8 +76,8 @@ namespace Engine.Tests
         {
             using (TestWorld world = World())
             {
-                SceneWriter scene = Scene(TestAssets.StaticMesh(world, "j7_job"));
-                scene.PostProcesses = "1|j7tint|1|Tint|0.5,0.25,1,1";
+                SceneWriter scene = Scene(TestAssets.StaticMesh(world, "load_job"));
+                scene.PostProcesses = "1|loadtint|1|Tint|0.5,0.25,1,1";
                 List<int> draws = new List<int>();
 
                 TestProgram p = world.Run(Write(world, "job", scene), 3, null, (q, n) => draws.Add(q.GraphicsDevice.DrawCallCount));
@@ -95,8 +95,8 @@ namespace Engine.Tests
                 Assert.Equal(0, marker.Y, 4);
                 draws.Add(p.GraphicsDevice.DrawCallCount);
                 Assert.True(draws[0] < draws[1] && draws[1] < draws[2] && draws[2] < draws[3]);
-                Assert.Equal(new Vector4(0.5f, 0.25f, 1, 1), Param(p, "j7Tint", "Tint").GetValueVector4());
-                Assert.NotNull(Param(p, "j7Tint", "Src").GetValueTexture2D());
+                Assert.Equal(new Vector4(0.5f, 0.25f, 1, 1), Param(p, "loadTint", "Tint").GetValueVector4());
+                Assert.NotNull(Param(p, "loadTint", "Src").GetValueTexture2D());
             }
         }
 
@@ -105,7 +105,7 @@ namespace Engine.Tests
         {
             using (TestWorld world = World())
             {
-                string mesh = TestAssets.StaticMesh(world, "j7_versions");
+                string mesh = TestAssets.StaticMesh(world, "load_versions");
                 float[] versions = { 1.07f, 1.08f, 1.09f, 1.10f, 1.11f, 1.12f, 1.13f, 1.14f, 1.15f, 1.16f, 1.17f, 1.18f };
                 world.Run(null, 1, p =>
                 {
@@ -138,13 +138,13 @@ namespace Engine.Tests
         {
             using (TestWorld world = World())
             {
-                SceneWriter scene = Scene(TestAssets.StaticMesh(world, "j7_fail"));
+                SceneWriter scene = Scene(TestAssets.StaticMesh(world, "load_fail"));
                 string good = Write(world, "good", scene);
                 byte[] header = scene.ToBytes();
                 header[7] = (byte)'X';
                 string badHeader = world.Write("data/scenes/header.scene", header);
                 string badVersion = Write(world, "version", new SceneWriter { Version = 1.19f });
-                string noScript = Write(world, "script", new SceneWriter { PostProcesses = "1|j7none|0" });
+                string noScript = Write(world, "script", new SceneWriter { PostProcesses = "1|loadnone|0" });
 
                 TestProgram program = world.Run(good, 2, p =>
                 {
@@ -169,7 +169,7 @@ namespace Engine.Tests
         {
             using (TestWorld world = World())
             {
-                string first = Write(world, "first", new SceneWriter { PostProcesses = "1|j7tint|0" });
+                string first = Write(world, "first", new SceneWriter { PostProcesses = "1|loadtint|0" });
                 string second = Write(world, "second", new SceneWriter());
                 int[] draws = new int[2];
                 Engine.Scene.Scene old = null;
@@ -197,7 +197,7 @@ namespace Engine.Tests
         {
             using (TestWorld world = World())
             {
-                string mesh = TestAssets.StaticMesh(world, "j7_state");
+                string mesh = TestAssets.StaticMesh(world, "load_state");
                 string first = Write(world, "first", Scene(mesh));
                 SceneWriter other = new SceneWriter { BackColor = new Vector4(1, 0, 0, 1), LightmapScale = new Vector3(2, 2, 2) };
                 string second = Write(world, "second", other);
@@ -234,23 +234,23 @@ namespace Engine.Tests
         {
             using (TestWorld world = World())
             {
-                string mesh = TestAssets.StaticMesh(world, "j7_lightmap", null, "", false, "J7Lit");
-                TestAssets.AddEffect(world, "J7Lit_" + ((1 << 18) | 64), TestAssets.MaterialDeclarations);
-                world.Write("data/lightmaps/j7lm/lm0.dds", "");
-                SceneWriter scene = new SceneWriter { Version = 1.12f, LightmapName = "j7lm" };
+                string mesh = TestAssets.StaticMesh(world, "load_lightmap", null, "", false, "LoadLit");
+                TestAssets.AddEffect(world, "LoadLit_" + ((1 << 18) | 64), TestAssets.MaterialDeclarations);
+                world.Write("data/lightmaps/loadlm/lm0.dds", "");
+                SceneWriter scene = new SceneWriter { Version = 1.12f, LightmapName = "loadlm" };
                 scene.Lightmaps.Add("lm0.dds");
                 scene.AddPrimitive("StaticMesh", mesh, Matrix.CreateTranslation(0, 0, 2));
-                SceneWriter missing = new SceneWriter { Version = 1.12f, LightmapName = "j7lm" };
+                SceneWriter missing = new SceneWriter { Version = 1.12f, LightmapName = "loadlm" };
                 missing.Lightmaps.Add("gone.dds");
                 string gone = Write(world, "gone", missing), error = null;
 
                 TestProgram p = world.Run(Write(world, "lightmap", scene), 1, q => q.Engine.LoadSceneFromFile(gone, out error));
 
-                Assert.Contains("File not found: data/lightmaps/j7lm/gone.* in", error);
+                Assert.Contains("File not found: data/lightmaps/loadlm/gone.* in", error);
 
                 Texture2D lightmap = p.Engine.GetCurrentSceneState().lightmapRepository.GetLightmap(0);
                 Assert.NotNull(lightmap);
-                Assert.Same(lightmap, p.DeviceManager.EffectManager.GetEffectByName("J7Lit_" + ((1 << 18) | 64))
+                Assert.Same(lightmap, p.DeviceManager.EffectManager.GetEffectByName("LoadLit_" + ((1 << 18) | 64))
                     .GetParameterBySemantic("Lightmap").GetValueTexture2D());
             }
         }
