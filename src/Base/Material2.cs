@@ -312,22 +312,22 @@ namespace Engine.Base
 
             if ((_flags & (ulong)Material2.PropertyFlag.PF_ENABLEFOG) != (ulong)Material2.PropertyFlag.PF_ENABLEFOG)
             {
-                // Without PF_ENABLEFOG, the Flags[33] bit is cleared even if the caller's dynamic
+                // Without PF_ENABLEFOG, the Flag.Fog bit is cleared even if the caller's dynamic
                 // code requested it. Subtracting the masked bit clears exactly that bit and leaves
                 // the others as they are.
-                effectCode -= effectCode & (ulong)EffectCacheManager.Flags[33];
+                effectCode -= effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Fog];
             }
 
-            ulong lightCode = (ulong)EffectCacheManager.Flags[9] | (ulong)EffectCacheManager.Flags[10];
+            ulong lightCode = EffectCacheManager.Flags[(int)EffectCacheManager.Flag.ProjectLight] | EffectCacheManager.Flags[(int)EffectCacheManager.Flag.CubeLight];
 
-            // When neither Flags[9] nor Flags[10] is present, only the standard-lit bits are
-            // added. The lit-only bits are added as well if Flags[8] is set. When either light bit
-            // is present, only the lit-only bits are added.
+            // When neither Flag.ProjectLight nor Flag.CubeLight is present, only the standard-lit
+            // bits are added. The lit-only bits are added as well if Flag.SimpleLight is set. When
+            // either light bit is present, only the lit-only bits are added.
             if ((dynamicCode & lightCode) == 0)
             {
                 effectCode |= _stdLitOnlyCode;
 
-                if ((dynamicCode & (ulong)EffectCacheManager.Flags[8]) != 0)
+                if ((dynamicCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SimpleLight]) != 0)
                 {
                     effectCode |= _litOnlyCode;
                 }
@@ -384,9 +384,9 @@ namespace Engine.Base
                         // This pass is expected only for translucent materials.
                         Debug.Assert(IsTranslucent == true);
 
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[16]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.TranslucentConstant]))
                             ef.TranslucentConstant.SetValue(_translucentConstant);
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[17]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.TranslucentMap]))
                             ef.TranslucentMap.SetValue(_translucentMap);
                         break;
                     }
@@ -394,49 +394,49 @@ namespace Engine.Base
                     {
                         // Each parameter is uploaded only if its feature bit survived in the final
                         // key. Bits removed by the per-pass mask therefore also skip the upload.
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[16]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.TranslucentConstant]))
                             ef.TranslucentConstant.SetValue(_translucentConstant);
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[17]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.TranslucentMap]))
                             ef.TranslucentMap.SetValue(_translucentMap);
 
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[20]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.DiffuseColor]))
                             ef.DiffuseColor.SetValue(_diffuseColor);
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[21]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.DiffuseMap]))
                             ef.DiffuseMap.SetValue(_diffuseMap);
 
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[25]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SpecularColor]))
                             ef.SpecularColor.SetValue(_specularColor);
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[26]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SpecularMap]))
                             ef.SpecularMap.SetValue(_specularMap);
 
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[18]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.EmitColor]))
                             ef.EmitColor.SetValue(_emitColor);
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[19]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.EmitMap]))
                             ef.EmitMap.SetValue(_emitMap);
 
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[30]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.ReflectionColor]))
                             ef.ReflectionColor.SetValue(_reflectionColor);
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[31]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.ReflectionMap]))
                             ef.ReflectionMap.SetValue(_reflectionMap);
 
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[22]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.NormalMap]))
                             ef.NormalMap.SetValue(_normalMap);
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[23]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.BumpConstant]))
                             ef.BumpConstant.SetValue(_bumpConstant);
 
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[29]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.RefractionConstant]))
                             ef.RefractionConstant.SetValue(_refractionConstant);
 
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[28]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.EnvironmentMap]))
                             ef.EnvironmentMap.SetValue(_environmentMap);
 
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[34]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.CustomMap0]))
                             ef.CustomMap0.SetValue(_customMap0);
 
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[35]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.CustomMap1]))
                             ef.CustomMap1.SetValue(_customMap1);
 
-                        if (0 != (effectCode & (ulong)EffectCacheManager.Flags[36]))
+                        if (0 != (effectCode & EffectCacheManager.Flags[(int)EffectCacheManager.Flag.CustomMap2]))
                             ef.CustomMap2.SetValue(_customMap2);
                         break;
                     }
@@ -573,12 +573,12 @@ namespace Engine.Base
 
             if (doubleFace)
             {
-                _baseCode |= (ulong)EffectCacheManager.Flags[15];
+                _baseCode |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.DoubleFace];
             }
 
             if (mirroredReflection)
             {
-                _stdLitOnlyCode |= (ulong)EffectCacheManager.Flags[12];
+                _stdLitOnlyCode |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.MirrorReflection];
             }
 
             if (emit)
@@ -591,7 +591,7 @@ namespace Engine.Base
             if (alphaTest)
             {
                 _flags |= (ulong)Material2.PropertyFlag.PF_OPAQUE_ALPHATEST;
-                _baseCode |= (ulong)EffectCacheManager.Flags[13];
+                _baseCode |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.ALPHATEST];
             }
             else if (translucent)
             {

@@ -157,7 +157,7 @@ namespace Engine.Scene
 
         public ulong GetLightCode()
         {
-            return EffectCacheManager.Flags[10];
+            return EffectCacheManager.Flags[(int)EffectCacheManager.Flag.CubeLight];
         }
         #endregion
 

@@ -95,7 +95,7 @@ namespace Engine.Scene
                 bool flag = (devMgr.EffectManager.Global.screenRefractionEnable && task.Key.mtl.IsScreenRefraction) && (task.Key.renderPassType == 7);
                 if (devMgr.EffectManager.Global.fogEnable)
                 {
-                    flags |= EffectCacheManager.Flags[33];
+                    flags |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Fog];
                 }
                 // Only the translucent context chooses an effect. Any other context type leaves
                 // effect null, so nothing is drawn for this call.
@@ -106,15 +106,15 @@ namespace Engine.Scene
                         Material2.TranslucentLitContext context2 = task.Key.context as Material2.TranslucentLitContext;
                         if ((context2.ambientColors != null) && task.Key.mtl.IsSupportAmbient)
                         {
-                            flags |= EffectCacheManager.Flags[5];
+                            flags |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.AmbientCube];
                         }
                         if ((context2.stdLightCount > 0) && task.Key.mtl.IsLitable)
                         {
                             if (context2.receiveShadow && task.Key.mtl.IsReceiveShadowEnabled)
                             {
-                                flags |= EffectCacheManager.Flags[11];
+                                flags |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Shadowmap];
                             }
-                            flags |= EffectCacheManager.Flags[8];
+                            flags |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SimpleLight];
                         }
                         if (flag)
                         {

@@ -310,7 +310,7 @@ namespace Engine.Scene
 
         public ulong GetLightCode()
         {
-            return EffectCacheManager.Flags[9];
+            return EffectCacheManager.Flags[(int)EffectCacheManager.Flag.ProjectLight];
         }
         #endregion
 

@@ -504,7 +504,7 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
       if( devMgr.EffectManager.Global.fogEnable  )
       {
         // Fog adds flag 33 to the effect variant key on every path.
-        cacheCode |= EffectCacheManager.Flags[ 33 ];
+        cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Fog ];
       }
       if( !supportSoftSkin )
       {
@@ -519,37 +519,37 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
               // 光照模型设置为非线性光照
               if( mtl.IsSupportLightmap && translucentContext.lightmap != null )
               {
-                cacheCode |= EffectCacheManager.Flags[ 6 ]; // EffectCacheManager.mask_static_Lightmap;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Lightmap ];
               }
               else if( mtl.IsSupportVertexColor && mesh.IsContainVertexColor )
               {
-                cacheCode |= EffectCacheManager.Flags[ 7 ]; // EffectCacheManager.mask_vertexColor;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VertexColor ];
               }
               // 最多4盏动态光或者是环境光
               if( translucentContext.ambientColors != null && mtl.IsSupportAmbient )
               {
-                cacheCode |= EffectCacheManager.Flags[ 5 ]; // EffectCacheManager.mask_ambient;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.AmbientCube ];
               }
               if( translucentContext.receiveSSAO && mtl.IsSSAOEnabled )
               {
-                cacheCode |= EffectCacheManager.Flags[ 4 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.SSAO ];
               }
               if( mtl.IsUseInstanceData )
               {
-                cacheCode |= EffectCacheManager.Flags[ 2 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.InstanceData ];
               }
               // 顶点tinting方式
               if( devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled )
               {
-                cacheCode |= EffectCacheManager.Flags[ 3 ]; // EffectCacheManager.mask_wind;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VT_WINDBEND ];
               }
               if( translucentContext.stdLightCount > 0 && mtl.IsLitable )
               {
                 if( translucentContext.receiveShadow && mtl.IsReceiveShadowEnabled )
                 {
-                  cacheCode |= EffectCacheManager.Flags[ 11 ];
+                  cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Shadowmap ];
                 }
-                cacheCode |= EffectCacheManager.Flags[ 8 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.SimpleLight ];
               }
 
               Engine.Base.EffectCache.EffectWrapper transmissiveEW = null;
@@ -566,7 +566,7 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
                   isScreenRefractionEnabled )
               {
                 pass_ew = mtl.GetEffectWrapper( passType, devMgr.EffectCacheManager,
-                                                isScreenRefractionEnabled ? cacheCode | EffectCacheManager.Flags[ 32 ] : cacheCode,
+                                                isScreenRefractionEnabled ? cacheCode | EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.ScreenRefraction ] : cacheCode,
                                                 devMgr.EffectManager.Global.timeTick );
                 if( pass_ew == null )
                 {
@@ -715,37 +715,37 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
               // 光照模型设置为非线性光照
               if( mtl.IsSupportLightmap && opqStdLitContext.lightmap != null )
               {
-                cacheCode |= EffectCacheManager.Flags[ 6 ]; // EffectCacheManager.mask_static_Lightmap;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Lightmap ];
               }
               else if( mtl.IsSupportVertexColor && mesh.IsContainVertexColor )
               {
-                cacheCode |= EffectCacheManager.Flags[ 7 ]; // EffectCacheManager.mask_vertexColor;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VertexColor ];
               }
               // 最多4盏动态光或者是环境光
               if( opqStdLitContext.ambientColors != null && mtl.IsSupportAmbient )
               {
-                cacheCode |= EffectCacheManager.Flags[ 5 ]; // EffectCacheManager.mask_ambient;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.AmbientCube ];
               }
               if( opqStdLitContext.receiveSSAO && mtl.IsSSAOEnabled )
               {
-                cacheCode |= EffectCacheManager.Flags[ 4 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.SSAO ];
               }
               if( mtl.IsUseInstanceData )
               {
-                cacheCode |= EffectCacheManager.Flags[ 2 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.InstanceData ];
               }
               // 顶点tinting方式
               if( devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled )
               {
-                cacheCode |= EffectCacheManager.Flags[ 3 ]; // EffectCacheManager.mask_wind;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VT_WINDBEND ];
               }
               if( opqStdLitContext.lightCount > 0 && mtl.IsLitable )
               {
                 if( opqStdLitContext.receiveShadow && mtl.IsReceiveShadowEnabled )
                 {
-                  cacheCode |= EffectCacheManager.Flags[ 11 ];
+                  cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Shadowmap ];
                 }
-                cacheCode |= EffectCacheManager.Flags[ 8 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.SimpleLight ];
               }
               // no useful light info,discard object
               if( cacheCode == 0 && !mtl.IsContainEmissive && mtl.IsLitable )
@@ -795,12 +795,12 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
         {
           if( mtl.IsSupportVertexColor && mesh.IsContainVertexColor )
           {
-            cacheCode |= EffectCacheManager.Flags[ 7 ]; // EffectCacheManager.mask_vertexColor;
+            cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VertexColor ];
           }
           // 顶点tinting方式
           if( devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled )
           {
-            cacheCode |= EffectCacheManager.Flags[ 3 ]; // EffectCacheManager.mask_wind;
+            cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VT_WINDBEND ];
           }
           pass_ew = mtl.GetEffectWrapper( passType, devMgr.EffectCacheManager, cacheCode, devMgr.EffectManager.Global.timeTick );
         }
@@ -839,10 +839,10 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
       {
         // Every hardware-skinned effect variant carries flag 0 as its base bit. Emptiness checks
         // therefore compare against that flag, not against zero.
-        cacheCode = EffectCacheManager.Flags[ 0 ];
+        cacheCode = EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Skin ];
         if( devMgr.EffectManager.Global.fogEnable )
         {
-          cacheCode |= EffectCacheManager.Flags[ 33 ];
+          cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Fog ];
         }
 
         if( passType == (int) Engine.Scene.Node.RenderType.COLOR ||
@@ -856,37 +856,37 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
               // 光照模型设置为非线性光照
               if( mtl.IsSupportLightmap && translucentContext.lightmap != null )
               {
-                cacheCode |= EffectCacheManager.Flags[ 6 ]; // EffectCacheManager.mask_static_Lightmap;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Lightmap ];
               }
               else if( mtl.IsSupportVertexColor && mesh.IsContainVertexColor )
               {
-                cacheCode |= EffectCacheManager.Flags[ 7 ]; // EffectCacheManager.mask_vertexColor;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VertexColor ];
               }
               // 最多4盏动态光或者是环境光
               if( translucentContext.ambientColors != null && mtl.IsSupportAmbient )
               {
-                cacheCode |= EffectCacheManager.Flags[ 5 ]; // EffectCacheManager.mask_ambient;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.AmbientCube ];
               }
               if( translucentContext.receiveSSAO && mtl.IsSSAOEnabled )
               {
-                cacheCode |= EffectCacheManager.Flags[ 4 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.SSAO ];
               }
               if( mtl.IsUseInstanceData )
               {
-                cacheCode |= EffectCacheManager.Flags[ 2 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.InstanceData ];
               }
               // 顶点tinting方式
               if( devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled )
               {
-                cacheCode |= EffectCacheManager.Flags[ 3 ]; // EffectCacheManager.mask_wind;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VT_WINDBEND ];
               }
               if( translucentContext.stdLightCount > 0 && mtl.IsLitable )
               {
                 if( translucentContext.receiveShadow && mtl.IsReceiveShadowEnabled )
                 {
-                  cacheCode |= EffectCacheManager.Flags[ 11 ];
+                  cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Shadowmap ];
                 }
-                cacheCode |= EffectCacheManager.Flags[ 8 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.SimpleLight ];
               }
               Engine.Base.EffectCache.EffectWrapper transmissiveEW = null;
               if( mtl.IsColoredTransmissive )
@@ -901,11 +901,11 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
               // The main pass is skipped only when the material is coloured transmissive, adds no
               // lighting flag beyond flag 0, has no emissive and has no refraction. When skipped,
               // pass_ew stays null and only the transmissive draw runs.
-              if( cacheCode != EffectCacheManager.Flags[ 0 ] || mtl.IsContainEmissive ||
+              if( cacheCode != EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Skin ] || mtl.IsContainEmissive ||
                   !mtl.IsColoredTransmissive || isScreenRefractionEnabled )
               {
                 pass_ew = mtl.GetEffectWrapper( passType, devMgr.EffectCacheManager,
-                                                isScreenRefractionEnabled ? cacheCode | EffectCacheManager.Flags[ 32 ] : cacheCode,
+                                                isScreenRefractionEnabled ? cacheCode | EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.ScreenRefraction ] : cacheCode,
                                                 devMgr.EffectManager.Global.timeTick );
                 if( pass_ew == null )
                 {
@@ -1111,40 +1111,40 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
               // 光照模型设置为非线性光照
               if( mtl.IsSupportLightmap && opqStdLitContext.lightmap != null )
               {
-                cacheCode |= EffectCacheManager.Flags[ 6 ]; // EffectCacheManager.mask_static_Lightmap;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Lightmap ];
               }
               else if( mtl.IsSupportVertexColor && mesh.IsContainVertexColor )
               {
-                cacheCode |= EffectCacheManager.Flags[ 7 ]; // EffectCacheManager.mask_vertexColor;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VertexColor ];
               }
               // 最多4盏动态光或者是环境光
               if( opqStdLitContext.ambientColors != null && mtl.IsSupportAmbient )
               {
-                cacheCode |= EffectCacheManager.Flags[ 5 ]; // EffectCacheManager.mask_ambient;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.AmbientCube ];
               }
               if( opqStdLitContext.receiveSSAO && mtl.IsSSAOEnabled )
               {
-                cacheCode |= EffectCacheManager.Flags[ 4 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.SSAO ];
               }
               if( mtl.IsUseInstanceData )
               {
-                cacheCode |= EffectCacheManager.Flags[ 2 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.InstanceData ];
               }
               // 顶点tinting方式
               if( devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled )
               {
-                cacheCode |= EffectCacheManager.Flags[ 3 ]; // EffectCacheManager.mask_wind;
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VT_WINDBEND ];
               }
               if( opqStdLitContext.lightCount > 0 && mtl.IsLitable )
               {
                 if( opqStdLitContext.receiveShadow && mtl.IsReceiveShadowEnabled )
                 {
-                  cacheCode |= EffectCacheManager.Flags[ 11 ];
+                  cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Shadowmap ];
                 }
-                cacheCode |= EffectCacheManager.Flags[ 8 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.SimpleLight ];
               }
               // no useful light info,discard object
-              if( cacheCode == EffectCacheManager.Flags[ 0 ] && !mtl.IsContainEmissive && mtl.IsLitable )
+              if( cacheCode == EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Skin ] && !mtl.IsContainEmissive && mtl.IsLitable )
               {
                 return;
               }
@@ -1189,12 +1189,12 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
         {
           if( mtl.IsSupportVertexColor && mesh.IsContainVertexColor )
           {
-            cacheCode |= EffectCacheManager.Flags[ 7 ]; // EffectCacheManager.mask_vertexColor;
+            cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VertexColor ];
           }
           // 顶点tinting方式
           if( devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled )
           {
-            cacheCode |= EffectCacheManager.Flags[ 3 ]; // EffectCacheManager.mask_wind;
+            cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VT_WINDBEND ];
           }
           pass_ew = mtl.GetEffectWrapper( passType, devMgr.EffectCacheManager, cacheCode, devMgr.EffectManager.Global.timeTick );
         }
@@ -1272,11 +1272,11 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
       #endregion
 
       // 首先分批次计算并且分别批处理骨骼绘制数据
-      cacheCode = EffectCacheManager.Flags[ 0 ];
+      cacheCode = EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Skin ];
       // 大气处理
       if( devMgr.EffectManager.Global.fogEnable )
       {
-        cacheCode |= EffectCacheManager.Flags[ 33 ];
+        cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Fog ];
       }
 
       // Coloured transmissive materials have no batched path here. The condition above does not
@@ -1298,40 +1298,40 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
             // 光照模型设置为非线性光照
             if( mtl.IsSupportLightmap && opqStdLitContext.lightmap != null )
             {
-              cacheCode |= EffectCacheManager.Flags[ 6 ]; // EffectCacheManager.mask_static_Lightmap;
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Lightmap ];
             }
             else if( mtl.IsSupportVertexColor && mesh.IsContainVertexColor )
             {
-              cacheCode |= EffectCacheManager.Flags[ 7 ]; // EffectCacheManager.mask_vertexColor;
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VertexColor ];
             }
             // 最多4盏动态光或者是环境光
             if( opqStdLitContext.ambientColors != null && mtl.IsSupportAmbient )
             {
-              cacheCode |= EffectCacheManager.Flags[ 5 ]; // EffectCacheManager.mask_ambient;
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.AmbientCube ];
             }
             if( opqStdLitContext.receiveSSAO && mtl.IsSSAOEnabled )
             {
-              cacheCode |= EffectCacheManager.Flags[ 4 ];
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.SSAO ];
             }
             if( mtl.IsUseInstanceData )
             {
-              cacheCode |= EffectCacheManager.Flags[ 2 ];
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.InstanceData ];
             }
             // 顶点tinting方式
             if( devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled )
             {
-              cacheCode |= EffectCacheManager.Flags[ 3 ]; // EffectCacheManager.mask_wind;
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VT_WINDBEND ];
             }
             if( opqStdLitContext.lightCount > 0 && mtl.IsLitable )
             {
               if( opqStdLitContext.receiveShadow && mtl.IsReceiveShadowEnabled )
               {
-                cacheCode |= EffectCacheManager.Flags[ 11 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Shadowmap ];
               }
-              cacheCode |= EffectCacheManager.Flags[ 8 ];
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.SimpleLight ];
             }
             // no useful light info,discard object
-            if( cacheCode == EffectCacheManager.Flags[ 0 ] && !mtl.IsContainEmissive && mtl.IsLitable )
+            if( cacheCode == EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Skin ] && !mtl.IsContainEmissive && mtl.IsLitable )
             {
               return;
             }
@@ -1341,37 +1341,37 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
             // 光照模型设置为非线性光照
             if( mtl.IsSupportLightmap && tsStdLitContext.lightmap != null )
             {
-              cacheCode |= EffectCacheManager.Flags[ 6 ]; // EffectCacheManager.mask_static_Lightmap;
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Lightmap ];
             }
             else if( mtl.IsSupportVertexColor && mesh.IsContainVertexColor )
             {
-              cacheCode |= EffectCacheManager.Flags[ 7 ]; // EffectCacheManager.mask_vertexColor;
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VertexColor ];
             }
             // 最多4盏动态光或者是环境光
             if( tsStdLitContext.ambientColors != null && mtl.IsSupportAmbient )
             {
-              cacheCode |= EffectCacheManager.Flags[ 5 ]; // EffectCacheManager.mask_ambient;
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.AmbientCube ];
             }
             if( tsStdLitContext.receiveSSAO && mtl.IsSSAOEnabled )
             {
-              cacheCode |= EffectCacheManager.Flags[ 4 ];
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.SSAO ];
             }
             if( mtl.IsUseInstanceData )
             {
-              cacheCode |= EffectCacheManager.Flags[ 2 ];
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.InstanceData ];
             }
             // 顶点tinting方式
             if( devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled )
             {
-              cacheCode |= EffectCacheManager.Flags[ 3 ]; // EffectCacheManager.mask_wind;
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VT_WINDBEND ];
             }
             if( tsStdLitContext.stdLightCount > 0 && mtl.IsLitable )
             {
               if( tsStdLitContext.receiveShadow && mtl.IsReceiveShadowEnabled )
               {
-                cacheCode |= EffectCacheManager.Flags[ 11 ];
+                cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Shadowmap ];
               }
-              cacheCode |= EffectCacheManager.Flags[ 8 ];
+              cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.SimpleLight ];
             }
             break;
         }
@@ -1380,18 +1380,18 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
       {
         if( mtl.IsSupportVertexColor && mesh.IsContainVertexColor )
         {
-          cacheCode |= EffectCacheManager.Flags[ 7 ]; // EffectCacheManager.mask_vertexColor;
+          cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VertexColor ];
         }
         // 顶点tinting方式
         if( devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled )
         {
-          cacheCode |= EffectCacheManager.Flags[ 3 ]; // EffectCacheManager.mask_wind;
+          cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.VT_WINDBEND ];
         }
       }
       // The effect variant is chosen from cacheCode, with flag 32 added when screen refraction is
       // active. If no variant exists, the whole group is skipped without drawing.
       pass_ew = mtl.GetEffectWrapper( passType, devMgr.EffectCacheManager,
-                                      isScreenRefractionEnabled ? cacheCode | EffectCacheManager.Flags[ 32 ] : cacheCode,
+                                      isScreenRefractionEnabled ? cacheCode | EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.ScreenRefraction ] : cacheCode,
                                       devMgr.EffectManager.Global.timeTick );
       if( pass_ew == null )
       {

@@ -339,8 +339,8 @@ namespace Engine.Scene
             ulong baseComboKey;
 
             // Screen refraction applies only in pass 7 and only when enabled both globally and by
-            // the material. It adds Flags[32] to the effect key and switches blend state around
-            // the extra light passes.
+            // the material. It adds Flag.ScreenRefraction to the effect key and switches blend state
+            // around the extra light passes.
             bool transmissive = devMgr.EffectManager.Global.screenRefractionEnable && mtl.IsScreenRefraction && rpt == 7;
 
 
@@ -365,7 +365,7 @@ namespace Engine.Scene
 
                 if (devMgr.EffectManager.Global.fogEnable)
                 {
-                    baseComboKey |= EffectCacheManager.Flags[33];
+                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Fog];
                 }
 
                 devMgr.StaticMeshUploader.Upload(devMgr.DefaultMBD, mesh);
@@ -408,39 +408,39 @@ namespace Engine.Scene
 
                                 if (mtl.IsSupportLightmap && stdLitContext.lightmap != null)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[6];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Lightmap];
                                 }
                                 else if (mtl.IsSupportVertexColor && mesh.IsContainVertexColor)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[7];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.VertexColor];
                                 }
 
                                 if(stdLitContext.ambientColors != null && mtl.IsSupportAmbient)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[5];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.AmbientCube];
                                 }
 
                                 if (stdLitContext.receiveSSAO && mtl.IsSSAOEnabled)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[4];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SSAO];
                                 }
 
                                 if (mtl.IsUseInstanceData)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[2];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.InstanceData];
                                 }
 
                                 if (devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[3];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.VT_WINDBEND];
                                 }
 
                                 if (stdLitContext.lightCount > 0 && mtl.IsLitable)
                                 {
                                     if(stdLitContext.receiveShadow && mtl.IsReceiveShadowEnabled)
-                                        baseComboKey |= EffectCacheManager.Flags[11];
+                                        baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Shadowmap];
 
-                                    baseComboKey |= EffectCacheManager.Flags[8];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SimpleLight];
                                 }
 
                                 // An unlit-contributing pass is skipped entirely when nothing adds
@@ -513,38 +513,38 @@ namespace Engine.Scene
 
                                 if (mtl.IsSupportLightmap && stdLitContext.lightmap != null)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[6];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Lightmap];
                                 }
                                 else if (mtl.IsSupportVertexColor && mesh.IsContainVertexColor)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[7];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.VertexColor];
                                 }
 
                                 if (stdLitContext.ambientColors != null && mtl.IsSupportAmbient)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[5];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.AmbientCube];
                                 }
 
                                 if (stdLitContext.receiveSSAO && mtl.IsSSAOEnabled)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[4];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SSAO];
                                 }
 
                                 if (mtl.IsUseInstanceData)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[2];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.InstanceData];
                                 }
 
                                 if (devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[3];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.VT_WINDBEND];
                                 }
 
                                 if (stdLitContext.stdLightCount > 0 && mtl.IsLitable)
                                 {
                                     if(stdLitContext.receiveShadow && mtl.IsReceiveShadowEnabled)
-                                        baseComboKey |= EffectCacheManager.Flags[11];
-                                    baseComboKey |= EffectCacheManager.Flags[8];
+                                        baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Shadowmap];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SimpleLight];
                                 }
 
                                 Engine.Base.EffectCache.EffectWrapper ew2 = null;
@@ -562,7 +562,7 @@ namespace Engine.Scene
                                 if (baseComboKey != 0 || mtl.IsContainEmissive == true || mtl.IsColoredTransmissive == false || transmissive == true)
                                 {
                                     ew = mtl.GetEffectWrapper(rpt, devMgr.EffectCacheManager,
-                                        transmissive == true ? baseComboKey | EffectCacheManager.Flags[32] : baseComboKey,
+                                        transmissive == true ? baseComboKey | EffectCacheManager.Flags[(int)EffectCacheManager.Flag.ScreenRefraction] : baseComboKey,
                                         devMgr.EffectManager.Global.timeTick);
                                     if (ew == null)
                                         break;
@@ -715,12 +715,12 @@ namespace Engine.Scene
                 {
                     if (mtl.IsSupportVertexColor && mesh.IsContainVertexColor)
                     {
-                        baseComboKey |= EffectCacheManager.Flags[7];
+                        baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.VertexColor];
                     }
 
                     if (devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled)
                     {
-                        baseComboKey |= EffectCacheManager.Flags[3];
+                        baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.VT_WINDBEND];
                     }
 
                     ew = mtl.GetEffectWrapper(rpt, devMgr.EffectCacheManager, baseComboKey, devMgr.EffectManager.Global.timeTick);
@@ -741,13 +741,13 @@ namespace Engine.Scene
             }
             else
             {
-                // Flags[1] marks the instanced variant. It is always set in this path, so
+                // Flag.Instance marks the instanced variant. It is always set in this path, so
                 // baseComboKey is never zero here.
-                baseComboKey = EffectCacheManager.Flags[1];
+                baseComboKey = EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Instance];
 
                 if (devMgr.EffectManager.Global.fogEnable)
                 {
-                    baseComboKey |= EffectCacheManager.Flags[33];
+                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Fog];
                 }
 
                 // Colored-transmissive materials were routed to the per-task path above, so they
@@ -769,43 +769,43 @@ namespace Engine.Scene
 
                                 if (mtl.IsSupportLightmap && stdLitContext.lightmap != null)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[6];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Lightmap];
                                 }
                                 else if (mtl.IsSupportVertexColor && mesh.IsContainVertexColor)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[7];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.VertexColor];
                                 }
 
                                 if(stdLitContext.ambientColors != null && mtl.IsSupportAmbient)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[5];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.AmbientCube];
                                 }
 
                                 if (stdLitContext.receiveSSAO && mtl.IsSSAOEnabled)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[4];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SSAO];
                                 }
 
                                 if (mtl.IsUseInstanceData)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[2];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.InstanceData];
                                 }
 
                                 if (devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[3];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.VT_WINDBEND];
                                 }
 
                                 if (stdLitContext.lightCount > 0 && mtl.IsLitable)
                                 {
                                     if (stdLitContext.receiveShadow && mtl.IsReceiveShadowEnabled)
-                                        baseComboKey |= EffectCacheManager.Flags[11];
-                                    baseComboKey |= EffectCacheManager.Flags[8];
+                                        baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Shadowmap];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SimpleLight];
                                 }
 
-                                // This mirrors the skip in the per-task path. Since Flags[1] is
-                                // always set, it is effectively unreachable unless that flag is
-                                // zero.
+                                // This mirrors the skip in the per-task path. Since Flag.Instance
+                                // is always set, it is effectively unreachable unless that flag
+                                // is zero.
                                 if (baseComboKey == 0 && mtl.IsContainEmissive == false && mtl.IsLitable == true)
                                     return;
                             }
@@ -816,38 +816,38 @@ namespace Engine.Scene
 
                                 if (mtl.IsSupportLightmap && stdLitContext.lightmap != null)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[6];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Lightmap];
                                 }
                                 else if (mtl.IsSupportVertexColor && mesh.IsContainVertexColor)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[7];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.VertexColor];
                                 }
 
                                 if (stdLitContext.ambientColors != null && mtl.IsSupportAmbient)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[5];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.AmbientCube];
                                 }
 
                                 if (stdLitContext.receiveSSAO && mtl.IsSSAOEnabled)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[4];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SSAO];
                                 }
 
                                 if (mtl.IsUseInstanceData)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[2];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.InstanceData];
                                 }
 
                                 if (devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled)
                                 {
-                                    baseComboKey |= EffectCacheManager.Flags[3];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.VT_WINDBEND];
                                 }
 
                                 if (stdLitContext.stdLightCount > 0 && mtl.IsLitable)
                                 {
                                     if (stdLitContext.receiveShadow && mtl.IsReceiveShadowEnabled)
-                                        baseComboKey |= EffectCacheManager.Flags[11];
-                                    baseComboKey |= EffectCacheManager.Flags[8];
+                                        baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.Shadowmap];
+                                    baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.SimpleLight];
                                 }
                             }
                             break;
@@ -857,17 +857,17 @@ namespace Engine.Scene
                 {
                     if (mtl.IsSupportVertexColor && mesh.IsContainVertexColor)
                     {
-                        baseComboKey |= EffectCacheManager.Flags[7];
+                        baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.VertexColor];
                     }
 
                     if (devMgr.EffectManager.Global.windEnable && mtl.IsWindBendEnabled)
                     {
-                        baseComboKey |= EffectCacheManager.Flags[3];
+                        baseComboKey |= EffectCacheManager.Flags[(int)EffectCacheManager.Flag.VT_WINDBEND];
                     }
                 }
 
                 ew = mtl.GetEffectWrapper(rpt, devMgr.EffectCacheManager,
-                    transmissive == true ? baseComboKey | EffectCacheManager.Flags[32] : baseComboKey,
+                    transmissive == true ? baseComboKey | EffectCacheManager.Flags[(int)EffectCacheManager.Flag.ScreenRefraction] : baseComboKey,
                     devMgr.EffectManager.Global.timeTick);
                 if (ew == null)
                     return;
