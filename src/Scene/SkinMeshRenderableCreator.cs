@@ -466,7 +466,7 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
     // The software path is taken whenever links per vertex fall outside 1..4 or the skeleton has
     // more bones than the instance slots can hold. In that case every copy is skinned on the CPU
     // and drawn one at a time.
-    bool supportSoftSkin = ( (linkNum > 0) && (linkNum < 5) && ( boneCount <= BONE_INSTANCE_SLOT ) );
+    bool supportHardwareSkin = ( (linkNum > 0) && (linkNum < 5) && ( boneCount <= BONE_INSTANCE_SLOT ) );
     // Selects single-instance bone arrays for the per-instance paths. The batched path selects
     // them again for each chunk.
     if( boneCount <= BONE_INSTANCE_SLOT )
@@ -493,7 +493,7 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
     // Any of these conditions forces per-instance drawing: software skinning, a material without
     // instancing, fewer than two copies per batch, depth-info or distortion passes, or extra
     // per-light passes. Only the else branch draws several copies with a single Draw call.
-    if( !supportSoftSkin || !mtl.IsInstance || maxBoneBatchCount < 2 ||
+    if( !supportHardwareSkin || !mtl.IsInstance || maxBoneBatchCount < 2 ||
         passType == (int) Engine.Scene.Node.RenderType.DEPTH_INFO || passType == (int)Engine.Scene.Node.RenderType.DISTORTION_ENV||
         supportExtendCode )
     {
@@ -506,7 +506,7 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
         // Fog adds flag 33 to the effect variant key on every path.
         cacheCode |= EffectCacheManager.Flags[ (int)EffectCacheManager.Flag.Fog ];
       }
-      if( !supportSoftSkin )
+      if( !supportHardwareSkin )
       {
         // 顶点动画方式	( 静态光照方式统一指定为骨骼0对应的ID,静态光的模拟一般要求物体不动 )
         if( passType == (int) Engine.Scene.Node.RenderType.COLOR ||
