@@ -605,22 +605,6 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
                 pass_ew.LightColors.SetValue( RenderPipeline.lightColors[ translucentContext.stdLightCount - 1 ] );
               }
 
-              if( !mtl.IsColoredTransmissive )
-              {
-                if( mtl.IsSubract )
-                {
-                  devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsSubtract );
-                }
-                else if( mtl.IsAdd )
-                {
-                  devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsAdd );
-                }
-                else
-                {
-                  devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsTranslucent );
-                }
-              }
-              
               devMgr.EffectManager.Global.worldEP.SetValue( Matrix.Identity );
               // The layer count is read from the top 12 bits of the sort key, since dividing by
               // 2^52 leaves bits 52..63. The value is then passed to the stencil-by-distance
@@ -630,6 +614,23 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
               for( int i = 0; i < count; ++i )
               {
                 Task task = tasks[ i ] as Task;
+
+                // Set for each task, as the extra-light passes below change the blend.
+                if( !mtl.IsColoredTransmissive )
+                {
+                  if( mtl.IsSubract )
+                  {
+                    devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsSubtract );
+                  }
+                  else if( mtl.IsAdd )
+                  {
+                    devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsAdd );
+                  }
+                  else
+                  {
+                    devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsTranslucent );
+                  }
+                }
 
                 // 所有的设置的ID都没有变化,只改变骨骼矩阵( 也即 employ.EnableSkinBatch == false )
                 if( passType == (int) Engine.Scene.Node.RenderType.DEPTH_INFO )
@@ -684,21 +685,9 @@ public class SkinMeshRenderableCreator : IRenderableCreator, IBatchRenderer
                       devMgr.Draw( );
                     }
                   }
-                  // The material blend, set once before this loop, is put back for the next
-                  // task; opaque follows the last one.
                   if( isScreenRefractionEnabled )
                   {
-                    if( i < count - 1 && !mtl.IsColoredTransmissive )
-                    {
-                      if( mtl.IsSubract )
-                        devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsSubtract );
-                      else if( mtl.IsAdd )
-                        devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsAdd );
-                      else
-                        devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsTranslucent );
-                    }
-                    else
-                      devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsOpaque );
+                    devMgr.RenderStateManager.Apply( devMgr.EffectManager.Global.bsOpaque );
                   }
                 }
               }

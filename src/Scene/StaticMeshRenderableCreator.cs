@@ -599,19 +599,6 @@ namespace Engine.Scene
                                     ew.LightColors.SetValue(RenderPipeline.lightColors[stdLitContext.stdLightCount - 1]);
                                 }
 
-                                // The blend mode is set here only when the material is not
-                                // colored-transmissive. The transmissive path sets its own blend
-                                // states for each draw.
-                                if (!mtl.IsColoredTransmissive)
-                                {
-                                    if (mtl.IsSubract)
-                                        devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsSubtract);
-                                    else if (mtl.IsAdd)
-                                        devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsAdd);
-                                    else
-                                        devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsTranslucent);
-                                }
-
                                 // The top four bits of the sort key carry a distance offset that
                                 // feeds the stencil reference in passes 8 and 9.
                                 int distOffset = (int)(any.Key.longKey >> 60 & 0xFUL);
@@ -619,6 +606,20 @@ namespace Engine.Scene
                                 for (int taski = 0; taski < count; taski++)
                                 {
                                     Task task = tasks[taski] as Task;
+
+                                    // The blend mode is set for each task, since the extra-light
+                                    // passes below change it, and only when the material is not
+                                    // colored-transmissive. The transmissive path sets its own blend
+                                    // states for each draw.
+                                    if (!mtl.IsColoredTransmissive)
+                                    {
+                                        if (mtl.IsSubract)
+                                            devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsSubtract);
+                                        else if (mtl.IsAdd)
+                                            devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsAdd);
+                                        else
+                                            devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsTranslucent);
+                                    }
 
                                     if (rpt == 9)
                                     {
@@ -657,8 +658,7 @@ namespace Engine.Scene
                                         // another pass, with its light code as the whole effect
                                         // key. That key has no fog or feature bits. With
                                         // refraction, blending switches to additive for these
-                                        // passes, back to the material blend before the next
-                                        // task, and to opaque after the last task.
+                                        // passes and back to opaque afterwards.
                                         for (int i = 0; i < stdLitContext.extendLightCount; i++)
                                         {
                                             com.talrerex.HurricaneXOL.Engine.ILight light = stdLitContext.lights[stdLitContext.stdLightCount + i];
@@ -675,17 +675,7 @@ namespace Engine.Scene
 
                                         if (transmissive == true)
                                         {
-                                            if (taski < count - 1 && !mtl.IsColoredTransmissive)
-                                            {
-                                                if (mtl.IsSubract)
-                                                    devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsSubtract);
-                                                else if (mtl.IsAdd)
-                                                    devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsAdd);
-                                                else
-                                                    devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsTranslucent);
-                                            }
-                                            else
-                                                devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsOpaque);
+                                            devMgr.RenderStateManager.Apply(devMgr.EffectManager.Global.bsOpaque);
                                         }
                                     }
                                 }
