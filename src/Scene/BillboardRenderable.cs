@@ -570,8 +570,6 @@ namespace Engine.Scene
                 if (ReferenceEquals(_tailPool,null) || _tailPool.Length < _tailTemplate.tailLength)
                 {
                     _tailPool = new Vector3[_tailTemplate.tailLength];
-                    if (!tailTemplate.viewAlign)
-                        _tailDirPool = new Vector3[_tailTemplate.tailLength];
                 }
                 if (!tailTemplate.viewAlign && (ReferenceEquals(_tailDirPool,null) || _tailDirPool.Length < _tailTemplate.tailLength))
                     _tailDirPool = new Vector3[_tailTemplate.tailLength];
