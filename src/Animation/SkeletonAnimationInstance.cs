@@ -161,13 +161,11 @@ namespace Engine.Animation
 						if (groupIndex < 0)
 						{
 							int parentIndex = _shareData.boneRelations[i];
-							// A root bone with no group stops the loop, leaving later bones with
-							// raw bone IDs rather than group indices.
+							// A root bone with no group falls back to group 0.
 							if (parentIndex < 0)
 							{
 								Debug.Assert(false);
 								groupIndex = 0;
-								break;
 							}
 							else
 							{
