@@ -67,7 +67,7 @@ namespace Engine.Base
 			value = new Vector4(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
 		}
 
-        public void Read(uint value)
+        public void Read(out uint value)
 		{
 			value = _reader.ReadUInt32();
 		}
