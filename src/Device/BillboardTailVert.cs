@@ -233,9 +233,9 @@ namespace Engine.Device
                 i++;
               }
 
-              // Uses the length accumulated before this slice is added.
-              float percentage = buildingLen / totallen;
+              // Uses the length accumulated up to and including this slice.
               buildingLen += sampleDir.Length();
+              float percentage = buildingLen / totallen;
               // Width blends linearly from size.X at the head to size.Y at the tail; half of it
               // goes to each side.
               float size2 = (size.X * (1 - percentage) + size.Y * percentage) * 0.5f;
@@ -407,8 +407,8 @@ namespace Engine.Device
                 i++;
               }
 
-              float percentage = buildingLen / totallen;
               buildingLen += sampleDir.Length();
+              float percentage = buildingLen / totallen;
               float size2 = (size.X * (1 - percentage) + size.Y * percentage) * 0.5f;
 
               float new_fAlpha = 1f - (1f - attenuation) * percentage;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using com.talrerex.HurricaneXOL.Base;
 using com.talrerex.HurricaneXOL.Engine;
@@ -553,6 +554,18 @@ namespace Engine.Tests
                 // The shaft draws its slices with 1/slices and 1/(slices - 1) in LightCol0.w and LightCol1.w.
                 Assert.Equal(1.0f / 8, program.DeviceManager.EffectManager.Global.lightCol0EP.GetValueVector4().W);
                 Assert.Equal(1.0f / 7, program.DeviceManager.EffectManager.Global.lightCol1EP.GetValueVector4().W);
+
+                // The last slice of a sliced tail reaches the tail's end, view-aligned (drawn above) or along the
+                // recorded directions: texture Y 1 and alpha at the attenuation (0 by default).
+                BillboardTailUploader uploader = program.DeviceManager.BillboardTailUploader;
+                Func<BillboardTailVert> tailEnd = () => ((BillboardTailVert[])typeof(BillboardTailUploader).GetField("_vertices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(uploader))
+                    [(int)typeof(BillboardTailUploader).GetField("_currentPrimitiveCount", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(uploader) + 1];
+                Assert.Equal(new Vector2(1, 0), new Vector2(tailEnd().TexCoord.Y, tailEnd().Color.W));
+                Vector3[] keys = { Vector3.Zero, Vector3.UnitY, new Vector3(0, 2, 0) }, dirs = { Vector3.UnitX, Vector3.UnitX, Vector3.UnitX };
+                Vector3 view = -Vector3.UnitZ;
+                Vector4 color = Vector4.One;
+                uploader.Upload(ref view, Vector2.One, Vector2.Zero, keys, dirs, false, 2, 3, 1, ref color, false, 0.5f);
+                Assert.Equal(new Vector2(1, 0.5f), new Vector2(tailEnd().TexCoord.Y, tailEnd().Color.W));
 
                 // A tail that is not view-aligned, no longer than the one before, records along its own directions.
                 trail.SetBillboardTail(new BillboardRenderable.TailTemplateData { viewAlign = false, tailLength = 4, sliceNum = 1, uvTile = Vector2.One });
