@@ -259,9 +259,9 @@ namespace Engine.Device
 				_stride = stride;
 				_offset = offset;
 				if (discard)
-					_option = SetDataOptions.NoOverwrite;
-				else
 					_option = SetDataOptions.Discard;
+				else
+					_option = SetDataOptions.NoOverwrite;
 			}
 
 			public bool IsValid()
