@@ -211,11 +211,11 @@ namespace Engine.Animation
 
         public AnimationTimeController Clone()
         {
-            // The section bounds are not copied, so a clone in a section mode runs with zero
-            // bounds.
             AnimationTimeController ret = new AnimationTimeController(_animTime, _timeFactor);
             ret._currentTime = _currentTime;
             ret._mode = _mode;
+            ret._sectionStartTime = _sectionStartTime;
+            ret._sectionEndTime = _sectionEndTime;
             return ret;
         }
 

@@ -99,6 +99,11 @@ namespace Engine.Tests
                     // Sections are given in seconds of 4800 ticks: 240..480, and 240 + 300 wraps to 300.
                     Assert.Equal(2.2f, arm(c => c.PlaySectionLoop(0.05f, 0.1f), 0.3f), 1);
                     Assert.Equal(2.92f, arm(c => c.PlaySectionClamp(0.05f, 0.1f), 0.3f), 1);
+                    // A clone plays the same section: 0.24 + 0.3 wraps to 0.3 seconds.
+                    mesh.StaticAnimationController.PlaySectionLoop(0.05f, 0.1f);
+                    AnimationTimeController clone = mesh.StaticAnimationController.Clone();
+                    clone.Update(0.3f);
+                    Assert.Equal(0.3f, clone.GetCurrentTime(), 3);
                 });
             }
         }
