@@ -210,8 +210,8 @@ namespace Engine.Scene
 
         /// <summary>
         /// An occupied slot is emptied first. Part submeshes whose names already exist are not
-        /// added, yet removing the part later removes those names anyway, including ones owned by
-        /// the base model or another part.
+        /// added, and removing the part later leaves those names to the base model or the other
+        /// part that owns them.
         /// </summary>
         public void AddSkinMesh(int slot, PartRenderable partrenderable)
         {
@@ -234,7 +234,8 @@ namespace Engine.Scene
                 PartRenderable part = _slotsPart[slot];
                 foreach (string key in part._submeshs.Keys)
                 {
-                    _submeshs.Remove(key);
+                    if (_submeshs.ContainsKey(key) && _submeshs[key] == part._submeshs[key])
+                        _submeshs.Remove(key);
                 }
                 CheckMaterials();
                 _slotsPart.Remove(slot);
@@ -582,8 +583,8 @@ namespace Engine.Scene
         }
 
         /// <summary>
-        /// Flags are rebuilt from scratch. A missing material is replaced with a default one and
-        /// the flags are reset to 12, discarding bits gathered from earlier submeshes in this loop.
+        /// Flags are rebuilt from scratch. A missing material is replaced with a default one,
+        /// which adds the bits 12.
         /// </summary>
         public void CheckMaterials()
         {
@@ -597,7 +598,7 @@ namespace Engine.Scene
                 if (mtl == null)
                 {
                     subMesh.mtl = new Material2();
-                    _mtlFlags = 12ul;
+                    _mtlFlags |= 12ul;
                 }
                 else
                 {

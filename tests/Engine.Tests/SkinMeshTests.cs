@@ -290,6 +290,10 @@ namespace Engine.Tests
                 WriteSkin(world, "skinavatar", "<track id=\"still\" skeleton=\"data/skin/still.a3d\" play=\"forward_loop\"/>");
                 TestAssets.WriteModel(world, "data/skin/hat.a3d", Model("Hat", 1, "none"));
                 world.Write("data/skin/hat.part", "<root model=\"data/skin/hat.a3d\" SkinRenable=\"skinavatar\"><node name=\"Hat\" mtl=\"data/skin/skin\"/></root>");
+                TestAssets.WriteModel(world, "data/skin/body.a3d", Model("Body", 1, "none"));
+                world.Write("data/skin/body.part", "<root model=\"data/skin/body.a3d\" SkinRenable=\"skinavatar\"><node name=\"Body\" mtl=\"data/skin/skin\"/></root>");
+                world.Write("data/skin/bare.part", "<root model=\"data/skin/hat.a3d\" SkinRenable=\"skinavatar\"><node name=\"Hat\" mtl=\"data/skin/missing\"/></root>");
+                world.Write("data/skin/glass.mtl", "<material effect=\"SkinTest\" litable=\"false\" translucent=\"true\"/>");
                 int[] draws = new int[5];
                 StdEffect other = null;
 
@@ -309,6 +313,16 @@ namespace Engine.Tests
                     {
                         Assert.Equal(1, other.GetParameterBySemantic("SkinLinkNum").GetValueInt32());
                         hero.Avatar.RemoveSkinMesh(0);
+                        // A part whose submesh the body already has adds none, and removing it leaves the body's.
+                        hero.Avatar.AddSkinMesh(1, PartRenderable.CreateFromFile("data/skin/body.part", p.ResourceManager));
+                        hero.Avatar.RemoveSkinMesh(1);
+                    }
+                    else if (n == 5)
+                    {
+                        // A part with a missing material keeps the translucent body's flags.
+                        hero.Avatar.ChangeMaterial("Body", p.ResourceManager.GetMaterialByName("data/skin/glass"));
+                        hero.Avatar.AddSkinMesh(0, PartRenderable.CreateFromFile("data/skin/bare.part", p.ResourceManager));
+                        Assert.True(hero.ContainsTranslucent());
                     }
                 });
 
