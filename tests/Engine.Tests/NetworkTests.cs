@@ -106,6 +106,9 @@ namespace Engine.Tests
 
             guest.TogglePlayerReady(1, true);
             Assert.True(host.RemotePlayers[0].IsReady);
+            // Id 0 is the host's gamer, not the guest's local player at index 0.
+            guest.TogglePlayerReady(0, false);
+            Assert.True(host.RemotePlayers[0].IsReady);
             host.LocalPlayers[0].Send(new PacketWriter());
             host.LocalPlayers[0].Send(Packet("to guest"));
             guest.LocalPlayers[0].Send(Packet("to host"));

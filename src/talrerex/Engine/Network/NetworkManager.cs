@@ -245,13 +245,13 @@ namespace talrerex.Engine.Network {
         }
 
         /// <summary>
-        /// Matches either the gamer id or the list index, so an id equal to some other player's
-        /// index can select that player. Only the first match changes.
+        /// Matches the gamer id; TogglePlayerReadyByIdx selects by list index. Only the first
+        /// match changes.
         /// </summary>
         public void TogglePlayerReady(int id, bool ready) {
             for (var i = 0; i < _localPlayers.Count; i++) {
                 var local = _localPlayers[i];
-                if (local.Gamer.Id == id || i == id) {
+                if (local.Gamer.Id == id) {
                     _localPlayers[i].Gamer.IsReady = ready;
                     break;
                 }
