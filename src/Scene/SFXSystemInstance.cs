@@ -256,7 +256,7 @@ namespace Engine.Scene
                         }
                     }
 
-                    if (node.generateEndFrame >= 0 && _lastFrame >= node.generateEndFrame)
+                    if (node.generateEndFrame > 0 && _lastFrame >= node.generateEndFrame)
                         continue;
 
                     return true;
